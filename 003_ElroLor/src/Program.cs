@@ -241,7 +241,7 @@ namespace ElroLor
 
                         // The drawer is opened before printing, and only for the final part of a
                         // receipt that is sent in parts, when the drawer option is "1".
-                        if (Paragon.CzescParagonu == WydrukiFiskalne.CzesciParagonu.tylkoKoniec && Param.Szuflada == "1")
+                        if (Paragon.CzescParagonu == WydrukiFiskalne.CzesciParagonu.StopkaParagonu && Param.Szuflada == "1")
                         {
                             WydrukiFiskalne.Szuflada Szuflada = new WydrukiFiskalne.Szuflada();
                             Drukarka.WysunSzuflade(Szuflada);
@@ -268,7 +268,7 @@ namespace ElroLor
                         }
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Ret = EJ.PobierzAkt(Drukarka, out EJ_Serial, out EJ_HTML, out EJ_INI, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusIParagonNaKonsole(Paragon.Status, Paragon.NrParagonu, EJ_Ret, EJ_Serial, EJ_HTML, EJ_INI);
                         }
@@ -310,7 +310,7 @@ namespace ElroLor
                         }
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Ret = EJ.PobierzAkt(Drukarka, out EJ_Serial, out EJ_HTML, out EJ_INI, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusNaKonsole(Wplata.Status, EJ_Ret, EJ_Serial, EJ_HTML, EJ_INI);
                         }
@@ -349,7 +349,7 @@ namespace ElroLor
                         }
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Ret = EJ.PobierzAkt(Drukarka, out EJ_Serial, out EJ_HTML, out EJ_INI, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusNaKonsole(Wyplata.Status, EJ_Ret, EJ_Serial, EJ_HTML, EJ_INI);
                         }
@@ -385,7 +385,7 @@ namespace ElroLor
 
                             // Reports can span several e-journal files, so this uses the list
                             // outputs and the LIST console writer.
-                            string EJ_Ret = EJ.PobierzRap(Drukarka, EJ_Dni, out EJ_Serial, out EJ_HTML_L, out EJ_INI_L, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzRap(Drukarka, EJ_Dni, ref EJ_Serial, ref EJ_HTML_L, ref EJ_INI_L, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusIRezultatNaKonsoleLIST(RaportDobowy.Status, RaportDobowy.KluczeIWartosci, EJ_Ret, EJ_Serial, EJ_HTML_L, EJ_INI_L);
                         }
@@ -437,7 +437,7 @@ namespace ElroLor
                                 EJ_Dni = 0;
                             }
 
-                            string EJ_Ret = EJ.PobierzRap(Drukarka, EJ_Dni, out EJ_Serial, out EJ_HTML_L, out EJ_INI_L, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzRap(Drukarka, EJ_Dni, ref EJ_Serial, ref EJ_HTML_L, ref EJ_INI_L, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusIRezultatNaKonsoleLIST(RaportDobowy.Status, RaportDobowy.KluczeIWartosci, EJ_Ret, EJ_Serial, EJ_HTML_L, EJ_INI_L);
                         }
@@ -478,7 +478,7 @@ namespace ElroLor
                         }
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Ret = EJ.PobierzAkt(Drukarka, out EJ_Serial, out EJ_HTML, out EJ_INI, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusIRezultatNaKonsole(RaportZmianowy.Status, RaportZmianowy.KluczeIWartosci, EJ_Ret, EJ_Serial, EJ_HTML, EJ_INI);
                         }
@@ -616,7 +616,7 @@ namespace ElroLor
                         }
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Ret = EJ.PobierzAkt(Drukarka, out EJ_Serial, out EJ_HTML, out EJ_INI, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusNaKonsole(Karta.Status, EJ_Ret, EJ_Serial, EJ_HTML, EJ_INI);
                         }
@@ -656,7 +656,7 @@ namespace ElroLor
                         }
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Ret = EJ.PobierzAkt(Drukarka, out EJ_Serial, out EJ_HTML, out EJ_INI, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusNaKonsole(Karty.Status, EJ_Ret, EJ_Serial, EJ_HTML, EJ_INI);
                         }
@@ -696,7 +696,7 @@ namespace ElroLor
                         }
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Ret = EJ.PobierzAkt(Drukarka, out EJ_Serial, out EJ_HTML, out EJ_INI, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusNaKonsole(Inwentaryzacja.Status, EJ_Ret, EJ_Serial, EJ_HTML, EJ_INI);
                         }
@@ -741,7 +741,7 @@ namespace ElroLor
                         }
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Ret = EJ.PobierzAkt(Drukarka, out EJ_Serial, out EJ_HTML, out EJ_INI, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusNaKonsole(Wydruk.Status, EJ_Ret, EJ_Serial, EJ_HTML, EJ_INI);
                         }
@@ -781,7 +781,7 @@ namespace ElroLor
                         }
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Ret = EJ.PobierzAkt(Drukarka, out EJ_Serial, out EJ_HTML, out EJ_INI, Param.PlikWyj);
+                            string EJ_Ret = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Ret);
                             JSONZapiszStatusNaKonsole(Ulgi.Status, EJ_Ret, EJ_Serial, EJ_HTML, EJ_INI);
                         }

@@ -568,7 +568,7 @@ namespace ZrodlaDanych
         public void WypelnijParagon(Paragon p)
         {
             Dictionary<string, Object> Rozkaz = (Dictionary<string, Object>)Slownik["paragon"];
-            p.CzescParagonu = CzesciParagonu.paragon;
+            p.CzescParagonu = CzesciParagonu.CalyParagon;
             string Rodzaj = "";
             try
             {
@@ -582,39 +582,39 @@ namespace ZrodlaDanych
             // fragment. Anything not listed here stays a whole receipt.
             if (Rodzaj == "naglowek")
             {
-                p.CzescParagonu = CzesciParagonu.naglowek;
+                p.CzescParagonu = CzesciParagonu.NaglowekParagonu;
             }
 
             if (Rodzaj == "linia")
             {
-                p.CzescParagonu = CzesciParagonu.linia;
+                p.CzescParagonu = CzesciParagonu.LinieParagonu;
             }
 
             if (Rodzaj == "linie")
             {
-                p.CzescParagonu = CzesciParagonu.linia;
+                p.CzescParagonu = CzesciParagonu.LinieParagonu;
             }
 
             if (Rodzaj == "rabat_dok")
             {
-                p.CzescParagonu = CzesciParagonu.rabat;
+                p.CzescParagonu = CzesciParagonu.RabatDok;
             }
 
 
             // "stopka" and "zakoncz" both map to the same part.
             if (Rodzaj == "stopka")
             {
-                p.CzescParagonu = CzesciParagonu.zapyt;
+                p.CzescParagonu = CzesciParagonu.StopkaParagonu;
             }
 
             if (Rodzaj == "zakoncz")
             {
-                p.CzescParagonu = CzesciParagonu.zapyt;
+                p.CzescParagonu = CzesciParagonu.StopkaParagonu;
             }
 
             if (Rodzaj == "anuluj")
             {
-                p.CzescParagonu = CzesciParagonu.anls;
+                p.CzescParagonu = CzesciParagonu.AnulowanieParagonu;
             }
 
             // A decimal comma becomes a point before invariant parsing, so "12,50" and "12.50"
@@ -871,7 +871,7 @@ namespace ZrodlaDanych
                 // A missing or broken item list is fatal only for a whole receipt (no "fragment",
                 // or one that is not known). Header, line, discount, closing and cancel fragments
                 // go on without items.
-                if (p.CzescParagonu == CzesciParagonu.paragon)
+                if (p.CzescParagonu == CzesciParagonu.CalyParagon)
                 {
                     throw new Exception("Brak pozycji! " + e.ToString());
                 }
@@ -932,7 +932,7 @@ namespace ZrodlaDanych
             {
                 // Same rule as for the items: a receipt without usable payments can only be
                 // rejected when it is the whole-receipt command.
-                if (p.CzescParagonu == CzesciParagonu.paragon)
+                if (p.CzescParagonu == CzesciParagonu.CalyParagon)
                 {
                     throw new Exception("Brak form płatności!");
                 }

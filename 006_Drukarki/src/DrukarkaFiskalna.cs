@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text;
 using WydrukiFiskalne;
 
 namespace Drukarki
@@ -18,6 +19,7 @@ namespace Drukarki
         public string Podtyp;
         public string Port;
         public string Baud;
+        public StringBuilder Transmisja;
         public abstract void DrukujParagon(Paragon p);
         public abstract void DrukujParagonJakoSkupWaluty(Paragon p);
         public abstract void DrukujParagonJakoWplateWyplate(Paragon p, int CzyWplata);

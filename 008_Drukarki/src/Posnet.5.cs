@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace Drukarki
 {
-  public class Posnet : DrukarkaFiskalna
+  public partial class Posnet : DrukarkaFiskalna
   {
     /// <summary>
     /// Prints one sales receipt through the POS_* request API. Every request follows the same
@@ -108,7 +108,7 @@ namespace Drukarki
 
           // Only when CaloscParagonu is requested does a failed "scomm" or "hdrset" abort. In
           // other modes the header update is best effort and printing goes on.
-          if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.CaloscParagonu)
+          if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
           {
             if (POS_GetRequestStatus(hRequest) != 0)
             {
@@ -144,7 +144,7 @@ namespace Drukarki
             {
             }
 
-            if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.CaloscParagonu)
+            if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
             {
               if (POS_GetRequestStatus(hRequest) != 0)
               {
@@ -155,7 +155,7 @@ namespace Drukarki
             }
             POS_DestroyRequest(hRequest);
           }
-          else if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.CaloscParagonu)
+          else if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
           {
             p.Status = "-2 Niezerowe totalizery! Należy wykonać raport dobowy";
             PosnetStop();
@@ -166,7 +166,7 @@ namespace Drukarki
 
       // CaloscParagonu stops after the header step and reports "0 OK" without printing any line.
       // It goes through this method only for the header update.
-      if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.CaloscParagonu)
+      if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
       {
         p.Status = "0 OK";
         PosnetStop();

@@ -584,5 +584,19 @@ namespace Drukarki
             s.Status = "0 OK";
             PosnetStop();
         }
+
+        /// <summary>
+        /// Feeds w.IleLinii lines with papfeed.
+        /// </summary>
+        public override void Wysuw(WydrukiFiskalne.Wysuw w)
+        {
+            if (!PosnetStart()) return;
+
+            PosnetCreateRequest("papfeed");
+            PosnetRequestParam("ln", w.IleLinii.ToString());
+            if (PosnetPostRequestWithStatus() != 0) { w.Status = PobierzStatus(); PosnetStop(); return; }
+            w.Status = "0 OK";
+            PosnetStop();
+        }
     }
 }

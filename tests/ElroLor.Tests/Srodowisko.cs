@@ -1,0 +1,62 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Newtonsoft.Json.Linq;
+
+namespace ElroLor.Tests
+{
+    /// <summary>Starts the built programs of both editions in a folder of the test's own.</summary>
+    public static class Srodowisko
+    {
+        public static readonly string Repo = Korzen();
+        static readonly string Konf = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
+        public static readonly string ProgramL = Path.Combine(Repo, "003_ElroLor", "bin", Konf, "net10.0", "ElroLor.dll");
+        public static readonly string ProgramW = Path.Combine(Repo, "002_ElroLor", "bin", Konf, "net48", "ElroLor.exe");
+
+        static string Korzen()
+        {
+            string d = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(d, "ElroLor.sln"))) d = Path.GetDirectoryName(d);
+            return d;
+        }
+
+        public static string NowyKatalog()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "elrolor-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        /// <summary>Runs edition L (dotnet) or W (mono) in folder kat; returns its console output.</summary>
+        public static string Uruchom(bool edycjaW, string kat, params string[] args)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(edycjaW ? "mono" : "dotnet") { WorkingDirectory = kat, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            psi.ArgumentList.Add(edycjaW ? ProgramW : ProgramL);
+            foreach (string a in args) psi.ArgumentList.Add(a);
+            using (Process p = Process.Start(psi))
+            {
+                var blad = p.StandardError.ReadToEndAsync();
+                string wyj = p.StandardOutput.ReadToEnd();
+                if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException(string.Join(" ", args)); }
+                return wyj + blad.Result;
+            }
+        }
+
+        /// <summary>Writes the order file, runs the JSON job on the POSNET printer and returns the console JSON.</summary>
+        public static JObject Zlecenie(bool edycjaW, int port, string kat, string json, params string[] dodatkowe)
+        {
+            File.WriteAllText(Path.Combine(kat, "order.json"), json);
+            string[] args = new[] { "-drukarka", "POSNET", "-port", "127.0.0.1:" + port, "-plik_wej", "order.json" };
+            string wyj = Uruchom(edycjaW, kat, Polacz(args, dodatkowe));
+            int i = wyj.IndexOf('{');
+            return i < 0 ? throw new Exception(wyj) : JObject.Parse(wyj.Substring(i, wyj.LastIndexOf('}') - i + 1));
+        }
+
+        static string[] Polacz(string[] a, string[] b)
+        {
+            string[] w = new string[a.Length + b.Length];
+            a.CopyTo(w, 0); b.CopyTo(w, a.Length);
+            return w;
+        }
+    }
+}
