@@ -262,7 +262,7 @@ namespace ElroLor
                         }
                         // The drawer opens only with the closing part of a receipt, so a receipt
                         // sent in several parts opens it once.
-                        if (W_Paragon.CzescParagonu == WydrukiFiskalne.CzesciParagonu.Końcowa)
+                        if (W_Paragon.CzescParagonu == WydrukiFiskalne.CzesciParagonu.StopkaParagonu)
                         {
                             if (Param.Szuflada == "1")
                             {
@@ -1958,7 +1958,7 @@ namespace ElroLor
                                 WydrukiFiskalne.Paragon W_Paragon = new WydrukiFiskalne.Paragon();
                                 W_Paragon.Naglowek = f.textBox1.Text;
                                 W_Paragon.ZmienNaglowek = true;
-                                W_Paragon.CzescParagonu = WydrukiFiskalne.CzesciParagonu.Pełna;
+                                W_Paragon.CzescParagonu = WydrukiFiskalne.CzesciParagonu.TylkoNaglowek;
                                 Drukarka.DrukujParagon( W_Paragon );
                                 if( W_Paragon.Status != "0 OK" )
                                     MessageBox.Show( W_Paragon.Status, "Odpowiedź drukarki", MessageBoxButtons.OK );
@@ -2164,7 +2164,7 @@ namespace ElroLor
                             WydrukiFiskalne.Paragon W_Paragon = new WydrukiFiskalne.Paragon();
                             W_Paragon.Naglowek = File.ReadAllText( Param.PlikWej );
                             W_Paragon.ZmienNaglowek = true;
-                            W_Paragon.CzescParagonu = WydrukiFiskalne.CzesciParagonu.Pełna;
+                            W_Paragon.CzescParagonu = WydrukiFiskalne.CzesciParagonu.TylkoNaglowek;
                             Drukarka.DrukujParagon( W_Paragon );
                             if( W_Paragon.Status[0] == '0' )
                             {

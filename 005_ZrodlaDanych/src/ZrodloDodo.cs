@@ -71,7 +71,7 @@ namespace ZrodlaDanych
                 payload = Slownik;
 
             Dictionary<string, object> dokument = (Dictionary<string, object>)payload["Order"];
-            p.CzescParagonu = CzesciParagonu.Oba;
+            p.CzescParagonu = CzesciParagonu.CalyParagon;
 
             // Any missing or malformed price data silently zeroes the total and the document
             // discount, so printing can carry on.

@@ -972,13 +972,13 @@ namespace ZrodlaDanych
                 CzescParagonu = dane["fragment"].ToString().ToLower().Trim();
             }
             catch { }
-            if (CzescParagonu == "naglowek") p.CzescParagonu = CzesciParagonu.Naglowek;   
-            if (CzescParagonu == "linia") p.CzescParagonu = CzesciParagonu.Linie;
-            if (CzescParagonu == "linie") p.CzescParagonu = CzesciParagonu.Linie;
-            if (CzescParagonu == "rabat_dok") p.CzescParagonu = CzesciParagonu.RabatDokument;
-            if (CzescParagonu == "stopka") p.CzescParagonu = CzesciParagonu.Stopka;
-            if (CzescParagonu == "zakoncz") p.CzescParagonu = CzesciParagonu.Stopka;
-            if (CzescParagonu == "anuluj") p.CzescParagonu = CzesciParagonu.Anuluj;    
+            if (CzescParagonu == "naglowek") p.CzescParagonu = CzesciParagonu.NaglowekParagonu;   
+            if (CzescParagonu == "linia") p.CzescParagonu = CzesciParagonu.LinieParagonu;
+            if (CzescParagonu == "linie") p.CzescParagonu = CzesciParagonu.LinieParagonu;
+            if (CzescParagonu == "rabat_dok") p.CzescParagonu = CzesciParagonu.RabatDok;
+            if (CzescParagonu == "stopka") p.CzescParagonu = CzesciParagonu.StopkaParagonu;
+            if (CzescParagonu == "zakoncz") p.CzescParagonu = CzesciParagonu.StopkaParagonu;
+            if (CzescParagonu == "anuluj") p.CzescParagonu = CzesciParagonu.AnulowanieParagonu;    
             try
             {
                 p.Suma = Convert.ToDecimal(dane["suma"].ToString().Replace('.', ','));

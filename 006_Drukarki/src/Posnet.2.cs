@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using System.Media;
 using System.Web.Script.Serialization;
 using WydrukiFiskalne;
+using ZrodlaDanych;
 using openeet_lite;
 
 namespace Drukarki

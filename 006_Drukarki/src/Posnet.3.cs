@@ -1,9 +1,9 @@
 using System;
 using System.IO.Ports;
-using WydrukiFiskalne.Fiskal;
+using WydrukiFiskalne;
+using ZrodlaDanych;
 using System.Web.Script.Serialization;
-using OpenEET.Lite;
-using OpenEET.Lite.Models;
+using openeet_lite;
 
 namespace Drukarki
 {
@@ -106,7 +106,7 @@ namespace Drukarki
                     }
                     // In Calosc mode, a failed scomm aborts the method. In other modes, the status
                     // is ignored and tz is read from whatever the request holds.
-                    if (Opcje == WydrukiFiskalne.CzesciParagonu.Calosc)
+                    if (Opcje == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
                     {
                         if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                         {
@@ -148,7 +148,7 @@ namespace Drukarki
                         {
                             //brać jak timeout
                         }
-                        if (Opcje == WydrukiFiskalne.CzesciParagonu.Calosc)
+                        if (Opcje == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
                         {
                             if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                             {
@@ -164,7 +164,7 @@ namespace Drukarki
                     {
                         // Outside Calosc mode, non-zero totals only skip the header change, and
                         // the receipt is still printed with the old header.
-                        if (Opcje == WydrukiFiskalne.CzesciParagonu.Calosc)
+                        if (Opcje == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
                         {
                             p.Status = "-2 Niezerowe totalizery! Należy wykonać raport dobowy";
                             PosnetStop();
@@ -178,7 +178,7 @@ namespace Drukarki
 
             // Calosc mode stops after the header step. It reports success without printing any
             // document.
-            if (Opcje == WydrukiFiskalne.CzesciParagonu.Calosc)
+            if (Opcje == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
             {
                 p.Status = "0 OK";
                 PosnetStop();

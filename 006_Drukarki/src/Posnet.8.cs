@@ -12,7 +12,7 @@ using System.Runtime.InteropServices;
 
 namespace Drukarki
 {
-    public partial class Posnet : WydrukiFiskalne.DrukarkaFiskalna
+    public partial class Posnet : Drukarki.DrukarkaFiskalna
     {
         //
         public override void WypelnijInfo(WydrukiFiskalne.Info i)
@@ -780,22 +780,6 @@ namespace Drukarki
 
 
         //API sockets.dll - do hosta
-        internal struct WSAData
-        {
-            public short wVersion;
-            public short wHighVersion;
-            /// <summary>
-            /// The fixed sizes 257 and 129 set the in-memory layout of this struct, so they must
-            /// not change if it is passed to native code.
-            /// </summary>
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 257)]
-            public string szDescription;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 129)]
-            public string szSystemStatus;
-            public short iMaxSockets;
-            public short iMaxUdpDg;
-            public int lpVendorInfo;
-        }
 
         #endregion
     }

@@ -310,6 +310,7 @@ namespace PosnetDrukarka
                     return 0;
                 case "trcancel":
                     if (tr == null) return 2005;
+                    if (!tr.Stopka && tr.Suma + tr.Opakowania == 0) { tr = null; return 0; }
                     if (!tr.Stopka)
                     {
                         Anulowane += tr.Suma; LiczbaAnulowanych++;
