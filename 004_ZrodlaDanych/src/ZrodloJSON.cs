@@ -630,7 +630,7 @@ namespace ZrodlaDanych
                 // The items are parsed a second time from the text of the stored value, so what
                 // they hold does not depend on the type the first pass gave the array.
                 List<Dictionary<string, Object>> Lista =
-                    JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(Rozkaz["pozycje"].ToString(), new MyConverter());
+                    JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(JsonConvert.SerializeObject(Rozkaz["pozycje"]), new MyConverter());
                 int Licznik = 0;
                 int Rozmiar = Lista.Count;
                 p.Rekordy = new Paragon.Rekord[Rozmiar];
@@ -914,7 +914,7 @@ namespace ZrodlaDanych
                 // Parsed again from the value's text, like the items. A missing "wartosc" in any
                 // payment throws and drops the whole payment list.
                 List<Dictionary<string, Object>> Lista =
-                    JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(Rozkaz["platnosci"].ToString(), new MyConverter());
+                    JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(JsonConvert.SerializeObject(Rozkaz["platnosci"]), new MyConverter());
                 int Licznik = 0;
                 int Rozmiar = Lista.Count;
                 p.Platnosci = new Paragon.Platnosc[Rozmiar];
@@ -1086,6 +1086,14 @@ namespace ZrodlaDanych
                 if (reader.TokenType == Newtonsoft.Json.JsonToken.StartObject
                     || reader.TokenType == Newtonsoft.Json.JsonToken.Null)
                     return base.ReadJson(reader, objectType, existingValue, serializer);
+                // arrays come as ArrayList, as the readers expect
+                if (reader.TokenType == Newtonsoft.Json.JsonToken.StartArray)
+                {
+                    ArrayList Lista = new ArrayList();
+                    while (reader.Read() && reader.TokenType != Newtonsoft.Json.JsonToken.EndArray)
+                        Lista.Add(ReadJson(reader, typeof(object), null, serializer));
+                    return Lista;
+                }
 
                 // if the next token is not an object
                 // then fall back on standard deserializer (strings, numbers etc.)

@@ -719,6 +719,26 @@ namespace Drukarki
 
       // The payment total is kept in grosze as Int32 and sent as "fp" on "trend". It must be
       // summed the same way each "wa" is computed so the two agree.
+      // The document discount goes after the lines and before the payments, as on tickets.
+      if (p.RabatDokWartosc > 0)
+      {
+        requestName = Marshal.StringToHGlobalAnsi("trdiscntbill");
+        hRequest = POS_CreateRequest(hLocalDevice, requestName);
+        requestName = Marshal.StringToHGlobalAnsi("na");
+        requestName2_ptr = Marshal.StringToHGlobalAnsi(p.RabatDokNazwa);
+        POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
+        requestName = Marshal.StringToHGlobalAnsi("rw");
+        requestName2_ptr = Marshal.StringToHGlobalAnsi((Convert.ToDecimal(p.RabatDokWartosc) * 100).ToString("0"));
+        POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
+        if (PosnetPostRequestWithStatus() != 0)
+        {
+          p.Status = PobierzStatus();
+          PosnetStopParagon();
+          return;
+        }
+        POS_DestroyRequest(hRequest);
+      }
+
       Int32 TotalSprzed = 0;
       for (i = 0; i < p.Platnosci.Length; i++)
       {

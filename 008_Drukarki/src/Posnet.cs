@@ -196,7 +196,7 @@ namespace Drukarki
 					}
 					
 				}
-				catch (SocketException ex)
+				catch (Exception ex)
 				{
 					this.lastError = ex.Message;
 					return 0;

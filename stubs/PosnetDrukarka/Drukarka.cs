@@ -32,6 +32,7 @@ namespace PosnetDrukarka
         public long[] Wartosci = new long[7];
         public long Opakowania, Platnosci;
         public bool Stopka;         // po trend z fe=0: czeka na linie stopki i trftrend
+        public List<string> Ustawienia = new List<string>();  // ftrcfg: linie stopki
         public Dokument Dok = new Dokument { Typ = 1 };
         public long Suma { get { return Wartosci.Sum(); } }
     }
@@ -45,7 +46,7 @@ namespace PosnetDrukarka
         public TextWriter Wydruk = TextWriter.Null;
         public string[] Stawki = { "23,00", "8,00", "5,00", "0,00", "100,00", "101,00", "101,00" };
         public string Naglowek = "ELROLOR TEST SP. Z O.O.\nul. Testowa 1\n00-001 Warszawa";
-        public string Pr = "0", Ds = "0", Pe = "0";
+        public string Pr = "0", Ds = "0", Pe = "0", Szerokosc = "0";
         public string Unikatowy = "ABC12345678", NIP = "5260250274";
         public int NrParagonu, NrFaktury, NrRaportu, LiczbaParagonow, LiczbaAnulowanych;
         public long[] Totale = new long[7];
@@ -187,9 +188,18 @@ namespace PosnetDrukarka
             {
                 case "!sprn": O("pr", Pr); return 0;
                 case "!sdev": O("ds", Ds); O("pe", Pe); return 0;
-                case "login": case "opendrwr": case "papfeed": case "cuttercfgset": case "ftrcfg":
-                case "ticketstart": case "ticketend": case "formcmd": case "trfvbuyer": case "trfvnumber":
-                    if ((cmd == "ticketstart" || cmd == "ticketend" || cmd == "trfvbuyer" || cmd == "trfvnumber") && tr == null) return 2005;
+                case "login": case "opendrwr": case "papfeed": case "cuttercfgset": case "formcmd":
+                    return 0;
+                case "ticketstart": case "ticketend": case "trfvbuyer": case "trfvnumber": case "ftrcfg":
+                    if (tr == null || tr.Stopka) return 2005;
+                    if (cmd == "trfvbuyer") tr.Dok.Linie.AddRange(new[] { "Nabywca: " + P("na"), "NIP: " + P("ni"), P("ad") });
+                    if (cmd == "trfvnumber") tr.Dok.Linie.Add("Faktura nr " + P("nb"));
+                    if (cmd == "ftrcfg")
+                    {
+                        tr.Ustawienia.Add("Kasa " + P("cn") + "  Kasjer " + P("cc"));
+                        if (P("bc") != null) tr.Ustawienia.Add("[kod " + P("bc") + "]");
+                        if (P("sn") != null) tr.Ustawienia.Add("Nr dok. " + P("sn"));
+                    }
                     return 0;
                 case "scnt": O("bn", NrParagonu); O("fn", NrFaktury); O("nu", Unikatowy); return 0;
                 case "vatget":
@@ -205,7 +215,7 @@ namespace PosnetDrukarka
                 case "sid": O("nm", "POSNET THERMAL HD"); O("vr", "3.01"); return 0;
                 case "fmrecfisc": O("da", "2020-01-02"); O("ni", NIP); return 0;
                 case "factorynumberget": O("fc", "FAB" + Unikatowy); return 0;
-                case "prnwidthget": O("wd", "0"); return 0;
+                case "prnwidthget": O("wd", Szerokosc); return 0;
                 case "scomm": O("tz", zeroweTotale ? "T" : "N"); return 0;
                 case "hdrget": O("tx", Naglowek); return 0;
                 case "hdrset":
@@ -294,6 +304,7 @@ namespace PosnetDrukarka
                         if (tr.Platnosci > doZaplaty) tr.Dok.Linie.Add("Reszta " + Kwota(tr.Platnosci - doZaplaty));
                         if (tr.Typ == "faktura") tr.Dok.Numer = ++NrFaktury;
                         else if (tr.Typ != "opakowania") { tr.Dok.Numer = tr.Dok.NrParagonu = ++NrParagonu; tr.Dok.Linie.Add("#" + NrParagonu); }
+                        tr.Dok.Linie.AddRange(tr.Ustawienia);
                         for (int i = 0; i < 7; i++) Totale[i] += tr.Wartosci[i];
                         if (tr.Typ != "opakowania") LiczbaParagonow++;
                         if (P("fe") == "0") { tr.Stopka = true; return 0; }
@@ -323,6 +334,7 @@ namespace PosnetDrukarka
                 case "formstart":
                     if (tr != null || formatka != null) return 2038;
                     formatka = Nowy(0, "NIEFISKALNY");
+                    if (P("al") != null) formatka.Linie.Add(P("al"));
                     return 0;
                 case "formline": case "formformattedline":
                     if (formatka == null) return 2064;
