@@ -372,14 +372,14 @@ namespace Drukarki
             cmd = "cn";
             cmdPtr = Marshal.StringToHGlobalAnsi(cmd);
 
-            // The receipt counter is stored as returned, with no scaling and no parse.
+            // The cancelled-receipt counter is stored as returned, with no scaling and no parse.
             POS_GetResponseValue(hRequest, cmdPtr, ptrResults19, 10);
             results19 = Marshal.PtrToStringAnsi(ptrResults19);
 
             cmd = "pn";
             cmdPtr = Marshal.StringToHGlobalAnsi(cmd);
 
-            // The cancelled-receipt counter is also kept as returned text.
+            // The receipt counter is also kept as returned text.
             POS_GetResponseValue(hRequest, cmdPtr, ptrResults17, 10);
             results17 = Marshal.PtrToStringAnsi(ptrResults17);
 
@@ -449,10 +449,10 @@ namespace Drukarki
             o.KluczeIWartosci["totalParagF"] = results15;
             o.KluczeIWartosci["totalParagG"] = results16;
 
-            o.KluczeIWartosci["licznikParag"] = results19;
+            o.KluczeIWartosci["licznikParag"] = results17;
 
             o.KluczeIWartosci["totalParagAnulowane"] = results18;
-            o.KluczeIWartosci["licznikParagAnulowane"] = results17;
+            o.KluczeIWartosci["licznikParagAnulowane"] = results19;
 
             // Status uses the form "code text". "0 OK" is the success value checked by the caller.
             o.Status = "0 OK";
@@ -852,10 +852,10 @@ namespace Drukarki
             z.KluczeIWartosci["totalParagF"] = results15;
             z.KluczeIWartosci["totalParagG"] = results16;
 
-            z.KluczeIWartosci["licznikParag"] = results19;
+            z.KluczeIWartosci["licznikParag"] = results17;
 
             z.KluczeIWartosci["totalParagAnulowane"] = results18;
-            z.KluczeIWartosci["licznikParagAnulowane"] = results17;
+            z.KluczeIWartosci["licznikParagAnulowane"] = results19;
 
             z.Status = "0 OK";
             PosnetStop();

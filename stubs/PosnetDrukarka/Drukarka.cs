@@ -191,6 +191,7 @@ namespace PosnetDrukarka
                 case "login": case "opendrwr": case "papfeed": case "cuttercfgset": case "formcmd":
                     return 0;
                 case "ticketstart": case "ticketend": case "trfvbuyer": case "trfvnumber": case "ftrcfg":
+                    if (cmd == "ftrcfg" && tr == null) return 0;
                     if (tr == null || tr.Stopka) return 2005;
                     if (cmd == "trfvbuyer") tr.Dok.Linie.AddRange(new[] { "Nabywca: " + P("na"), "NIP: " + P("ni"), P("ad") });
                     if (cmd == "trfvnumber") tr.Dok.Linie.Add("Faktura nr " + P("nb"));
