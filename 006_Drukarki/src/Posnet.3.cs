@@ -186,8 +186,20 @@ namespace Drukarki
             }
 
 
+            // A receipt sent in parts does only the part it is given; CalyParagon does all of them.
+            bool Otwieraj = Opcje == WydrukiFiskalne.CzesciParagonu.CalyParagon || Opcje == WydrukiFiskalne.CzesciParagonu.NaglowekParagonu;
+            bool Linie = Opcje == WydrukiFiskalne.CzesciParagonu.CalyParagon || Opcje == WydrukiFiskalne.CzesciParagonu.LinieParagonu;
+            bool Rabat = Opcje == WydrukiFiskalne.CzesciParagonu.CalyParagon || Opcje == WydrukiFiskalne.CzesciParagonu.RabatDok;
+            bool Zamykaj = Opcje == WydrukiFiskalne.CzesciParagonu.CalyParagon || Opcje == WydrukiFiskalne.CzesciParagonu.StopkaParagonu;
+            if (Opcje == WydrukiFiskalne.CzesciParagonu.AnulowanieParagonu)
+            {
+                PosnetStopParagon();
+                p.Status = "0 OK";
+                return;
+            }
+
             // A document without records is rejected before any VAT read or document opening.
-            if(p.Rekordy.Length < 1)
+            if(p.Rekordy.Length < 1 && Linie)
             {
                 p.Status = "-2 Brak pozycji w paragonie!";
                 PosnetStop();
@@ -331,7 +343,7 @@ namespace Drukarki
             // czyTylkoKaucja remains true only if every record is a deposit. czyKaucja becomes
             // true if at least one is. Both are checked again when opening and closing the
             // document.
-            bool czyTylkoKaucja = true;
+            bool czyTylkoKaucja = p.Rekordy.Length > 0;
             bool czyKaucja = false;
             for (int i = 0; i < p.Rekordy.Length; i++)
             {
@@ -347,172 +359,83 @@ namespace Drukarki
 
 
 
-            // The opening request depends on the content: trinit for a receipt with sale lines,
-            // trpackinit for a receipt holding only deposits, and trfvinit for an invoice.
-            if (!p.Faktura)
+            if (Otwieraj)
             {
-                if (!czyTylkoKaucja)
+                // The opening request depends on the content: trinit for a receipt with sale lines,
+                // trpackinit for a receipt holding only deposits, and trfvinit for an invoice.
+                if (!p.Faktura)
                 {
-                    cmd = "trinit";
+                    if (!czyTylkoKaucja)
+                    {
+                        cmd = "trinit";
+                        pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                        this.hRequest = POS_CreateRequest(hLocalDevice, pcmd);
+
+                        cmd = "bm";
+                        pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                        string text = "0";
+                        IntPtr ptext = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text);
+                        POS_PushRequestParam(this.hRequest, pcmd, ptext);
+                    }
+                    else
+                    {
+                        cmd = "trpackinit";
+                        pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                        this.hRequest = POS_CreateRequest(hLocalDevice, pcmd);
+                        //otwarcie paragonu z kaucja
+                    }
+                }
+                else
+                {
+                    cmd = "trfvinit";
                     pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
                     this.hRequest = POS_CreateRequest(hLocalDevice, pcmd);
 
-                    cmd = "bm";
+                    cmd = "nb";
                     pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                    string text = "0";
-                    IntPtr ptext = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text);
-                    POS_PushRequestParam(this.hRequest, pcmd, ptext);
-                }
-                else
-                {
-                    cmd = "trpackinit";
+                    string text8 = p.NrDokumentuPOS;
+                    IntPtr ptext8 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text8);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext8);
+
+                    ////faktura
+                    cmd = "na";
                     pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                    this.hRequest = POS_CreateRequest(hLocalDevice, pcmd);
-                    //otwarcie paragonu z kaucja
+                    string text9 = p.NazwaKlienta;
+                    IntPtr ptext9 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text9);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext9);
+
+                    cmd = "ni";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    string text10;
+                    // An empty NIP is sent as a single space rather than an empty value.
+                    if (p.NIPKlienta == "")
+                        text10 = " ";
+                    else
+                        text10 = p.NIPKlienta;
+                    IntPtr ptext10 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text10);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext10);
+
+                    cmd = "ad";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    string text11 = p.AdresKlienta;
+                    IntPtr ptext11 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text11);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext11);
+
+                    // The invoice takes its payment term and payment name from Platnosci[0], so an
+                    // invoice needs at least one payment entry.
+                    cmd = "pd";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    string text12 = p.Platnosci[0].Termin;
+                    IntPtr ptext12 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text12);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext12);
+
+                    cmd = "pt";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    string text13 = p.Platnosci[0].Nazwa;
+                    IntPtr ptext13 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text13);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext13);
+
                 }
-            }
-            else
-            {
-                cmd = "trfvinit";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                this.hRequest = POS_CreateRequest(hLocalDevice, pcmd);
-
-                cmd = "nb";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text8 = p.NrDokumentuPOS;
-                IntPtr ptext8 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text8);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext8);
-
-                ////faktura
-                cmd = "na";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text9 = p.NazwaKlienta;
-                IntPtr ptext9 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text9);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext9);
-
-                cmd = "ni";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text10;
-                // An empty NIP is sent as a single space rather than an empty value.
-                if (p.NIPKlienta == "")
-                    text10 = " ";
-                else
-                    text10 = p.NIPKlienta;
-                IntPtr ptext10 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text10);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext10);
-
-                cmd = "ad";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text11 = p.AdresKlienta;
-                IntPtr ptext11 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text11);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext11);
-
-                // The invoice takes its payment term and payment name from Platnosci[0], so an
-                // invoice needs at least one payment entry.
-                cmd = "pd";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text12 = p.Platnosci[0].Termin;
-                IntPtr ptext12 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text12);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext12);
-
-                cmd = "pt";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text13 = p.Platnosci[0].Nazwa;
-                IntPtr ptext13 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text13);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext13);
-
-            }
-
-            POS_PostRequest(this.hRequest, POSNET_REQMODE_SPOOL);
-            try
-            {
-                POS_WaitForRequestCompleted2(this.hRequest, 3000);
-            }
-            catch (Exception ex)
-            {
-                p.Status = "-4 " + ex.Message;
-                PosnetStop();
-                return;
-            }
-            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
-            {
-                p.Status = PobierzStatus();
-                PosnetStop();
-                return;
-            }
-            POS_DestroyRequest(hRequest);
-            // The invoice buyer and number are sent again after opening, with their own requests.
-            // Only a thrown wait aborts these two. A non-OK status is ignored, and the request is
-            // destroyed as usual.
-            if (p.Faktura)
-            {
-                cmd = "trfvbuyer";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                this.hRequest = POS_CreateRequest(hLocalDevice, pcmd);
-
-                cmd = "na";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text9 = p.NazwaKlienta;
-                IntPtr ptext9 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text9);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext9);
-
-                cmd = "ni";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text10;
-                if (p.NIPKlienta == "")
-                    text10 = " ";
-                else
-                    text10 = p.NIPKlienta;
-                IntPtr ptext10 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text10);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext10);
-
-                cmd = "ad";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text11 = p.AdresKlienta;
-                IntPtr ptext11 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text11);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext11);
-
-                cmd = "sc";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text13 = "2";
-                IntPtr ptext13 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text13);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext13);
-
-                POS_PostRequest(this.hRequest, POSNET_REQMODE_SPOOL);
-                try
-                {
-                    POS_WaitForRequestCompleted2(this.hRequest, 3000);
-                }
-                catch (Exception ex)
-                {
-                    // From here on a document may be open on the printer, so error exits use
-                    // PosnetStopParagon instead of PosnetStop.
-                    p.Status = "-4 " + ex.Message;
-                    PosnetStopParagon();
-                    return;
-                }
-                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
-                {
-                }
-                POS_DestroyRequest(hRequest);
-
-
-                cmd = "trfvnumber";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                this.hRequest = POS_CreateRequest(hLocalDevice, pcmd);
-
-                cmd = "nb";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text8 = p.NrDokumentuPOS;
-                IntPtr ptext8 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text8);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext8);
-
-                cmd = "sc";
-                pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text14 = "0";
-                IntPtr ptext14 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text14);
-                POS_PushRequestParam(this.hRequest, pcmd, ptext14);
-
 
                 POS_PostRequest(this.hRequest, POSNET_REQMODE_SPOOL);
                 try
@@ -522,18 +445,110 @@ namespace Drukarki
                 catch (Exception ex)
                 {
                     p.Status = "-4 " + ex.Message;
-                    PosnetStopParagon();
+                    PosnetStop();
                     return;
                 }
                 if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
+                    p.Status = PobierzStatus();
+                    PosnetStop();
+                    return;
                 }
                 POS_DestroyRequest(hRequest);
+                // The invoice buyer and number are sent again after opening, with their own requests.
+                // Only a thrown wait aborts these two. A non-OK status is ignored, and the request is
+                // destroyed as usual.
+                if (p.Faktura)
+                {
+                    cmd = "trfvbuyer";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    this.hRequest = POS_CreateRequest(hLocalDevice, pcmd);
 
+                    cmd = "na";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    string text9 = p.NazwaKlienta;
+                    IntPtr ptext9 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text9);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext9);
+
+                    cmd = "ni";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    string text10;
+                    if (p.NIPKlienta == "")
+                        text10 = " ";
+                    else
+                        text10 = p.NIPKlienta;
+                    IntPtr ptext10 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text10);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext10);
+
+                    cmd = "ad";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    string text11 = p.AdresKlienta;
+                    IntPtr ptext11 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text11);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext11);
+
+                    cmd = "sc";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    string text13 = "2";
+                    IntPtr ptext13 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text13);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext13);
+
+                    POS_PostRequest(this.hRequest, POSNET_REQMODE_SPOOL);
+                    try
+                    {
+                        POS_WaitForRequestCompleted2(this.hRequest, 3000);
+                    }
+                    catch (Exception ex)
+                    {
+                        // From here on a document may be open on the printer, so error exits use
+                        // PosnetStopParagon instead of PosnetStop.
+                        p.Status = "-4 " + ex.Message;
+                        PosnetStopParagon();
+                        return;
+                    }
+                    if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
+                    {
+                    }
+                    POS_DestroyRequest(hRequest);
+
+
+                    cmd = "trfvnumber";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    this.hRequest = POS_CreateRequest(hLocalDevice, pcmd);
+
+                    cmd = "nb";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    string text8 = p.NrDokumentuPOS;
+                    IntPtr ptext8 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text8);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext8);
+
+                    cmd = "sc";
+                    pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
+                    string text14 = "0";
+                    IntPtr ptext14 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text14);
+                    POS_PushRequestParam(this.hRequest, pcmd, ptext14);
+
+
+                    POS_PostRequest(this.hRequest, POSNET_REQMODE_SPOOL);
+                    try
+                    {
+                        POS_WaitForRequestCompleted2(this.hRequest, 3000);
+                    }
+                    catch (Exception ex)
+                    {
+                        p.Status = "-4 " + ex.Message;
+                        PosnetStopParagon();
+                        return;
+                    }
+                    if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
+                    {
+                    }
+                    POS_DestroyRequest(hRequest);
+
+                }
             }
 
 
-            for (int i = 0; i < p.Rekordy.Length; i++)
+            for (int i = 0; Linie && i < p.Rekordy.Length; i++)
             {
                 if (!p.Rekordy[i].CzyKaucja)
                 {
@@ -836,7 +851,7 @@ namespace Drukarki
             }
 
             // A bill-level discount is sent only when it is greater than zero.
-            if (p.RabatDokWartosc > 0.0M)
+            if (Rabat && p.RabatDokWartosc > 0.0M)
             {
                 cmd = "trdiscntbill";
                 pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
@@ -876,6 +891,14 @@ namespace Drukarki
 
             // Payments are sent only for receipts. sumaPaindu adds each amount in hundredths, so
             // 10.00 plus 5.50 gives 1550. Convert.ToInt32 limits this total to the int range.
+            // The payments, the footer and trend close the receipt; the closing part carries "suma".
+            if (!Zamykaj)
+            {
+                p.Status = "0 OK";
+                PosnetStop();
+                return;
+            }
+
             int sumaPaindu = 0;
             if (!p.Faktura)
             {

@@ -173,8 +173,20 @@ namespace Drukarki
         return;
       }
 
+      // A receipt sent in parts does only the part it is given; CalyParagon does all of them.
+      bool Otwieraj = CzesciParagonu == WydrukiFiskalne.CzesciParagonu.CalyParagon || CzesciParagonu == WydrukiFiskalne.CzesciParagonu.NaglowekParagonu;
+      bool Linie = CzesciParagonu == WydrukiFiskalne.CzesciParagonu.CalyParagon || CzesciParagonu == WydrukiFiskalne.CzesciParagonu.LinieParagonu;
+      bool Rabat = CzesciParagonu == WydrukiFiskalne.CzesciParagonu.CalyParagon || CzesciParagonu == WydrukiFiskalne.CzesciParagonu.RabatDok;
+      bool Zamykaj = CzesciParagonu == WydrukiFiskalne.CzesciParagonu.CalyParagon || CzesciParagonu == WydrukiFiskalne.CzesciParagonu.StopkaParagonu;
+      if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.AnulowanieParagonu)
+      {
+        PosnetStopParagon();
+        p.Status = "0 OK";
+        return;
+      }
+
       // A receipt with no records is refused before any rate is read or any transaction is opened.
-      if (p.Rekordy.Length < 1)
+      if (p.Rekordy.Length < 1 && Linie)
       {
         p.Status = "-2 Brak pozycji w paragonie!";
         PosnetStop();
@@ -367,7 +379,7 @@ namespace Drukarki
       // Anull stays true only when every record is a deposit. czyKaucja is set when at least one
       // is. A deposit-only receipt opens "trpackinit" instead of "trinit" and gets receipt number
       // "0" at the end.
-      Boolean Anull = true;
+      Boolean Anull = p.Rekordy.Length > 0;
       Boolean czyKaucja = false;
 
       for (i = 0; i < p.Rekordy.Length; i++)
@@ -382,45 +394,48 @@ namespace Drukarki
         }
       }
 
-      // "bm" is sent as "0" on "trinit". Its meaning is not visible here.
-      if (Anull == false)
+      if (Otwieraj)
       {
-        requestName = Marshal.StringToHGlobalAnsi("trinit");
-        hRequest = POS_CreateRequest(hLocalDevice, requestName);
-        requestName = Marshal.StringToHGlobalAnsi("bm");
-        requestName2 = "0";
-        requestName2_ptr = Marshal.StringToHGlobalAnsi(requestName2);
-        POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
-      }
-      else
-      {
-        requestName = Marshal.StringToHGlobalAnsi("trpackinit");
-        hRequest = POS_CreateRequest(hLocalDevice, requestName);
-      }
-      POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
-      try
-      {
-        POS_WaitForRequestCompleted2(hRequest, 3000);
-      }
-      catch (Exception e)
-      {
-        p.Status = "-4 " + e.Message;
-        PosnetStop();
-        return;
-      }
+        // "bm" is sent as "0" on "trinit". Its meaning is not visible here.
+        if (Anull == false)
+        {
+          requestName = Marshal.StringToHGlobalAnsi("trinit");
+          hRequest = POS_CreateRequest(hLocalDevice, requestName);
+          requestName = Marshal.StringToHGlobalAnsi("bm");
+          requestName2 = "0";
+          requestName2_ptr = Marshal.StringToHGlobalAnsi(requestName2);
+          POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
+        }
+        else
+        {
+          requestName = Marshal.StringToHGlobalAnsi("trpackinit");
+          hRequest = POS_CreateRequest(hLocalDevice, requestName);
+        }
+        POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
+        try
+        {
+          POS_WaitForRequestCompleted2(hRequest, 3000);
+        }
+        catch (Exception e)
+        {
+          p.Status = "-4 " + e.Message;
+          PosnetStop();
+          return;
+        }
 
-      if (POS_GetRequestStatus(hRequest) != 0)
-      {
-        p.Status = PobierzStatus();
-        PosnetStop();
-        return;
+        if (POS_GetRequestStatus(hRequest) != 0)
+        {
+          p.Status = PobierzStatus();
+          PosnetStop();
+          return;
+        }
+        POS_DestroyRequest(hRequest);
       }
-      POS_DestroyRequest(hRequest);
 
       // Deposit records are sent as "trpack" inside the transaction. Their signed values are
       // summed so "trend" can separate them from the goods total. Every other record becomes a
       // "trline".
-      for (i = 0; i < p.Rekordy.Length; i++)
+      for (i = 0; Linie && i < p.Rekordy.Length; i++)
       {
         if (p.Rekordy[i].CzyKaucja == false)
         {
@@ -717,10 +732,8 @@ namespace Drukarki
         }
       }
 
-      // The payment total is kept in grosze as Int32 and sent as "fp" on "trend". It must be
-      // summed the same way each "wa" is computed so the two agree.
       // The document discount goes after the lines and before the payments, as on tickets.
-      if (p.RabatDokWartosc > 0)
+      if (Rabat && p.RabatDokWartosc > 0)
       {
         requestName = Marshal.StringToHGlobalAnsi("trdiscntbill");
         hRequest = POS_CreateRequest(hLocalDevice, requestName);
@@ -739,6 +752,16 @@ namespace Drukarki
         POS_DestroyRequest(hRequest);
       }
 
+      // The payments, the footer and trend close the receipt; the closing part carries "suma".
+      if (!Zamykaj)
+      {
+        p.Status = "0 OK";
+        PosnetStop();
+        return;
+      }
+
+      // The payment total is kept in grosze as Int32 and sent as "fp" on "trend". It must be
+      // summed the same way each "wa" is computed so the two agree.
       Int32 TotalSprzed = 0;
       for (i = 0; i < p.Platnosci.Length; i++)
       {
