@@ -1148,7 +1148,7 @@ namespace ElroLor
             }
             string pp = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
             string bb = "file:";
-            string ww = pp.Replace(bb + System.IO.Path.DirectorySeparatorChar.ToString(), "");
+            string ww = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath);
             string p = "";
             string serial = "";
             // An explicit port wins over the saved file. When the file is missing, p stays "" and

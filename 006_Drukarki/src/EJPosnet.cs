@@ -55,7 +55,7 @@ namespace Drukarki
             Klucz = new byte[2];
             Klucz[0] = 0;
             Klucz[1] = 1;
-            string AppPath = Path.GetDirectoryName(Application.ExecutablePath) + "\\EJ";
+            string AppPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "EJ");
             if (!Directory.Exists(AppPath))
                 Directory.CreateDirectory(AppPath);
         }
@@ -89,12 +89,12 @@ namespace Drukarki
         {
             string AppPath = Path.GetDirectoryName(Application.ExecutablePath);
             Serial = d.CzytajSerial();
-            if (!Directory.Exists(AppPath + "\\EJ"))
-                Directory.CreateDirectory(AppPath + "\\EJ");
-            if (!Directory.Exists(string.Format("{0}\\EJ\\{1}", AppPath, Serial)))
-                Directory.CreateDirectory(string.Format("{0}\\EJ\\{1}", AppPath, Serial));
-            if (!Directory.Exists(string.Format("{0}\\EJ\\{1}\\Akt", AppPath, Serial)))
-                Directory.CreateDirectory(string.Format("{0}\\EJ\\{1}\\Akt", AppPath, Serial));
+            if (!Directory.Exists(Path.Combine(AppPath, "EJ")))
+                Directory.CreateDirectory(Path.Combine(AppPath, "EJ"));
+            if (!Directory.Exists(Path.Combine(AppPath, "EJ", Serial)))
+                Directory.CreateDirectory(Path.Combine(AppPath, "EJ", Serial));
+            if (!Directory.Exists(Path.Combine(AppPath, "EJ", Serial, "Akt")))
+                Directory.CreateDirectory(Path.Combine(AppPath, "EJ", Serial, "Akt"));
             string s = d.EJ_Start();
             if (s != "0 OK")
                 return s;
@@ -112,10 +112,10 @@ namespace Drukarki
                 UInt32 DlugoscMax = 0;
                 bool TrzebaPobrac = false;
 
-                if (!File.Exists(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.dane", AppPath, Serial)))
+                if (!File.Exists(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.dane")))
                 {
-                    if (File.Exists(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk", AppPath, Serial)))
-                        File.Delete(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk", AppPath, Serial));
+                    if (File.Exists(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk")))
+                        File.Delete(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk"));
                     TrzebaPobrac = true;
                     StringBuilder sb = new StringBuilder();
                     for (int i = 21; i < bufor_out.Length && bufor_out[i] != (int)0; i++)
@@ -127,14 +127,14 @@ namespace Drukarki
                 else
                 {
                     FileInfo FileWydruk = null;
-                    if (File.Exists(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk", AppPath, Serial)))
-                        FileWydruk = new FileInfo(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk", AppPath, Serial));
-                    byte[] dane = File.ReadAllBytes(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.dane", AppPath, Serial));
+                    if (File.Exists(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk")))
+                        FileWydruk = new FileInfo(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk"));
+                    byte[] dane = File.ReadAllBytes(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.dane"));
                     if (dane[21] != bufor_out[21] || dane[22] != bufor_out[22] || dane[23] != bufor_out[23] || dane[24] != bufor_out[24] || FileWydruk == null)
                     {
                         if (FileWydruk != null)
-                            File.AppendAllText(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk.bak", AppPath, Serial), File.ReadAllText(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk", AppPath, Serial)));
-                        File.Delete(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk", AppPath, Serial));
+                            File.AppendAllText(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk.bak"), File.ReadAllText(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk")));
+                        File.Delete(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk"));
                         TrzebaPobrac = true;
                         StringBuilder sb = new StringBuilder();
                         for (int i = 21; i < bufor_out.Length && bufor_out[i] != (int)0; i++)
@@ -182,8 +182,8 @@ namespace Drukarki
                         }
                         if (dlg > 12)
                         {
-                            ZapiszDoPliku(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk", AppPath, Serial), bufor, 12, (int)(dlg - 12));
-                            NadpiszPlik(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.dane", AppPath, Serial), bufor_out, 0, dlg_out);
+                            ZapiszDoPliku(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk"), bufor, 12, (int)(dlg - 12));
+                            NadpiszPlik(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.dane"), bufor_out, 0, dlg_out);
                             PozycjaOdczytu += (UInt32)(dlg - 12);
                         }
                     } while (PozycjaOdczytu < DlugoscMax && dlg > 12 && s == "0 OK");
@@ -203,7 +203,7 @@ namespace Drukarki
                 StringBuilder html = new StringBuilder();
                 StringBuilder ini = new StringBuilder();
                 html.Append("<html><body bgcolor='#DDDDDD'>\n");
-                FileStream fr = new FileStream(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk", AppPath, Serial), FileMode.Open, FileAccess.Read);
+                FileStream fr = new FileStream(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk"), FileMode.Open, FileAccess.Read);
                 while (fr.Position < fr.Length)
                 {
                     fr.Read(Buffer, 0, 1);
@@ -274,7 +274,7 @@ namespace Drukarki
                             fr.Read(Buffer, 1, 2);
                             int tmpb_dlg = (int)(Buffer[2] + 256 * Buffer[1]);
                             fr.Read(Buffer, 3, tmpb_dlg - 3);
-                            string tmpb_text = Encoding.Default.GetString(Buffer, 3, tmpb_dlg - 3);
+                            string tmpb_text = Encoding.GetEncoding(1250).GetString(Buffer, 3, tmpb_dlg - 3);
                             for (int i = 0; i < tmpb_text.Length; i++)
                             {
                                 if (tmpb_text[i] < 0 || tmpb_text[i] > 31)
@@ -291,7 +291,7 @@ namespace Drukarki
                             fr.Read(Buffer, 1, 1);
                             Adr_dlg = Buffer[1];
                             fr.Read(Buffer, 2, Adr_dlg);
-                            string tmpText = Encoding.Default.GetString(Buffer, 2, Adr_dlg);
+                            string tmpText = Encoding.GetEncoding(1250).GetString(Buffer, 2, Adr_dlg);
                             while (tmpText.IndexOf((char)27) >= 0)
                             {
                                 int idx = tmpText.IndexOf((char)27);
@@ -327,8 +327,8 @@ namespace Drukarki
                             if (!JestPierwszy)
                                 html.Append("</pre>\n");
                             html.Append("</body></html>\n");
-                            File.WriteAllText(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk.html", AppPath, Serial), html.ToString());
-                            File.WriteAllText(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk.ini", AppPath, Serial), ini.ToString());
+                            File.WriteAllText(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk.html"), html.ToString());
+                            File.WriteAllText(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk.ini"), ini.ToString());
                             throw new Exception("Nieznane pole kopii elektronicznej: '" + Convert.ToChar(Buffer[0]).ToString() + "'! Pozycja w pliku: 0x" + (fr.Position - 1).ToString("X8"));
                     }
                 }
@@ -336,16 +336,16 @@ namespace Drukarki
                 if (!JestPierwszy)
                     html.Append("</pre>\n");
                 html.Append("</body></html>\n");
-                File.WriteAllText(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk.html", AppPath, Serial), html.ToString());
-                File.WriteAllText(string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk.ini", AppPath, Serial), ini.ToString());
+                File.WriteAllText(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk.html"), html.ToString());
+                File.WriteAllText(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk.ini"), ini.ToString());
             }
             catch (Exception ex)
             {
                 s = "-3 " + ex.Message;
             }
 
-            NazwaPlikuHtml = string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk.html", AppPath, Serial);
-            NazwaPlikuIni = string.Format("{0}\\EJ\\{1}\\Akt\\Akt.wydruk.ini", AppPath, Serial);
+            NazwaPlikuHtml = Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk.html");
+            NazwaPlikuIni = Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk.ini");
             if (PlikWyj != "")
                 File.WriteAllText(PlikWyj, "KONIEC");
 
@@ -357,10 +357,10 @@ namespace Drukarki
             string logfile = "";
             string s;
             Serial = d.CzytajSerial();
-            if (!Directory.Exists(AppPath + "\\EJ"))
-                Directory.CreateDirectory(AppPath + "\\EJ");
-            if (!Directory.Exists(AppPath + "\\EJ\\" + Serial))
-                Directory.CreateDirectory(AppPath + "\\EJ\\" + Serial);
+            if (!Directory.Exists(Path.Combine(AppPath, "EJ")))
+                Directory.CreateDirectory(Path.Combine(AppPath, "EJ"));
+            if (!Directory.Exists(Path.Combine(AppPath, "EJ", Serial)))
+                Directory.CreateDirectory(Path.Combine(AppPath, "EJ", Serial));
             s = d.EJ_Start();
             if (s != "0 OK")
                 return s;
@@ -479,7 +479,7 @@ namespace Drukarki
                                         if (RodzajWpisu == (int)RDTYPE.End)
                                             KoniecPetli = true;
                                         if (RodzajWpisu == (int)RDTYPE.File)
-                                            if (Nazwa.ToUpper().IndexOf(".DAY") > 0 && WKataloguBazowym(AppPath + "\\EJ\\" + Serial, l[nr], Nazwa))
+                                            if (Nazwa.ToUpper().IndexOf(".DAY") > 0 && WKataloguBazowym(Path.Combine(AppPath, "EJ", Serial), l[nr], Nazwa))
                                             {
                                                 DanePlikow.Add(new DanePliku(l[nr], Nazwa, Dlugosc));
                                             }
@@ -495,8 +495,8 @@ namespace Drukarki
                             DateTime mindata = DateTime.Now;
                             for (int j = DanePlikow.Count - 1; j >= 0; j--)
                             {
-                                if (!Directory.Exists(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog))
-                                    Directory.CreateDirectory(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog);
+                                if (!Directory.Exists(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog)))
+                                    Directory.CreateDirectory(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog));
 
                                 if (PlikWyj != "")
                                     File.WriteAllText(PlikWyj, "Odczyt kopii elektronicznej drukarki...\nSprawdzanie plików: " + (DanePlikow.Count - j).ToString() + " / " + DanePlikow.Count.ToString());
@@ -510,7 +510,7 @@ namespace Drukarki
                                     DlugoscMax = 0;
                                     bool TrzebaPobrac = false;
 
-                                    if (!File.Exists(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa))
+                                    if (!File.Exists(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa)))
                                     {
                                         TrzebaPobrac = true;
                                         Nazwa = Kat + "/" + DanePlikow[j].Katalog + "/" + DanePlikow[j].Nazwa;
@@ -519,7 +519,7 @@ namespace Drukarki
                                     }
                                     else
                                     {
-                                        FileInfo FileWydruk = new FileInfo(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa);
+                                        FileInfo FileWydruk = new FileInfo(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa));
                                         if (FileWydruk.Length < DanePlikow[j].Dlugosc)
                                         {
                                             TrzebaPobrac = true;
@@ -553,7 +553,7 @@ namespace Drukarki
                                             }
                                             if (dlg > 12)
                                             {
-                                                ZapiszDoPliku(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa, bufor, 12, (int)(dlg - 12));
+                                                ZapiszDoPliku(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa), bufor, 12, (int)(dlg - 12));
                                                 PozycjaOdczytu += (UInt32)(dlg - 12);
                                             }
                                         } while (PozycjaOdczytu < DlugoscMax && dlg > 12 && s == "0 OK");
@@ -563,10 +563,10 @@ namespace Drukarki
                                     }
                                 }
 
-                                if (!File.Exists(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa + ".html") && File.Exists(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa))
+                                if (!File.Exists(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa) + ".html") && File.Exists(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa)))
                                 {
                                     if (logfile != "")
-                                        ZapiszLog(logfile, "Tłumaczenie na plik " + AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa + ".html");
+                                        ZapiszLog(logfile, "Tłumaczenie na plik " + Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa) + ".html");
                                     try
                                     {
                                         byte[] Buffer = new byte[16384];
@@ -574,7 +574,7 @@ namespace Drukarki
                                         StringBuilder html = new StringBuilder();
                                         StringBuilder ini = new StringBuilder();
                                         html.Append("<html><body bgcolor='#DDDDDD'>\n");
-                                        FileStream fr = new FileStream(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa, FileMode.Open, FileAccess.Read);
+                                        FileStream fr = new FileStream(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa), FileMode.Open, FileAccess.Read);
                                         while (fr.Position < fr.Length)
                                         {
                                             fr.Read(Buffer, 0, 1);
@@ -648,7 +648,7 @@ namespace Drukarki
                                                     fr.Read(Buffer, 1, 2);
                                                     int tmpb_dlg = (int)(Buffer[2] + 256 * Buffer[1]);
                                                     fr.Read(Buffer, 3, tmpb_dlg - 3);
-                                                    string tmpb_text = Encoding.Default.GetString(Buffer, 3, tmpb_dlg - 3);
+                                                    string tmpb_text = Encoding.GetEncoding(1250).GetString(Buffer, 3, tmpb_dlg - 3);
                                                     for (int tmpb_i = 0; tmpb_i < tmpb_text.Length; tmpb_i++)
                                                     {
                                                         if (tmpb_text[tmpb_i] < 0 || tmpb_text[tmpb_i] > 31)
@@ -665,7 +665,7 @@ namespace Drukarki
                                                     fr.Read(Buffer, 1, 1);
                                                     Adr_dlg = Buffer[1];
                                                     fr.Read(Buffer, 2, Adr_dlg);
-                                                    string tmpText = Encoding.Default.GetString(Buffer, 2, Adr_dlg);
+                                                    string tmpText = Encoding.GetEncoding(1250).GetString(Buffer, 2, Adr_dlg);
                                                     while (tmpText.IndexOf((char)27) >= 0)
                                                     {
                                                         int idx = tmpText.IndexOf((char)27);
@@ -707,8 +707,8 @@ namespace Drukarki
                                         if (!JestPierwszy)
                                             html.Append("</pre>\n");
                                         html.Append("</body></html>\n");
-                                        File.WriteAllText(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa + ".html", html.ToString());
-                                        File.WriteAllText(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa + ".ini", ini.ToString());
+                                        File.WriteAllText(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa) + ".html", html.ToString());
+                                        File.WriteAllText(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa) + ".ini", ini.ToString());
                                     }
                                     catch (Exception ex)
                                     {
@@ -718,9 +718,9 @@ namespace Drukarki
                                         ZapiszLog(logfile, "wynik=" + s);
                                 }
 
-                                if ((!przerwij) && File.Exists(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa + ".ini"))
+                                if ((!przerwij) && File.Exists(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa) + ".ini"))
                                 {
-                                    string bufor = File.ReadAllText(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa + ".ini");
+                                    string bufor = File.ReadAllText(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa) + ".ini");
                                     string[] linie = bufor.Split('\n');
                                     foreach (string l2 in linie)
                                     {
@@ -744,10 +744,10 @@ namespace Drukarki
                                     }
                                 }
 
-                                if (!File.Exists(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa + ".ini.zapisane") && File.Exists(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa + ".ini"))
+                                if (!File.Exists(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa) + ".ini.zapisane") && File.Exists(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa) + ".ini"))
                                 {
-                                    NazwaPlikuHtml.Add(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa + ".html");
-                                    NazwaPlikuIni.Add(AppPath + "\\EJ\\" + Serial + "\\" + DanePlikow[j].Katalog + "\\" + DanePlikow[j].Nazwa + ".ini");
+                                    NazwaPlikuHtml.Add(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa) + ".html");
+                                    NazwaPlikuIni.Add(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa) + ".ini");
                                 }
 
                                 if (IleDni > 0)
@@ -808,11 +808,11 @@ namespace Drukarki
         {
             try
             {
-                string baza = Path.GetFullPath(Baza).TrimEnd('\\') + "\\";
+                string baza = Path.GetFullPath(Baza).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 string kat = Path.GetFullPath(Path.Combine(baza, Katalog));
                 string plik = Path.GetFullPath(Path.Combine(baza, Katalog, Nazwa));
                 return kat.StartsWith(baza, StringComparison.OrdinalIgnoreCase)
-                    && plik.StartsWith(kat.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+                    && plik.StartsWith(kat.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
             }
             catch
             {

@@ -42,7 +42,7 @@ namespace Drukarki
 
         /// <summary>
         /// The key starts as 0,1 and is replaced by the key from each reply. CodeBase is a file
-        /// URI, so the "file:" prefix plus separator is stripped to get a local folder.
+        /// URI; its local path gives the program's folder.
         /// </summary>
         public EJPosnet()
         {
@@ -57,7 +57,7 @@ namespace Drukarki
             // Sprawdź/utwórz katalog roboczy
 
             string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
-            string appRoot = path.Replace("file:" + Path.DirectorySeparatorChar, "");
+            string appRoot = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 
             if (!Directory.Exists(appRoot + Path.DirectorySeparatorChar + "EJ"))
                 Directory.CreateDirectory(appRoot + Path.DirectorySeparatorChar + "EJ");
@@ -123,7 +123,7 @@ namespace Drukarki
             // Pobranie danych
 
             string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
-            string appRoot = path.Replace("file:" + Path.DirectorySeparatorChar, "");
+            string appRoot = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 
             Serial = d.CzytajSerial();
 
@@ -391,7 +391,7 @@ namespace Drukarki
                             // its text goes into the HTML printout.
                             int dlgb = (bufor[2] + 256 * bufor[1]);
                             fs.Read(bufor, 3, dlgb - 3);
-                            String s = Encoding.Default.GetString(bufor, 3, dlgb - 3);
+                            String s = Encoding.GetEncoding(1250).GetString(bufor, 3, dlgb - 3);
                             for (int i = 0; i < s.Length; i++)
                             {
                                 // Control characters 0-31 are dropped. char is unsigned, so the "<
@@ -411,7 +411,7 @@ namespace Drukarki
                             fs.Read(bufor, 1, 1);
                             int dlgn = (int)bufor[1];
                             fs.Read(bufor, 2, dlgn);
-                            String str = Encoding.Default.GetString(bufor, 2, dlgn);
+                            String str = Encoding.GetEncoding(1250).GetString(bufor, 2, dlgn);
                             // Each ESC and the one character after it are removed. The style
                             // chosen by that character then wraps the whole rest of the line, and
                             // several codes nest in order of appearance. A trailing ESC with no
@@ -504,7 +504,7 @@ namespace Drukarki
             // Pobranie danych
 
             string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
-            string appRoot = path.Replace("file:" + Path.DirectorySeparatorChar, "");
+            string appRoot = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 
             Serial = d.CzytajSerial();
 
@@ -738,6 +738,7 @@ namespace Drukarki
                                         Aktualizuj = true;
                                         fn = NazwaPliku + "/" + DP[i].Katalog + "/" + DP[i].Nazwa;
                                         PozStart = (uint)fi.Length;
+                                        PozKoniec = DP[i].Dlugosc;
                                     }
                                 }
 
@@ -865,7 +866,7 @@ namespace Drukarki
                                                     fs.Read(bufor, 1, 1);
                                                     int dlgn = (int)bufor[1];
                                                     fs.Read(bufor, 2, dlgn);
-                                                    String str = Encoding.Default.GetString(bufor, 2, dlgn);
+                                                    String str = Encoding.GetEncoding(1250).GetString(bufor, 2, dlgn);
                                                     while (str.IndexOf((char)0x1b) >= 0)
                                                     {
                                                         int p = str.IndexOf((char)0x1b);

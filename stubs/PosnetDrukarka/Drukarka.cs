@@ -54,6 +54,11 @@ namespace PosnetDrukarka
         public List<Dokument> Dziennik = new List<Dokument>();
         public List<string> Polecenia = new List<string>();
         public Dictionary<string, string[]> Ulgi = new Dictionary<string, string[]>(), GrupyUlg = new Dictionary<string, string[]>();
+        public List<byte> Aktualny = new List<byte>();     // EJ1: journal since the last daily report
+        public List<string[]> PlikiDnia = new List<string[]>();  // EJ0: { month folder, file name }
+        public Dictionary<string, byte[]> Pliki = new Dictionary<string, byte[]>();
+        int NrWydruku, Klucz = 1;
+        Queue<string> kawalki = new Queue<string>();
 
         Transakcja tr;
         Dokument formatka;
@@ -159,9 +164,22 @@ namespace PosnetDrukarka
             return (grosze < 0 ? "-" : "") + (Math.Abs(grosze) / 100) + "," + (Math.Abs(grosze) % 100).ToString("00");
         }
 
+        static byte[] BE(uint v) { return new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v }; }
+
         void Drukuj(Dokument d)
         {
             Dziennik.Add(d);
+            Aktualny.Add((byte)'D'); Aktualny.Add((byte)d.Typ);
+            Aktualny.AddRange(BE((uint)(d.Czas - new DateTime(2000, 1, 1)).TotalSeconds));
+            Aktualny.AddRange(BE((uint)++NrWydruku));
+            foreach (string l in d.Linie)
+            {
+                byte[] b = CP1250.GetBytes(l);
+                Aktualny.Add(0x0A); Aktualny.Add((byte)Math.Min(b.Length, 255));
+                Aktualny.AddRange(b.Take(255));
+            }
+            if (d.NrParagonu > 0) { Aktualny.Add((byte)'H'); Aktualny.AddRange(BE((uint)d.NrParagonu)); }
+            if (d.Typ == 1) { Aktualny.Add((byte)(d.Anulowany ? 'C' : 'B')); Aktualny.AddRange(BE(0)); }
             Wydruk.WriteLine("----------------------------------------");
             foreach (string l in d.Linie) Wydruk.WriteLine(l);
             Wydruk.WriteLine("----------------------------------------");
@@ -374,6 +392,10 @@ namespace PosnetDrukarka
                         for (int i = 0; i < 7; i++) if (Totale[i] != 0) d.Linie.Add("Sprzedaż " + (char)('A' + i) + " " + Stawki[i] + "% " + Kwota(Totale[i]));
                         d.Linie.Add("Paragony " + LiczbaParagonow + ", anulowane " + LiczbaAnulowanych + " (" + Kwota(Anulowane) + ")");
                         Drukuj(d);
+                        string miesiac = d.Czas.ToString("yyyy-MM"), nazwa = NrRaportu.ToString("D4") + ".DAY";
+                        PlikiDnia.Add(new[] { miesiac, nazwa });
+                        Pliki["EJ0/" + Unikatowy + "/" + miesiac + "/" + nazwa] = Aktualny.ToArray();
+                        Aktualny = new List<byte>();
                         Totale = new long[7]; Anulowane = 0; LiczbaParagonow = 0; LiczbaAnulowanych = 0;
                         return 0;
                     }
@@ -395,8 +417,64 @@ namespace PosnetDrukarka
                         O("na", u[0]); O(cmd == "ticketreductionread" ? "am" : "de", u[1]);
                         return 0;
                     }
+                case "svc":
+                    if (P("da") != null)
+                    {
+                        byte[] z = Enumerable.Range(0, P("da").Length / 2).Select(i => Convert.ToByte(P("da").Substring(i * 2, 2), 16)).ToArray();
+                        string hex = string.Concat(Fsp(z).Select(b => b.ToString("X2")));
+                        kawalki.Clear();
+                        for (int i = 0; i < hex.Length; i += 500) kawalki.Enqueue(hex.Substring(i, Math.Min(500, hex.Length - i)));
+                        O("fl", kawalki.Count == 1 ? "3" : "1");
+                    }
+                    else if (kawalki.Count == 0) return 2064;
+                    else O("fl", kawalki.Count == 1 ? "2" : "1");
+                    O("da", kawalki.Dequeue());
+                    return 0;
             }
             return 1;
+        }
+
+        /// <summary>
+        /// The journal's file service (FSP frames): 0x41 lists a folder, 0x42 reads a file from
+        /// a position, 0x4A ends the session. Folders: EJ1 (the current file), EJ0 (SYSTEM and
+        /// the journal folder), EJ0/&lt;nu&gt; (months) and EJ0/&lt;nu&gt;/&lt;month&gt; (.DAY files).
+        /// </summary>
+        byte[] Fsp(byte[] z)
+        {
+            byte cmd = z[0];
+            uint poz = (uint)(z[8] << 24 | z[9] << 16 | z[10] << 8 | z[11]);
+            string sciezka = Encoding.ASCII.GetString(z, 12, Math.Max(0, Array.IndexOf(z, (byte)0, 12) - 12));
+            List<byte> dane = new List<byte>();
+            string akt = "EJ1/" + (NrRaportu + 1).ToString("D4") + ".AKT", kat = "EJ0/" + Unikatowy;
+            Pliki[akt] = Aktualny.ToArray();
+            Action<string, int, byte> Wpis = (nazwa, rozmiar, typ) =>
+            {
+                while (dane.Count % 4 != 0) dane.Add(0);
+                dane.AddRange(BE((uint)(DateTime.Now - new DateTime(2000, 1, 1)).TotalSeconds));
+                dane.AddRange(BE((uint)rozmiar)); dane.Add(typ);
+                dane.AddRange(Encoding.ASCII.GetBytes(nazwa)); dane.Add(0);
+            };
+            if (cmd == 0x41)
+            {
+                if (sciezka == "EJ1") Wpis(akt.Substring(4), Aktualny.Count, 1);
+                if (sciezka == "EJ0") { Wpis("SYSTEM", 0, 2); Wpis(Unikatowy, 0, 2); }
+                if (sciezka == kat) foreach (string m in PlikiDnia.Select(x => x[0]).Distinct()) Wpis(m, 0, 2);
+                foreach (string[] f in PlikiDnia.Where(x => sciezka == kat + "/" + x[0])) Wpis(f[1], Pliki[sciezka + "/" + f[1]].Length, 1);
+                Wpis("", 0, 0);
+            }
+            else if (cmd == 0x42)
+            {
+                byte[] plik;
+                if (!Pliki.TryGetValue(sciezka, out plik)) cmd = 0x40;
+                else dane.AddRange(plik.Skip((int)poz).Take(16384 - 12));
+            }
+            else if (cmd != 0x4A) cmd = 0x40;
+            Klucz = (Klucz * 31 + 7) & 0xFFFF;
+            List<byte> r = new List<byte> { cmd, 0, (byte)(Klucz >> 8), (byte)Klucz, 0, 0, (byte)(dane.Count >> 8), (byte)dane.Count };
+            r.AddRange(BE(poz)); r.AddRange(dane);
+            int suma = (r.Count + r.Sum(b => (int)b)) & 0xFFFF;
+            r[1] = (byte)(suma + (suma >> 8));
+            return r.ToArray();
         }
 
         static void Sumy(Action<string, object> O, long[] t, long anulowane, int pn, int cn)
