@@ -834,12 +834,12 @@ namespace ElroLor
                 try
                 {
                     string folderPath = Path.GetDirectoryName( Application.ExecutablePath );
-                    if ( !Directory.Exists( folderPath + "\\wydrukowane" ) ) Directory.CreateDirectory( folderPath + "\\wydrukowane" );
-                    if ( !Directory.Exists( folderPath + "\\niewydrukowane" ) ) Directory.CreateDirectory( folderPath + "\\niewydrukowane" );
-                    if ( !Directory.Exists( folderPath + "\\kopia" ) ) Directory.CreateDirectory( folderPath + "\\kopia" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "wydrukowane" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "wydrukowane" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "kopia" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "kopia" );
 
                         // Pobranie parametrów stacji
-                    ProcessStartInfo sInfo = new ProcessStartInfo( "php", folderPath + "\\..\\..\\Scheduler\\GetIntegrator.php" );
+                    ProcessStartInfo sInfo = new ProcessStartInfo( "php", folderPath + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + "Scheduler" + Path.DirectorySeparatorChar + "GetIntegrator.php" );
                     sInfo.UseShellExecute = false;
                     sInfo.RedirectStandardOutput = true;
                     Process p = Process.Start( sInfo );
@@ -931,9 +931,9 @@ namespace ElroLor
                         {
                             if ( nf[3] != stock_ex )
                             {
-                                try { File.Delete( folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) ); }
+                                try { File.Delete( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) ); }
                                 catch { ;}
-                                File.Move( Param.PlikWej, folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
+                                File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                 throw new Exception( "-3 Niewłaściwy magazyn w nawie pliku!\r\nJest: " + nf[3] + "\r\nMa być: " + stock_ex );
                             }
                         }
@@ -941,16 +941,16 @@ namespace ElroLor
                         {
                             if ( nf[3] != stock )
                             {
-                                try { File.Delete( folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) ); }
+                                try { File.Delete( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) ); }
                                 catch { ;}
-                                File.Move( Param.PlikWej, folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
+                                File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                 throw new Exception( "-3 Niewłaściwy magazyn w nawie pliku!\r\nJest: " + nf[3] + "\r\nMa być: " + stock );
                             }
                         }
                         // A production file whose name is already in "wydrukowane" is taken as a
                         // duplicate. It is deleted without printing so that no receipt is issued
                         // twice.
-                        if ( File.Exists( folderPath + "\\wydrukowane\\" + Path.GetFileName( Param.PlikWej ) ) )
+                        if ( File.Exists( folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) ) )
                         {
                             try { File.Delete( Param.PlikWej ); }
                             catch { ;}
@@ -966,9 +966,9 @@ namespace ElroLor
                         // and are filed as not printed without printing.
                         if ( Param.PlikWej.ToLower().IndexOf( ".druk" ) > 0 )
                         {
-                            try { File.Delete( folderPath + "\\niewydrukowane\\" + nfWyj ); }
+                            try { File.Delete( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + nfWyj ); }
                             catch { ;}
-                            File.Move( Param.PlikWej, folderPath + "\\niewydrukowane\\" + nfWyj );
+                            File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + nfWyj );
                             throw new Exception( "-3 Stary format nazwy pliku!" );
                         }
                     }
@@ -1007,15 +1007,15 @@ namespace ElroLor
                                     // "wydrukowane", which feeds the duplicate check above, and
                                     // the renamed copy that carries the receipt number goes to
                                     // "kopia" for export.
-                                    File.Copy( Param.PlikWej, folderPath + "\\wydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
+                                    File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                     nfWyj = customer_code + "_" + DataDrukowania + "_" + W_Paragon.NrParagonu + "_" + stock + "_" + sufix + ".eh";
-                                    File.Move( Param.PlikWej, folderPath + "\\kopia\\" + nfWyj );
+                                    File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "kopia" + Path.DirectorySeparatorChar + nfWyj );
                                 }
                                 else
                                 {
                                     nfWyj = customer_code + "_" + DataDrukowania + "_" + W_Paragon.NrParagonu + "_" + stock + "_" + sufix + ".eh";
-                                    File.Copy( Param.PlikWej, folderPath + "\\kopia\\" + nfWyj );
-                                    File.Move( Param.PlikWej, folderPath + "\\wydrukowane\\" + nfWyj );
+                                    File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "kopia" + Path.DirectorySeparatorChar + nfWyj );
+                                    File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + nfWyj );
                                 }
                             }
                             else
@@ -1059,9 +1059,9 @@ namespace ElroLor
                                             }
                                             ZnowuDrukuj = false;
 
-                                            File.Copy( Param.PlikWej, folderPath + "\\wydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
+                                            File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                             nfWyj = customer_code + "_" + DataDrukowania + "_" + W_Paragon.NrParagonu + "_" + stock + "_" + sufix + ".eh";
-                                            File.Move( Param.PlikWej, folderPath + "\\kopia\\" + nfWyj );
+                                            File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "kopia" + Path.DirectorySeparatorChar + nfWyj );
                                         }
                                         else
                                         {
@@ -1069,9 +1069,9 @@ namespace ElroLor
                                             {
                                                 ZnowuDrukuj = false;
 
-                                                try { File.Delete( folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) ); }
+                                                try { File.Delete( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) ); }
                                                 catch { ;}
-                                                File.Move( Param.PlikWej, folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
+                                                File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                             }
                                         }
                                     }
@@ -1081,7 +1081,7 @@ namespace ElroLor
                                     // A failed test file is filed under its generated name with
                                     // receipt number 0 and is not retried.
                                     ZnowuDrukuj = false;
-                                    File.Move( Param.PlikWej, folderPath + "\\niewydrukowane\\" + nfWyj );
+                                    File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + nfWyj );
                                 }
                             }
                         }
@@ -1092,9 +1092,9 @@ namespace ElroLor
                             // BRAMEREL2 exports to the local integrator by copying files and
                             // calling a localhost web service, with no FTP settings.
                             if (Param.FormatWej == "BRAMEREL2")
-                                BrameRelEksportDoFTP(folderPath + "\\kopia", customer_code, "http://localhost", "", "", "", "", stock, Param.PlikLog, true);
+                                BrameRelEksportDoFTP(folderPath + Path.DirectorySeparatorChar + "kopia", customer_code, "http://localhost", "", "", "", "", stock, Param.PlikLog, true);
                             else
-                                BrameRelEksportDoFTP(folderPath + "\\kopia", customer_code, webservice_url, ftp_host, ftp_port, ftp_user, ftp_password, stock, Param.PlikLog, false);
+                                BrameRelEksportDoFTP(folderPath + Path.DirectorySeparatorChar + "kopia", customer_code, webservice_url, ftp_host, ftp_port, ftp_user, ftp_password, stock, Param.PlikLog, false);
                         }
                         catch( Exception e )
                         {
@@ -1136,7 +1136,7 @@ namespace ElroLor
                         string DataDrukowania = sDataDrukowania.Replace( " ", "" ).Replace( "-", "" ).Replace( ":", "" );
 
                         nfWyj = "XXXX_" + DataDrukowania + "_0_X_" + sufix + ".eh";
-                        File.Move( Param.PlikWej, folderPath + "\\niewydrukowane\\" + nfWyj );
+                        File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + nfWyj );
                     }
                 }
             }
@@ -1155,14 +1155,14 @@ namespace ElroLor
                 string Rozkaz = "";
                 try
                 {
-                    if ( !Directory.Exists( folderPath + "\\wydrukowane" ) ) Directory.CreateDirectory( folderPath + "\\wydrukowane" );
-                    if ( !Directory.Exists( folderPath + "\\niewydrukowane" ) ) Directory.CreateDirectory( folderPath + "\\niewydrukowane" );
-                    if ( !Directory.Exists( folderPath + "\\kopia" ) ) Directory.CreateDirectory( folderPath + "\\kopia" );
-                    if ( !Directory.Exists( folderPath + "\\printed" ) ) Directory.CreateDirectory( folderPath + "\\printed" );
-                    if ( !Directory.Exists( folderPath + "\\not-printed" ) ) Directory.CreateDirectory( folderPath + "\\not-printed" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "wydrukowane" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "wydrukowane" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "kopia" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "kopia" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "printed" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "printed" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "not-printed" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "not-printed" );
 
                         // Pobranie parametrów stacji
-                    ProcessStartInfo sInfo = new ProcessStartInfo( "php", folderPath + "\\..\\..\\Scheduler\\GetIntegrator.php" );
+                    ProcessStartInfo sInfo = new ProcessStartInfo( "php", folderPath + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + "Scheduler" + Path.DirectorySeparatorChar + "GetIntegrator.php" );
                     sInfo.UseShellExecute = false;
                     sInfo.RedirectStandardOutput = true;
                     Process p = Process.Start( sInfo );
@@ -1219,7 +1219,7 @@ namespace ElroLor
                     string DataDrukowania = sDataDrukowania.Replace( " ", "" ).Replace( "-", "" ).Replace( ":", "" );
 
                         // Rozpoznawanie format nazwy pliku
-                    if ( File.Exists( folderPath + "\\wydrukowane\\" + System.IO.Path.GetFileName( Param.PlikWej ) ) )
+                    if ( File.Exists( folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + System.IO.Path.GetFileName( Param.PlikWej ) ) )
                     {
                         try { File.Delete( Param.PlikWej ); }
                         catch { ;}
@@ -1250,13 +1250,13 @@ namespace ElroLor
                             if (W_Paragon.Status[0] == '0')
                             {
                                 ZnowuDrukuj = false;
-                                File.Copy( Param.PlikWej, folderPath + "\\wydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
-                                File.Copy( Param.PlikWej, folderPath + "\\printed\\" + Path.GetFileName( Param.PlikWej ) );
+                                File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
+                                File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                 // The export copy keeps the original name and appends the receipt
                                 // number, stock and suffix, e.g. "T1-…-123-MAG-04711.xml".
                                 // DravetecBusEksportDoFTP picks up only *.xml from "kopia".
                                 nfWyj = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "-" + W_Paragon.NrParagonu + "-" + fb_stock + "-" + sufix + ".xml";
-                                File.Move( Param.PlikWej, folderPath + "\\kopia\\" + nfWyj );
+                                File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "kopia" + Path.DirectorySeparatorChar + nfWyj );
                             }
                             else
                             {
@@ -1293,10 +1293,10 @@ namespace ElroLor
                                         }
                                         ZnowuDrukuj = false;
 
-                                        File.Copy( Param.PlikWej, folderPath + "\\wydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
-                                        File.Copy( Param.PlikWej, folderPath + "\\printed\\" + Path.GetFileName( Param.PlikWej ) );
+                                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
+                                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                         nfWyj = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "-" + W_Paragon.NrParagonu + "-" + fb_stock + "-" + sufix + ".xml";
-                                        File.Move( Param.PlikWej, folderPath + "\\kopia\\" + nfWyj );
+                                        File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "kopia" + Path.DirectorySeparatorChar + nfWyj );
                                     }
                                     else
                                     {
@@ -1307,12 +1307,12 @@ namespace ElroLor
                                             // repeated failures of the same file do not overwrite
                                             // each other in "not-printed".
                                             string nfNotPrinted = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "_" + DateTime.Now.ToString( "yyyyMMddHHmmss" ) + ".xml";
-                                            try { File.Delete( folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) ); }
+                                            try { File.Delete( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) ); }
                                             catch { ;}
-                                            try { File.Delete( folderPath + "\\not-printed\\" + nfNotPrinted ); }
+                                            try { File.Delete( folderPath + Path.DirectorySeparatorChar + "not-printed" + Path.DirectorySeparatorChar + nfNotPrinted ); }
                                             catch { ;}
-                                            File.Copy( Param.PlikWej, folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
-                                            File.Move( Param.PlikWej, folderPath + "\\not-printed\\" + nfNotPrinted );
+                                            File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
+                                            File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "not-printed" + Path.DirectorySeparatorChar + nfNotPrinted );
                                         }
                                     }
                                 }
@@ -1323,9 +1323,9 @@ namespace ElroLor
                         try
                         {
                             if (Param.FormatWej == "FLIXBUS2")
-                                DravetecBusEksportDoFTP(folderPath + "\\kopia", customer_code, "http://localhost", "", "", "", "", fb_stock, Param.PlikLog, true);
+                                DravetecBusEksportDoFTP(folderPath + Path.DirectorySeparatorChar + "kopia", customer_code, "http://localhost", "", "", "", "", fb_stock, Param.PlikLog, true);
                             else
-                                DravetecBusEksportDoFTP(folderPath + "\\kopia", customer_code, webservice_url, ftp_host, ftp_port, ftp_user, ftp_password, fb_stock, Param.PlikLog, false);
+                                DravetecBusEksportDoFTP(folderPath + Path.DirectorySeparatorChar + "kopia", customer_code, webservice_url, ftp_host, ftp_port, ftp_user, ftp_password, fb_stock, Param.PlikLog, false);
                         }
                         catch( Exception e )
                         {
@@ -1347,12 +1347,12 @@ namespace ElroLor
                     if (File.Exists(Param.PlikWej))
                     {
                         string nfNotPrinted = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "_" + DateTime.Now.ToString( "yyyyMMddHHmmss" ) + ".xml";
-                        try { File.Delete( folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) ); }
+                        try { File.Delete( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) ); }
                         catch { ;}
-                        try { File.Delete( folderPath + "\\not-printed\\" + nfNotPrinted ); }
+                        try { File.Delete( folderPath + Path.DirectorySeparatorChar + "not-printed" + Path.DirectorySeparatorChar + nfNotPrinted ); }
                         catch { ;}
-                        File.Copy( Param.PlikWej, folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
-                        File.Move( Param.PlikWej, folderPath + "\\not-printed\\" + nfNotPrinted );
+                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
+                        File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "not-printed" + Path.DirectorySeparatorChar + nfNotPrinted );
                     }
                 }
             }
@@ -1367,8 +1367,8 @@ namespace ElroLor
 
                     // Poczta
                 string adresMail = "powiadomienia@serwis.example";
-                string pathMail = folderPath + "\\dravetec.email";
-                string pathMailNew = folderPath + "\\dravetec.email.new";
+                string pathMail = folderPath + Path.DirectorySeparatorChar + "dravetec.email";
+                string pathMailNew = folderPath + Path.DirectorySeparatorChar + "dravetec.email.new";
                 if( File.Exists( pathMail ) )
                 {
                     // A ".new" address file replaces the current one only when it differs and is
@@ -1397,19 +1397,19 @@ namespace ElroLor
                 }
 
                     // Serial drukarki
-                string path_serial = folderPath + "\\dravetec_" + Param.Port.Replace( '.', '_' ) + ".serial";
+                string path_serial = folderPath + Path.DirectorySeparatorChar + "dravetec_" + Param.Port.Replace( '.', '_' ) + ".serial";
                 string akt_serial = "";
                 
                 string Rozkaz = "";
                 try
                 {
-                    if ( !Directory.Exists( folderPath + "\\wydrukowane" ) ) Directory.CreateDirectory( folderPath + "\\wydrukowane" );
-                    if ( !Directory.Exists( folderPath + "\\niewydrukowane" ) ) Directory.CreateDirectory( folderPath + "\\niewydrukowane" );
-                    if ( !Directory.Exists( folderPath + "\\status" ) ) Directory.CreateDirectory( folderPath + "\\status" );
-                    if ( !Directory.Exists( folderPath + "\\printed" ) ) Directory.CreateDirectory( folderPath + "\\printed" );
-                    if ( !Directory.Exists( folderPath + "\\not-printed" ) ) Directory.CreateDirectory( folderPath + "\\not-printed" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "wydrukowane" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "wydrukowane" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "status" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "status" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "printed" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "printed" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "not-printed" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "not-printed" );
 
-                    if ( File.Exists( folderPath + "\\wydrukowane\\" + System.IO.Path.GetFileName( Param.PlikWej ) ) )
+                    if ( File.Exists( folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + System.IO.Path.GetFileName( Param.PlikWej ) ) )
                     {
                         try { File.Delete( Param.PlikWej ); }
                         catch { ;}
@@ -1478,14 +1478,14 @@ namespace ElroLor
                             if( Status[0] == '0' )
                             {
                                 ZnowuDrukuj = false;
-                                File.Copy( Param.PlikWej, folderPath + "\\wydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
-                                File.Copy( Param.PlikWej, folderPath + "\\printed\\" + Path.GetFileName( Param.PlikWej ) );
+                                File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
+                                File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                 // The status file holds the status line followed by the original
                                 // content. A copy goes into the printed or not-printed folder for
                                 // the head office.
                                 string nfStatus = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "_" + akt_serial + "_" + DateTime.Now.ToString( "yyyyMMddHHmmss" ) + ".status_1_1";
-                                File.WriteAllText( folderPath + "\\status\\" + nfStatus, Status.Trim() + "\n" + File.ReadAllText( Param.PlikWej ) );
-                                File.Copy( folderPath + "\\status\\" + nfStatus, folderPath + "\\wydrukowane\\" + nfStatus );
+                                File.WriteAllText( folderPath + Path.DirectorySeparatorChar + "status" + Path.DirectorySeparatorChar + nfStatus, Status.Trim() + "\n" + File.ReadAllText( Param.PlikWej ) );
+                                File.Copy( folderPath + Path.DirectorySeparatorChar + "status" + Path.DirectorySeparatorChar + nfStatus, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + nfStatus );
                                 File.Delete( Param.PlikWej );
                             }
                             else
@@ -1504,13 +1504,13 @@ namespace ElroLor
                                     if( MessageBox.Show( Status + "\r\n\r\nCzy kwit " + Path.GetFileName( Param.PlikWej ) + " został wydrukowany poprawnie?", "DravetecBus dr. rezerwowa - błąd wydruku!", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1 ) == DialogResult.Yes )
                                     {
                                         ZnowuDrukuj = false;
-                                        File.Copy( Param.PlikWej, folderPath + "\\wydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
-                                        File.Copy( Param.PlikWej, folderPath + "\\printed\\" + Path.GetFileName( Param.PlikWej ) );
+                                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
+                                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                         string nfStatus = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "_" + akt_serial + "_" + DateTime.Now.ToString( "yyyyMMddHHmmss" ) + ".status_1_1";
                                         // A print confirmed by the operator is recorded as "0 OK",
                                         // whatever the printer reported.
-                                        File.WriteAllText( folderPath + "\\status\\" + nfStatus, "0 OK\n" + File.ReadAllText( Param.PlikWej ) );
-                                        File.Copy( folderPath + "\\status\\" + nfStatus, folderPath + "\\wydrukowane\\" + nfStatus );
+                                        File.WriteAllText( folderPath + Path.DirectorySeparatorChar + "status" + Path.DirectorySeparatorChar + nfStatus, "0 OK\n" + File.ReadAllText( Param.PlikWej ) );
+                                        File.Copy( folderPath + Path.DirectorySeparatorChar + "status" + Path.DirectorySeparatorChar + nfStatus, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + nfStatus );
                                         File.Delete( Param.PlikWej );
                                     }
                                     else
@@ -1521,11 +1521,11 @@ namespace ElroLor
                                             Temat = "Błąd wydruku pliku " + Path.GetFileName( Param.PlikWej ) + " na drukarce rezerwowej!";
 
                                             ZnowuDrukuj = false;
-                                            File.Copy( Param.PlikWej, folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
-                                            File.Copy( Param.PlikWej, folderPath + "\\not-printed\\" + Path.GetFileName( Param.PlikWej ) );
+                                            File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
+                                            File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "not-printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                             string nfStatus = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "_" + akt_serial + "_" + DateTime.Now.ToString( "yyyyMMddHHmmss" ) + ".status_1_1";
-                                            File.WriteAllText( folderPath + "\\status\\" + nfStatus, Status + "\n" + File.ReadAllText( Param.PlikWej ) );
-                                            File.Copy( folderPath + "\\status\\" + nfStatus, folderPath + "\\niewydrukowane\\" + nfStatus );
+                                            File.WriteAllText( folderPath + Path.DirectorySeparatorChar + "status" + Path.DirectorySeparatorChar + nfStatus, Status + "\n" + File.ReadAllText( Param.PlikWej ) );
+                                            File.Copy( folderPath + Path.DirectorySeparatorChar + "status" + Path.DirectorySeparatorChar + nfStatus, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + nfStatus );
                                             File.Delete( Param.PlikWej );
 
                                             WyslijMail( Temat, Blad, "mail.serwis.example", "587", "kwity@serwis.example", "<MAIL_PASSWORD>", "kwity@serwis.example", adresMail, Param.PlikLog );
@@ -1553,10 +1553,10 @@ namespace ElroLor
                         string Blad = "Błąd: " + e.Message + "\n\n" + File.ReadAllText( Param.PlikWej );
                         string Temat = "Błąd wydruku pliku " + Path.GetFileName( Param.PlikWej ) + " na drukarce rezerwowej!";
 
-                        File.Copy( Param.PlikWej, folderPath + "\\niewydrukowane\\" + Path.GetFileName( Param.PlikWej ) );
-                        File.Copy( Param.PlikWej, folderPath + "\\not-printed\\" + Path.GetFileName( Param.PlikWej ) );
+                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
+                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "not-printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                         string nfStatus = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "_" + akt_serial + "_" + DateTime.Now.ToString( "yyyyMMddHHmmss" ) + ".status_1_1";
-                        File.WriteAllText( folderPath + "\\status\\" + nfStatus, e.Message + "\n" + File.ReadAllText( Param.PlikWej ) );
+                        File.WriteAllText( folderPath + Path.DirectorySeparatorChar + "status" + Path.DirectorySeparatorChar + nfStatus, e.Message + "\n" + File.ReadAllText( Param.PlikWej ) );
                         File.Delete( Param.PlikWej );
 
                         WyslijMail( Temat, Blad, "mail.serwis.example", "587", "kwity@serwis.example", "<MAIL_PASSWORD>", "kwity@serwis.example", adresMail, Param.PlikLog );
@@ -1571,8 +1571,8 @@ namespace ElroLor
                 try
                 {
                     string folderPath = Path.GetDirectoryName( Application.ExecutablePath );
-                    if ( !Directory.Exists( folderPath + "\\wydrukowane" ) ) Directory.CreateDirectory( folderPath + "\\wydrukowane" );
-                    if ( !Directory.Exists( folderPath + "\\niewydrukowane" ) ) Directory.CreateDirectory( folderPath + "\\niewydrukowane" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "wydrukowane" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "wydrukowane" );
+                    if ( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "niewydrukowane" );
 
                         // Sprawdzenie typu operacji
                     ZrodlaDanych.ZrodloSacs Zrodlo = new ZrodlaDanych.ZrodloSacs(Param.PlikWej);
@@ -1595,7 +1595,7 @@ namespace ElroLor
                         int Licznik = 1;
                         try
                         {
-                            PlikLicznika = File.ReadAllText( folderPath + "\\sacs.licznik" );
+                            PlikLicznika = File.ReadAllText( folderPath + Path.DirectorySeparatorChar + "sacs.licznik" );
                             Licznik = Convert.ToInt32( PlikLicznika );
                             Licznik += 1;
                             PlikLicznika = Licznik.ToString();
@@ -1628,7 +1628,7 @@ namespace ElroLor
                             ZapiszLog(Param.PlikLog, "Status: " + W_Paragon.Status + " Nr paragonu: " + W_Paragon.NrParagonu + "\r\n");
 
                         if( W_Paragon.Status[0] == '0' )
-                            File.WriteAllText( folderPath + "\\sacs.licznik", PlikLicznika );
+                            File.WriteAllText( folderPath + Path.DirectorySeparatorChar + "sacs.licznik", PlikLicznika );
 
                         Random rnd = new Random();
                         int num = rnd.Next(0, 99999);
@@ -1648,12 +1648,12 @@ namespace ElroLor
                             // file name, e.g. "20240305140709_PF0000000042_17_04711.sacs". Failed
                             // prints use "x" in place of the receipt number.
                             string nfWyj = DataDrukowania + "_" + W_Paragon.NrDokumentu.Replace( "/", "" ) + "_" + W_Paragon.NrParagonu + "_" + sufix + ".sacs";
-                            File.Move( Param.PlikWej, folderPath + "\\wydrukowane\\" + nfWyj );
+                            File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + nfWyj );
                         }
                         else
                         {
                             string nfWyj = DataDrukowania + "_" + W_Paragon.NrDokumentu.Replace( "/", "" ) + "_x_" + sufix + ".sacs";
-                            File.Move( Param.PlikWej, folderPath + "\\niewydrukowane\\" + nfWyj );
+                            File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + nfWyj );
                         }
                         if( W_Paragon.Status != "0 OK" && !Drukarka.SzybkieBledy )
                         {
@@ -1861,8 +1861,8 @@ namespace ElroLor
                     string DataDrukowania = sDataDrukowania.Replace( " ", "" ).Replace( "-", "" ).Replace( ":", "" );
     
                     string folderPath = Path.GetDirectoryName( Application.ExecutablePath );
-                    if( !Directory.Exists( folderPath + "\\ARCHIVE" ) ) Directory.CreateDirectory( folderPath + "\\ARCHIVE" );
-                    if( !Directory.Exists( folderPath + "\\ERR" ) ) Directory.CreateDirectory( folderPath + "\\ERR" );
+                    if( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "ARCHIVE" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "ARCHIVE" );
+                    if( !Directory.Exists( folderPath + Path.DirectorySeparatorChar + "ERR" ) ) Directory.CreateDirectory( folderPath + Path.DirectorySeparatorChar + "ERR" );
 
                     // An input name that is empty after Path.GetFileName, such as a folder path,
                     // opens the report window instead of reading a file.
@@ -1929,9 +1929,9 @@ namespace ElroLor
 
                             // Odczytanie nagłówka
                         bool Naglowek = false;
-                        if( File.Exists( folderPath + "\\ElroLor.conf" ) )
+                        if( File.Exists( folderPath + Path.DirectorySeparatorChar + "ElroLor.conf" ) )
                         {
-                            string[] L = File.ReadAllLines( folderPath + "\\ElroLor.conf" );
+                            string[] L = File.ReadAllLines( folderPath + Path.DirectorySeparatorChar + "ElroLor.conf" );
                             for( int i = 0; i < L.Length; i++ )
                             {
                                 string s = L[i];
@@ -1948,9 +1948,9 @@ namespace ElroLor
                         }
                         if( Naglowek )
                         {
-                            if( File.Exists( folderPath + "\\SETTINGS.TXT" ) )
+                            if( File.Exists( folderPath + Path.DirectorySeparatorChar + "SETTINGS.TXT" ) )
                             {
-                                f.textBox1.Lines = File.ReadAllLines( folderPath + "\\SETTINGS.TXT" );
+                                f.textBox1.Lines = File.ReadAllLines( folderPath + Path.DirectorySeparatorChar + "SETTINGS.TXT" );
                             }
                             f.button3.Click += delegate( object sender, EventArgs e ) {
                                 f.button1.Enabled = f.button2.Enabled = f.button3.Enabled = false;
@@ -1967,7 +1967,7 @@ namespace ElroLor
                             // The header text typed in the window is saved to SETTINGS.TXT when it
                             // closes, and refills the box next time.
                             f.FormClosing += delegate( object sender, FormClosingEventArgs e ) {
-                                File.WriteAllLines( folderPath + "\\SETTINGS.TXT", f.textBox1.Lines );
+                                File.WriteAllLines( folderPath + Path.DirectorySeparatorChar + "SETTINGS.TXT", f.textBox1.Lines );
                             };
                         }
                         else
@@ -2063,9 +2063,9 @@ namespace ElroLor
                                                 File.WriteAllText( Param.PlikWyj, "1" );
 
                                             string nfWyj = DataDrukowania + "_RECEIPT.TXT";
-                                            try { File.Delete( folderPath + "\\ARCHIVE\\" + nfWyj ); }
+                                            try { File.Delete( folderPath + Path.DirectorySeparatorChar + "ARCHIVE" + Path.DirectorySeparatorChar + nfWyj ); }
                                             catch { ;}
-                                            File.Move( Param.PlikWej, folderPath + "\\ARCHIVE\\" + nfWyj );
+                                            File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "ARCHIVE" + Path.DirectorySeparatorChar + nfWyj );
                                         }
                                     }
                                     else
@@ -2079,7 +2079,7 @@ namespace ElroLor
                                                     File.WriteAllText( Param.PlikWyj, "1" );
 
                                                 string nfWyj = DataDrukowania + "_RECEIPT.TXT";
-                                                File.Move( Param.PlikWej, folderPath + "\\ARCHIVE\\" + nfWyj );
+                                                File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "ARCHIVE" + Path.DirectorySeparatorChar + nfWyj );
                                             }
                                         }
                                         else
@@ -2093,9 +2093,9 @@ namespace ElroLor
                                                         File.WriteAllText( Param.PlikWyj, "0" );
                                                     
                                                     string nfWyj = DataDrukowania + "_RECEIPT.TXT";
-                                                    try { File.Delete( folderPath + "\\ERR\\" + nfWyj ); }
+                                                    try { File.Delete( folderPath + Path.DirectorySeparatorChar + "ERR" + Path.DirectorySeparatorChar + nfWyj ); }
                                                     catch { ;}
-                                                    File.Move( Param.PlikWej, folderPath + "\\ERR\\" + nfWyj );
+                                                    File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "ERR" + Path.DirectorySeparatorChar + nfWyj );
                                                 }
                                             }
                                         }
@@ -2126,9 +2126,9 @@ namespace ElroLor
                                     if( Param.PlikWyj != "" )
                                         File.WriteAllText( Param.PlikWyj, "1" );
                                     string nfWyj = DataDrukowania + "_TEXT.TXT";
-                                    try { File.Delete( folderPath + "\\ARCHIVE\\" + nfWyj ); }
+                                    try { File.Delete( folderPath + Path.DirectorySeparatorChar + "ARCHIVE" + Path.DirectorySeparatorChar + nfWyj ); }
                                     catch { ;}
-                                    File.Move( Param.PlikWej, folderPath + "\\ARCHIVE\\" + nfWyj );
+                                    File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "ARCHIVE" + Path.DirectorySeparatorChar + nfWyj );
                                 }
                                 else
                                 {
@@ -2139,7 +2139,7 @@ namespace ElroLor
                                         if( Param.PlikWyj != "" )
                                             File.WriteAllText( Param.PlikWyj, "1" );
                                         string nfWyj = DataDrukowania + "_TEXT.TXT";
-                                        File.Move( Param.PlikWej, folderPath + "\\ARCHIVE\\" + nfWyj );
+                                        File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "ARCHIVE" + Path.DirectorySeparatorChar + nfWyj );
                                     }
                                     else
                                     {
@@ -2149,9 +2149,9 @@ namespace ElroLor
                                             if( Param.PlikWyj != "" )
                                                 File.WriteAllText( Param.PlikWyj, "0" );
                                             string nfWyj = DataDrukowania + "_TEXT.TXT";
-                                            try { File.Delete( folderPath + "\\ERR\\" + nfWyj ); }
+                                            try { File.Delete( folderPath + Path.DirectorySeparatorChar + "ERR" + Path.DirectorySeparatorChar + nfWyj ); }
                                             catch { ;}
-                                            File.Move( Param.PlikWej, folderPath + "\\ERR\\" + nfWyj );
+                                            File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "ERR" + Path.DirectorySeparatorChar + nfWyj );
                                         }
                                     }
                                 }
@@ -2228,8 +2228,8 @@ namespace ElroLor
                 if( pp[3] == "" )
                 {
                     string plik1_2 = pp[0] + "_" + pp[1] + "_" + pp[2] + "_" + stock + "_" + pp[4];
-                    File.Move( folderPath + "\\" + plik1, folderPath + "\\" + plik1_2 );
-                    localPath = folderPath + "\\" + plik1_2;
+                    File.Move( folderPath + Path.DirectorySeparatorChar + plik1, folderPath + Path.DirectorySeparatorChar + plik1_2 );
+                    localPath = folderPath + Path.DirectorySeparatorChar + plik1_2;
                 }
 
                 if( !Lokalnie )
@@ -2266,7 +2266,7 @@ namespace ElroLor
                 {
                     // The local mode copies into the customer's import folder on the same machine,
                     // overwriting any earlier copy.
-                    File.Copy( localPath, folderPath + "\\..\\..\\..\\..\\..\\ftp\\" + customer_code + "\\import\\" + Path.GetFileName( localPath ), true );
+                    File.Copy( localPath, folderPath + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + "ftp" + Path.DirectorySeparatorChar + customer_code + Path.DirectorySeparatorChar + "import" + Path.DirectorySeparatorChar + Path.GetFileName( localPath ), true );
                 }
 
                 if( !Lokalnie )
@@ -2306,7 +2306,7 @@ namespace ElroLor
 
             // After each export run the document export script is started and waited for, even if
             // no file was accepted.
-            Process p = Process.Start( new ProcessStartInfo( "php", folderPath + "\\..\\..\\..\\Scheduler\\IntegratorDocumentExport.php" ) { UseShellExecute = false, RedirectStandardOutput = false } );
+            Process p = Process.Start( new ProcessStartInfo( "php", folderPath + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + "Scheduler" + Path.DirectorySeparatorChar + "IntegratorDocumentExport.php" ) { UseShellExecute = false, RedirectStandardOutput = false } );
             p.WaitForExit();
         }
 
@@ -2361,7 +2361,7 @@ namespace ElroLor
                 }
                 else
                 {
-                    File.Copy( localPath, folderPath + "\\..\\..\\..\\..\\..\\ftp\\" + customer_code + "\\import\\" + Path.GetFileName( localPath ), true );
+                    File.Copy( localPath, folderPath + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + "ftp" + Path.DirectorySeparatorChar + customer_code + Path.DirectorySeparatorChar + "import" + Path.DirectorySeparatorChar + Path.GetFileName( localPath ), true );
                 }
 
                 if( !Lokalnie )
@@ -2399,7 +2399,7 @@ namespace ElroLor
                     File.Delete( localPath );
             }
 
-            Process p = Process.Start( new ProcessStartInfo( "php", folderPath + "\\..\\..\\..\\Scheduler\\IntegratorDocumentExport.php" ) { UseShellExecute = false, RedirectStandardOutput = false } );
+            Process p = Process.Start( new ProcessStartInfo( "php", folderPath + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + "Scheduler" + Path.DirectorySeparatorChar + "IntegratorDocumentExport.php" ) { UseShellExecute = false, RedirectStandardOutput = false } );
             p.WaitForExit();
         }
 
@@ -2749,7 +2749,7 @@ namespace ElroLor
             {
                 try
                 {
-                    Port = File.ReadAllText( folderPath + "\\ElroLor.port" );
+                    Port = File.ReadAllText( folderPath + Path.DirectorySeparatorChar + "ElroLor.port" );
                 }
                 catch
                 {
@@ -2856,9 +2856,9 @@ namespace ElroLor
 
             if (ZnalezionoDrukarke)
             {
-                if ( File.Exists( folderPath + "\\ElroLor.conf" ) )
+                if ( File.Exists( folderPath + Path.DirectorySeparatorChar + "ElroLor.conf" ) )
                 {
-                    string[] L = File.ReadAllLines( folderPath + "\\ElroLor.conf" );
+                    string[] L = File.ReadAllLines( folderPath + Path.DirectorySeparatorChar + "ElroLor.conf" );
                     for ( int i = 0; i < L.Length; i++ )
                     {
                         string s = L[i];
@@ -2873,10 +2873,10 @@ namespace ElroLor
                             }
                         }
                     }
-                    File.WriteAllLines( folderPath + "\\ElroLor.conf", L );
+                    File.WriteAllLines( folderPath + Path.DirectorySeparatorChar + "ElroLor.conf", L );
                 }
 
-                File.WriteAllText( folderPath + "\\ElroLor.port", Port );
+                File.WriteAllText( folderPath + Path.DirectorySeparatorChar + "ElroLor.port", Port );
 
                 return Serial;
             }

@@ -139,7 +139,8 @@ uint32_t POS_CreateRequest(uint32_t urz, const char *polecenie)
 uint32_t POS_PushRequestParam(uint32_t h, const char *nazwa, const char *wartosc)
 {
     zlecenie *z;
-    if (h >= MAKS || !zlecenia[h].uzywany) return STATUS_ZLY_UCHWYT;
+    if (h >= MAKS || !zlecenia[h].uzywany || !nazwa) return STATUS_ZLY_UCHWYT;
+    if (!wartosc) wartosc = "";
     z = &zlecenia[h];
     z->dlg += snprintf(z->ramka + z->dlg, 3, "%s", nazwa);
     z->dlg += konwertuj("UTF-8", "CP1250", wartosc, strlen(wartosc), z->ramka + z->dlg, sizeof z->ramka - z->dlg - 8);
