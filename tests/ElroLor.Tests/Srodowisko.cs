@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
 namespace ElroLor.Tests
@@ -27,6 +30,9 @@ namespace ElroLor.Tests
             return d;
         }
 
+        public static readonly string KatalogW = Path.GetDirectoryName(ProgramW);
+        [ThreadStatic] public static int KodWyjscia;
+
         /// <summary>Runs edition L (dotnet) or W (mono) in folder kat; returns its console output.</summary>
         public static string Uruchom(bool edycjaW, string kat, params string[] args)
         {
@@ -38,6 +44,7 @@ namespace ElroLor.Tests
                 var blad = p.StandardError.ReadToEndAsync();
                 string wyj = p.StandardOutput.ReadToEnd();
                 if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException(string.Join(" ", args)); }
+                KodWyjscia = p.ExitCode;
                 return wyj + blad.Result;
             }
         }
@@ -50,6 +57,33 @@ namespace ElroLor.Tests
             string wyj = Uruchom(edycjaW, kat, Polacz(args, dodatkowe));
             int i = wyj.IndexOf('{');
             return i < 0 ? throw new Exception(wyj) : JObject.Parse(wyj.Substring(i, wyj.LastIndexOf('}') - i + 1));
+        }
+
+        static string Xdotool(params string[] a)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("xdotool") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            foreach (string x in a) psi.ArgumentList.Add(x);
+            using (Process p = Process.Start(psi)) { string w = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return w; }
+        }
+
+        /// <summary>Answers a window of the running program as a person would: waits for a window
+        /// whose title contains tytul (ASCII), types tekst and presses the keys.</summary>
+        public static Task Okno(string tytul, string tekst, params string[] klawisze)
+        {
+            return Task.Run(() =>
+            {
+                string w = "";
+                for (int i = 0; i < 150 && w == ""; i++)
+                {
+                    w = Xdotool("search", "--name", tytul).Split('\n')[0].Trim();
+                    if (w == "") Thread.Sleep(200);
+                }
+                if (w == "") return;
+                Xdotool("windowactivate", "--sync", w);
+                Thread.Sleep(300);
+                if (tekst != null) Xdotool("type", "--window", w, tekst);
+                Xdotool(new[] { "key", "--window", w }.Concat(klawisze).ToArray());
+            });
         }
 
         static string[] Polacz(string[] a, string[] b)
