@@ -230,8 +230,8 @@ namespace ZrodlaDanych
             doc.Load(NazwaPliku);
 
             XmlNode t = doc;
-            if(t.Name=="printjob")
-                 t = doc.FirstChild;
+            if(doc.DocumentElement.Name=="printjob")
+                 t = doc.DocumentElement;
             foreach (XmlNode node in t.ChildNodes)
             {
                 if (node.Name == "order")
