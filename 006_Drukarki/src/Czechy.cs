@@ -256,9 +256,9 @@ namespace Drukarki
             // czy produkcyjne?
             bool prod = false;
 
-            if (System.IO.File.Exists(dirprog + "\\ElroLor.eet"))
+            if (System.IO.File.Exists(dirprog + System.IO.Path.DirectorySeparatorChar + "ElroLor.eet"))
             {
-                string[] ini = System.IO.File.ReadAllLines(dirprog + "\\ElroLor.eet");
+                string[] ini = System.IO.File.ReadAllLines(dirprog + System.IO.Path.DirectorySeparatorChar + "ElroLor.eet");
                 for (int i=0;i<ini.Length;i++)
                 {
                     string wiersz = ini[i];
@@ -367,9 +367,9 @@ namespace Drukarki
             
             // Subtype "SUMA" sends only the total without the VAT breakdown.
             if (Podtyp == "SUMA") 
-                eet = openeet_lite.EetRegisterRequest.builder().dic_popl(klient).id_provoz(provozovna).id_pokl(p.KasaNumer).porad_cis(p.NrDokumentuPOS).dat_trzby(datadok.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK")).celk_trzba(Convert.ToDouble(p.Zwrot == false ? p.Suma : -p.Suma)).rezim(0).pkcs12(dirprog+"\\"+ plikeet).pkcs12password(hasloeet).dumpDataPath(dirprog).build();
+                eet = openeet_lite.EetRegisterRequest.builder().dic_popl(klient).id_provoz(provozovna).id_pokl(p.KasaNumer).porad_cis(p.NrDokumentuPOS).dat_trzby(datadok.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK")).celk_trzba(Convert.ToDouble(p.Zwrot == false ? p.Suma : -p.Suma)).rezim(0).pkcs12(dirprog+System.IO.Path.DirectorySeparatorChar+ plikeet).pkcs12password(hasloeet).dumpDataPath(dirprog).build();
             else 
-                eet = openeet_lite.EetRegisterRequest.builder().dic_popl(klient).id_provoz(provozovna).id_pokl(p.KasaNumer).porad_cis(p.NrDokumentuPOS).dat_trzby(datadok.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK")).celk_trzba(Convert.ToDouble(p.Zwrot == false ? p.Suma : -p.Suma)).zakl_dan1(Convert.ToDouble(p.Zwrot == false ? so3 : -so3)).dan1(Convert.ToDouble(p.Zwrot == false ? so4 : -so4)).zakl_dan2(Convert.ToDouble(p.Zwrot == false ? so5 : -so5)).dan2(Convert.ToDouble(p.Zwrot == false ? so6 : -so6)).zakl_dan3(Convert.ToDouble(p.Zwrot == false ? so7 : -so7)).dan3(Convert.ToDouble(p.Zwrot == false ? so8 : -so8)).zakl_nepodl_dph(Convert.ToDouble(p.Zwrot == false ? so1 : -so1)).rezim(0).pkcs12(dirprog + "\\" + plikeet).pkcs12password(hasloeet).dumpDataPath(dirprog).build();
+                eet = openeet_lite.EetRegisterRequest.builder().dic_popl(klient).id_provoz(provozovna).id_pokl(p.KasaNumer).porad_cis(p.NrDokumentuPOS).dat_trzby(datadok.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ssK")).celk_trzba(Convert.ToDouble(p.Zwrot == false ? p.Suma : -p.Suma)).zakl_dan1(Convert.ToDouble(p.Zwrot == false ? so3 : -so3)).dan1(Convert.ToDouble(p.Zwrot == false ? so4 : -so4)).zakl_dan2(Convert.ToDouble(p.Zwrot == false ? so5 : -so5)).dan2(Convert.ToDouble(p.Zwrot == false ? so6 : -so6)).zakl_dan3(Convert.ToDouble(p.Zwrot == false ? so7 : -so7)).dan3(Convert.ToDouble(p.Zwrot == false ? so8 : -so8)).zakl_nepodl_dph(Convert.ToDouble(p.Zwrot == false ? so1 : -so1)).rezim(0).pkcs12(dirprog + System.IO.Path.DirectorySeparatorChar + plikeet).pkcs12password(hasloeet).dumpDataPath(dirprog).build();
 
 
             // BKP and PKP are computed locally from the signed data, so they exist even when the
@@ -392,13 +392,13 @@ namespace Drukarki
 
                 // The request is logged before sending, so an attempt is on record even if sending
                 // throws.
-                System.IO.File.AppendAllText(dirprog + "\\eet.log", DateTime.Now.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") +
+                System.IO.File.AppendAllText(dirprog + System.IO.Path.DirectorySeparatorChar + "eet.log", DateTime.Now.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") +
                 "\ndata_dokumentu=" + datadok.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") + "\nserwer=" + serwer + "\n" +
                 "REQUEST:\n" + request + "\n\n");
 
                 var response = eet.sendRequest(request, serwer);
 
-                System.IO.File.AppendAllText(dirprog + "\\eet.log", DateTime.Now.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") +
+                System.IO.File.AppendAllText(dirprog + System.IO.Path.DirectorySeparatorChar + "eet.log", DateTime.Now.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") +
                     "\nRESPONSE:\n" + response + "\n\n");
 
                     if (response == null) throw new ApplicationException("response is null");
@@ -419,7 +419,7 @@ namespace Drukarki
                 // Any send or parse error leaves the receipt number empty, which makes the
                 // printout fall back to BKP and PKP.
                 p.NrParagonu = "";
-                System.IO.File.AppendAllText(dirprog + "\\eet.log", DateTime.Now.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") +
+                System.IO.File.AppendAllText(dirprog + System.IO.Path.DirectorySeparatorChar + "eet.log", DateTime.Now.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") +
                 "\nERROR:\n" + Ex.Message + "\n\n");
             }
 
@@ -430,17 +430,17 @@ namespace Drukarki
             {
                 st.Append(LinieCenter(p.Naglowek.Trim()));
                 // zapisujemy do pliku dla pozostałych wydruków
-                if (System.IO.File.Exists(dirprog + "\\elrolor.header"))
+                if (System.IO.File.Exists(dirprog + System.IO.Path.DirectorySeparatorChar + "elrolor.header"))
                 {
-                    string naglowek = System.IO.File.ReadAllText(dirprog + "\\elrolor.header");
+                    string naglowek = System.IO.File.ReadAllText(dirprog + System.IO.Path.DirectorySeparatorChar + "elrolor.header");
                     if (naglowek != p.Naglowek.Trim())
                     {
-                        System.IO.File.WriteAllText(dirprog + "\\elrolor.header", p.Naglowek.Trim());
+                        System.IO.File.WriteAllText(dirprog + System.IO.Path.DirectorySeparatorChar + "elrolor.header", p.Naglowek.Trim());
                     }
                 }
                 else
                 {
-                    System.IO.File.WriteAllText(dirprog + "\\elrolor.header", p.Naglowek.Trim());
+                    System.IO.File.WriteAllText(dirprog + System.IO.Path.DirectorySeparatorChar + "elrolor.header", p.Naglowek.Trim());
                 }
             }
 
@@ -625,7 +625,7 @@ namespace Drukarki
             }
 
             // zapisujemy wydruk do logu
-            System.IO.File.AppendAllText(dirprog + "\\eet.log", 
+            System.IO.File.AppendAllText(dirprog + System.IO.Path.DirectorySeparatorChar + "eet.log", 
                 DateTime.Now.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") + "\nPRINT:\n" +
                 st.ToString() + "\n\n");
 
@@ -658,9 +658,9 @@ namespace Drukarki
 
             string dirprog = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
             string naglowek = "\n(pusty nagłówek)\n";
-            if (System.IO.File.Exists(dirprog + "\\elrolor.header"))
+            if (System.IO.File.Exists(dirprog + System.IO.Path.DirectorySeparatorChar + "elrolor.header"))
             {
-                naglowek = System.IO.File.ReadAllText(dirprog+"\\elrolor.header");
+                naglowek = System.IO.File.ReadAllText(dirprog+System.IO.Path.DirectorySeparatorChar + "elrolor.header");
             }
 
             System.DateTime teraz = DateTime.Now;
@@ -740,9 +740,9 @@ namespace Drukarki
 
             string dirprog = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
             string naglowek = "\n(pusty nagłówek)\n";
-            if (System.IO.File.Exists(dirprog + "\\elrolor.header"))
+            if (System.IO.File.Exists(dirprog + System.IO.Path.DirectorySeparatorChar + "elrolor.header"))
             {
-                naglowek = System.IO.File.ReadAllText(dirprog + "\\elrolor.header");
+                naglowek = System.IO.File.ReadAllText(dirprog + System.IO.Path.DirectorySeparatorChar + "elrolor.header");
             }
 
             System.DateTime teraz = DateTime.Now;

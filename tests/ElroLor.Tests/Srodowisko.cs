@@ -38,6 +38,7 @@ namespace ElroLor.Tests
         {
             ProcessStartInfo psi = new ProcessStartInfo(edycjaW ? "mono" : "dotnet") { WorkingDirectory = kat, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             psi.ArgumentList.Add(edycjaW ? ProgramW : ProgramL);
+            if (edycjaW) psi.Environment["LD_PRELOAD"] = Path.Combine(KatalogW, "libptyshim.so");
             foreach (string a in args) psi.ArgumentList.Add(a);
             using (Process p = Process.Start(psi))
             {
