@@ -3,7 +3,8 @@
  * it through DllImport; Mono loads this file as libposcmbth.so from the program's folder).
  * It does what the library does for those calls: device and request handles, building the
  * POSNET frames with their CRC, sending them over TCP (IP + port) or a serial device
- * (COMSETTINGS "COM<n>,...": the file COM<n> in the working folder), reading the reply,
+ * (COMSETTINGS "COM<n>,...": the file COM<n> in the working folder, or a device path after
+ * "COM"), reading the reply,
  * the request status (device errors as 0x00430000 + code), response values and error texts.
  * Strings arrive from Mono as UTF-8; the wire is code page 1250.
  */
@@ -103,7 +104,8 @@ uint32_t POS_OpenDevice(uint32_t h)
     else if (u->com[0])
     {
         struct termios t;
-        u->fd = open(u->com, O_RDWR | O_NOCTTY);
+        /* "COM3" is the file COM3 in the working folder; "COM/dev/ttyUSB0" is a device path */
+        u->fd = open(strncmp(u->com, "COM/", 4) == 0 ? u->com + 3 : u->com, O_RDWR | O_NOCTTY);
         if (u->fd >= 0 && tcgetattr(u->fd, &t) == 0) { cfmakeraw(&t); tcsetattr(u->fd, TCSANOW, &t); }
     }
     return u->fd >= 0 ? h : 0;

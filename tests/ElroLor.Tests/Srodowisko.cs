@@ -32,13 +32,17 @@ namespace ElroLor.Tests
 
         public static readonly string KatalogW = Path.GetDirectoryName(ProgramW);
         [ThreadStatic] public static int KodWyjscia;
+        [ThreadStatic] public static bool UkryjSys;
 
         /// <summary>Runs edition L (dotnet) or W (mono) in folder kat; returns its console output.</summary>
         public static string Uruchom(bool edycjaW, string kat, params string[] args)
         {
-            ProcessStartInfo psi = new ProcessStartInfo(edycjaW ? "mono" : "dotnet") { WorkingDirectory = kat, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            ProcessStartInfo psi = new ProcessStartInfo(UkryjSys ? "unshare" : edycjaW ? "mono" : "dotnet") { WorkingDirectory = kat, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            // Edition L lists serial ports from /sys, where a pty never shows: with UkryjSys it runs
+            // in a mount namespace with /sys/class hidden, so the list comes from /dev.
+            if (UkryjSys) foreach (string a in new[] { "-m", "sh", "-c", "mount -t tmpfs none /sys/class && exec \"$@\"", "sh", edycjaW ? "mono" : "dotnet" }) psi.ArgumentList.Add(a);
             psi.ArgumentList.Add(edycjaW ? ProgramW : ProgramL);
-            if (edycjaW) psi.Environment["LD_PRELOAD"] = Path.Combine(KatalogW, "libptyshim.so");
+            psi.Environment["LD_PRELOAD"] = Path.Combine(KatalogW, "libptyshim.so");
             foreach (string a in args) psi.ArgumentList.Add(a);
             using (Process p = Process.Start(psi))
             {
