@@ -95,7 +95,7 @@ namespace Drukarki
                     POS_PostRequest(this.hRequest, POSNET_REQMODE_SPOOL);
 
                     // A thrown wait is deliberately swallowed here, so the flow continues to the
-                    // status check or, outside Calosc mode, straight to reading tz.
+                    // status check or, outside TylkoNaglowek mode, straight to reading tz.
                     try
                     {
                         POS_WaitForRequestCompleted2(this.hRequest, 3000);
@@ -104,7 +104,7 @@ namespace Drukarki
                     {
                         //brać jak timeout
                     }
-                    // In Calosc mode, a failed scomm aborts the method. In other modes, the status
+                    // In TylkoNaglowek mode, a failed scomm aborts the method. In other modes, the status
                     // is ignored and tz is read from whatever the request holds.
                     if (Opcje == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
                     {
@@ -162,7 +162,7 @@ namespace Drukarki
                     }
                     else
                     {
-                        // Outside Calosc mode, non-zero totals only skip the header change, and
+                        // Outside TylkoNaglowek mode, non-zero totals only skip the header change, and
                         // the receipt is still printed with the old header.
                         if (Opcje == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
                         {
@@ -176,7 +176,7 @@ namespace Drukarki
             }
 
 
-            // Calosc mode stops after the header step. It reports success without printing any
+            // TylkoNaglowek mode stops after the header step. It reports success without printing any
             // document.
             if (Opcje == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
             {

@@ -106,7 +106,7 @@ namespace Drukarki
           {
           }
 
-          // Only when CaloscParagonu is requested does a failed "scomm" or "hdrset" abort. In
+          // Only when TylkoNaglowek is requested does a failed "scomm" or "hdrset" abort. In
           // other modes the header update is best effort and printing goes on.
           if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
           {
@@ -125,7 +125,7 @@ namespace Drukarki
 
 
           // "T", "t" or "1" in "tz" permits the header write. Any other answer aborts a
-          // CaloscParagonu run with the message about non-zero totalizers. Other modes skip the
+          // TylkoNaglowek run with the message about non-zero totalizers. Other modes skip the
           // header change silently.
           if (s2 == "T" || s2 == "t" || s2 == "1")
           {
@@ -164,7 +164,7 @@ namespace Drukarki
         }
       }
 
-      // CaloscParagonu stops after the header step and reports "0 OK" without printing any line.
+      // TylkoNaglowek stops after the header step and reports "0 OK" without printing any line.
       // It goes through this method only for the header update.
       if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
       {

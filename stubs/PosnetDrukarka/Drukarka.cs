@@ -23,7 +23,6 @@ namespace PosnetDrukarka
         public int NrParagonu;      // > 0 tylko dla paragonu
         public bool Anulowany;
         public List<string> Linie = new List<string>();
-        public string Tekst { get { return string.Join("\n", Linie); } }
     }
 
     class Transakcja
