@@ -570,7 +570,7 @@ namespace Drukarki
                     catch { }
                     try
                     {
-                        if (p.Rekordy[i].NrSeryjny != "")
+                        if (!string.IsNullOrEmpty(p.Rekordy[i].NrSeryjny))
                         {
                             opis += "Nr seryjny " + p.Rekordy[i].NrSeryjny;
                         }

@@ -457,7 +457,7 @@ namespace Drukarki
           }
           try
           {
-            if (p.Rekordy[i].NrSeryjny != "")
+            if (!string.IsNullOrEmpty(p.Rekordy[i].NrSeryjny))
             {
               op = op + "Nr seryjny " + p.Rekordy[i].NrSeryjny;
             }

@@ -10,6 +10,7 @@ namespace ElroLor.Tests
     /// <summary>Edition W's FLIXBUS, FLIXBUS2, FLIXBUS_ANDROID and BRAMEREL formats: the tickets,
     /// the filed input, the export to the FTP server (stubs/ftp, started by .ci/run) and the web
     /// service stand-in.</summary>
+    [Collection("Okna")]
     public class EksportWTests
     {
         readonly Drukarka d = new Drukarka { Stawki = new[] { "23,00", "8,00", "5,00", "0,00", "23,00", "8,00", "100,00" } };
@@ -88,7 +89,7 @@ namespace ElroLor.Tests
             var ponownie = Srodowisko.Okno("nie zosta", null, "Tab", "space");
             Format("FLIXBUS_ANDROID", n + "_fisc_4.json", @"{""id"": ""C" + n + @""", ""value"": ""30.00"",
                 ""items"": [{""name"": ""Kraków - Wrocław"", ""type"": ""ticket"", ""quantity"": ""1"", ""price"": ""39.99"", ""vat"": ""8""}]}");
-            Assert.True(pytanie.IsCompleted && ponownie.IsCompleted);
+            Assert.True(pytanie.Result && ponownie.Result);
             Assert.Contains(n + "_fisc_4.json", Pliki(W("niewydrukowane")));
             Assert.Contains("Could not resolve host", File.ReadAllText(Path.Combine(kat, "ElroLor.log")));
         }
@@ -104,7 +105,7 @@ namespace ElroLor.Tests
             string[] niewydrukowane = Pliki(W("niewydrukowane"));
             var komunikat = Srodowisko.Okno("^OK$", null, "Return");
             Format("BRAMEREL2", "zamowienie.eh", "dowolna treść");
-            Assert.True(komunikat.IsCompleted);
+            Assert.True(komunikat.Result);
             Assert.False(File.Exists(Path.Combine(kat, "zamowienie.eh")));
             Assert.Contains(Pliki(W("niewydrukowane")).Except(niewydrukowane), f => f.StartsWith("XXXX_"));
             Assert.Empty(d.Dziennik);

@@ -6,6 +6,7 @@ using Xunit;
 namespace ElroLor.Tests
 {
     /// <summary>Edition W's partner formats (FORMAT ... PLIK_WEJ ...) on the POSNET printer stand-in.</summary>
+    [Collection("Okna")]
     public class FormatyWTests
     {
         readonly Drukarka d = new Drukarka();
@@ -66,6 +67,7 @@ namespace ElroLor.Tests
             Assert.Single(Pliki("ARCHIVE").Except(archiwum));
             Assert.Equal(new[] { 1, 0, 0, 0 }, d.Dziennik.Skip(0).Select(x => x.Typ).ToArray());
             Assert.Contains("EUR/23  10 x 4,30 = 43,00 A", d.Dziennik[0].Linie);
+            Assert.DoesNotContain(d.Dziennik[0].Linie, l => l.Contains("Nr seryjny"));
             Assert.Contains("DOC/3", d.Dziennik[2].Linie);
 
             Format("ICE", "TEXT.TXT", "Anna\nPOSITION 12\nKurs EUR 4,30\nŻyczymy miłego dnia\n", "-plik_wyj", "RESPONSE.TXT");
@@ -80,7 +82,7 @@ namespace ElroLor.Tests
             var pierwsze = Srodowisko.Okno("wydruku", null, "Tab", "space");
             var drugie = Srodowisko.Okno("nie zosta", null, "Tab", "space");
             Format("ICE", "RECEIPT.TXT", "PF;Anna;1;DOC/7;;SELL\nEUR;1;4.30;77;4.30\na\nb\nc\n", "-plik_wyj", "RESPONSE.TXT");
-            Assert.True(pierwsze.IsCompleted && drugie.IsCompleted);
+            Assert.True(pierwsze.Result && drugie.Result);
             Assert.Equal("0", File.ReadAllText(Path.Combine(kat, "RESPONSE.TXT")));
             Assert.Single(Pliki("ERR").Except(bledne));
             Assert.Empty(d.Dziennik);
@@ -94,11 +96,12 @@ namespace ElroLor.Tests
             string[] wydrukowane = Pliki("wydrukowane");
             var nip = Srodowisko.Okno("NIP klienta", "5260250274", "Return");
             Format("SACS", "zam.sacs", "100;Kawa;1;8.50;0\n200;Ciastko;2;4.25;1\n");
-            Assert.True(nip.IsCompleted);
+            Assert.True(nip.Result);
             var linie = d.Dziennik.Single().Linie;
             Assert.Contains("NIP nabywcy: 5260250274", linie);
             Assert.Contains("[kod PF/0000000042]", linie);
             Assert.Contains("Karta 8,50", linie);
+            Assert.DoesNotContain(linie, l => l.Contains("Nr seryjny"));
             Assert.Equal("42", File.ReadAllText(licznik));
             Assert.Contains("opendrwr", d.Polecenia);
             Assert.Contains(Pliki("wydrukowane").Except(wydrukowane), f => f.Contains("PF0000000042_1_"));

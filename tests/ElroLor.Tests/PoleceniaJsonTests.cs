@@ -22,7 +22,7 @@ namespace ElroLor.Tests
         const string Paragon = @"{""paragon"": {""pozycje"": [
             {""plu"": ""100"", ""nazwa"": ""Chleb"", ""ilosc"": 2, ""cena"": 4.50, ""stawka"": 5, ""wartosc"": 9.00},
             {""nazwa"": ""Ser"", ""ilosc"": 1, ""cena"": 18.00, ""cena_przed_rabatem"": 20.00, ""wartosc"": 18.00, ""wartosc_przed_rabatem"": 20.00, ""nazwa_rabatu"": ""Promocja"", ""stawka"": 8},
-            {""nazwa"": ""Wino"", ""ilosc"": 1, ""cena"": 30.00, ""stawka"": 23, ""stawka_litera"": ""A"", ""wartosc"": 30.00}],
+            {""nazwa"": ""Wino"", ""ilosc"": 1, ""cena"": 30.00, ""stawka"": 23, ""stawka_litera"": ""A"", ""wartosc"": 30.00, ""nr_seryjny"": ""SN-1""}],
             ""rabat_dok"": {""nazwa"": ""Stały klient"", ""wartosc"": 2.00},
             ""platnosci"": [{""forma"": ""cs"", ""wartosc"": 20.00}, {""forma"": ""cc"", ""nazwa"": ""Visa"", ""wartosc"": 35.00}],
             ""suma"": 55.00, ""nip"": ""5260250274"", ""numer_dokumentu"": ""FV/1/2026"", ""numer_transakcji"": ""T-77"", ""opis2"": ""Dziękujemy"",
@@ -39,6 +39,7 @@ namespace ElroLor.Tests
             var linie = Ostatni().Linie;
             Assert.Contains("100 Chleb  2 x 4,50 = 9,00 C", linie);
             Assert.Contains("  rabat -2,00 = 18,00", linie);
+            Assert.Contains("  Nr seryjny SN-1", linie);
             Assert.Contains("Rabat Stały klient -2,00", linie);
             Assert.Contains("Visa 35,00", linie);
             Assert.Contains("SUMA PLN 55,00", linie);

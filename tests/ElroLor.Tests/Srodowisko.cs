@@ -33,6 +33,9 @@ namespace ElroLor.Tests
         public static readonly string KatalogW = Path.GetDirectoryName(ProgramW);
         [ThreadStatic] public static int KodWyjscia;
         [ThreadStatic] public static bool UkryjSys;
+        /// <summary>How long a program may run, and a window helper may look for its window.</summary>
+        public const int Limit = 120000;
+        static CancellationTokenSource Okna = new CancellationTokenSource();
 
         /// <summary>Runs edition L (dotnet) or W (mono) in folder kat; returns its console output.</summary>
         public static string Uruchom(bool edycjaW, string kat, params string[] args)
@@ -46,11 +49,17 @@ namespace ElroLor.Tests
             foreach (string a in args) psi.ArgumentList.Add(a);
             using (Process p = Process.Start(psi))
             {
+                var wyj = p.StandardOutput.ReadToEndAsync();
                 var blad = p.StandardError.ReadToEndAsync();
-                string wyj = p.StandardOutput.ReadToEnd();
-                if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException(string.Join(" ", args)); }
+                bool zakonczony = p.WaitForExit(Limit);
+                if (!zakonczony) p.Kill(true);
+                // Window helpers started for this program stop looking once it has ended.
+                CancellationTokenSource okna = Okna;
+                Okna = new CancellationTokenSource();
+                okna.Cancel();
+                if (!zakonczony) throw new Xunit.Sdk.XunitException("Program nie skończył się w " + Limit / 1000 + " s: " + psi.FileName + " " + string.Join(" ", psi.ArgumentList));
                 KodWyjscia = p.ExitCode;
-                return wyj + blad.Result;
+                return wyj.Result + blad.Result;
             }
         }
 
@@ -72,22 +81,27 @@ namespace ElroLor.Tests
         }
 
         /// <summary>Answers a window of the running program as a person would: waits for a window
-        /// whose title contains tytul (ASCII), types tekst and presses the keys.</summary>
-        public static Task Okno(string tytul, string tekst, params string[] klawisze)
+        /// whose title contains tytul (ASCII), types tekst and presses the keys. Gives true once it
+        /// has answered, false when the next program to end has ended or the limit has passed first.
+        /// Tests that answer windows share the collection "Okna", so no other program's window shows.</summary>
+        public static Task<bool> Okno(string tytul, string tekst, params string[] klawisze)
         {
+            CancellationToken koniec = Okna.Token;
+            Stopwatch czas = Stopwatch.StartNew();
             return Task.Run(() =>
             {
                 string w = "";
-                for (int i = 0; i < 150 && w == ""; i++)
+                while (w == "" && !koniec.IsCancellationRequested && czas.ElapsedMilliseconds < Limit)
                 {
                     w = Xdotool("search", "--name", tytul).Split('\n')[0].Trim();
                     if (w == "") Thread.Sleep(200);
                 }
-                if (w == "") return;
+                if (w == "") return false;
                 Xdotool("windowactivate", "--sync", w);
                 Thread.Sleep(300);
                 if (tekst != null) Xdotool("type", "--window", w, tekst);
                 Xdotool(new[] { "key", "--window", w }.Concat(klawisze).ToArray());
+                return true;
             });
         }
 
