@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Centrala;
 using PosnetDrukarka;
 using Xunit;
@@ -68,7 +69,7 @@ namespace ElroLor.Tests
         }
 
         [Fact]
-        public void FlixbusAndroidFiskalnyNiefiskalnyIBlad()
+        public async Task FlixbusAndroidFiskalnyNiefiskalnyIBlad()
         {
             string n = new Random().Next(100000, 999999).ToString();
             Format("FLIXBUS_ANDROID", n + "_fisc_1.json", @"{""id"": ""A" + n + @""", ""payment_method"": ""CC"", ""value"": ""39.99"",
@@ -89,13 +90,13 @@ namespace ElroLor.Tests
             var ponownie = Srodowisko.Okno("nie zosta", null, "Tab", "space");
             Format("FLIXBUS_ANDROID", n + "_fisc_4.json", @"{""id"": ""C" + n + @""", ""value"": ""30.00"",
                 ""items"": [{""name"": ""Kraków - Wrocław"", ""type"": ""ticket"", ""quantity"": ""1"", ""price"": ""39.99"", ""vat"": ""8""}]}");
-            Assert.True(pytanie.Result && ponownie.Result);
+            Assert.True(await pytanie && await ponownie);
             Assert.Contains(n + "_fisc_4.json", Pliki(W("niewydrukowane")));
             Assert.Contains("Could not resolve host", File.ReadAllText(Path.Combine(kat, "ElroLor.log")));
         }
 
         [Fact]
-        public void BramerelZatrzymujeSieNaNieznanejDrukarce()
+        public async Task BramerelZatrzymujeSieNaNieznanejDrukarce()
         {
             string plik = "KLIENT1_20261214_1_MAG1_" + new Random().Next(100000, 999999) + ".eh";
             Format("BRAMEREL", plik, "dowolna treść");
@@ -105,7 +106,7 @@ namespace ElroLor.Tests
             string[] niewydrukowane = Pliki(W("niewydrukowane"));
             var komunikat = Srodowisko.Okno("^OK$", null, "Return");
             Format("BRAMEREL2", "zamowienie.eh", "dowolna treść");
-            Assert.True(komunikat.Result);
+            Assert.True(await komunikat);
             Assert.False(File.Exists(Path.Combine(kat, "zamowienie.eh")));
             Assert.Contains(Pliki(W("niewydrukowane")).Except(niewydrukowane), f => f.StartsWith("XXXX_"));
             Assert.Empty(d.Dziennik);

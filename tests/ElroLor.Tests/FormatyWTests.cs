@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using PosnetDrukarka;
 using Xunit;
 
@@ -76,27 +77,27 @@ namespace ElroLor.Tests
         }
 
         [Fact]
-        public void IceBladWydrukuIdzieDoERR()
+        public async Task IceBladWydrukuIdzieDoERR()
         {
             string[] bledne = Pliki("ERR");
             var pierwsze = Srodowisko.Okno("wydruku", null, "Tab", "space");
             var drugie = Srodowisko.Okno("nie zosta", null, "Tab", "space");
             Format("ICE", "RECEIPT.TXT", "PF;Anna;1;DOC/7;;SELL\nEUR;1;4.30;77;4.30\na\nb\nc\n", "-plik_wyj", "RESPONSE.TXT");
-            Assert.True(pierwsze.Result && drugie.Result);
+            Assert.True(await pierwsze && await drugie);
             Assert.Equal("0", File.ReadAllText(Path.Combine(kat, "RESPONSE.TXT")));
             Assert.Single(Pliki("ERR").Except(bledne));
             Assert.Empty(d.Dziennik);
         }
 
         [Fact]
-        public void SacsPytaONipINumerujeDokument()
+        public async Task SacsPytaONipINumerujeDokument()
         {
             string licznik = Path.Combine(Srodowisko.KatalogW, "sacs.licznik");
             File.WriteAllText(licznik, "41");
             string[] wydrukowane = Pliki("wydrukowane");
             var nip = Srodowisko.Okno("NIP klienta", "5260250274", "Return");
             Format("SACS", "zam.sacs", "100;Kawa;1;8.50;0\n200;Ciastko;2;4.25;1\n");
-            Assert.True(nip.Result);
+            Assert.True(await nip);
             var linie = d.Dziennik.Single().Linie;
             Assert.Contains("NIP nabywcy: 5260250274", linie);
             Assert.Contains("[kod PF/0000000042]", linie);
