@@ -81,13 +81,13 @@ namespace ElroLor.Tests
             Assert.Matches(@"BKP\s+([0-9A-F]{8}-){4}[0-9A-F]{8}", wydruk);
             Assert.Matches(@"PKP\s+[A-Za-z0-9+/]{300,}={0,2}", wydruk);
             Assert.Contains("Karta                                      80,00", wydruk);
-            string wpis = File.ReadAllText(log).Substring((int)od);
+            string wpis = Encoding.UTF8.GetString(File.ReadAllBytes(log).Skip((int)od).ToArray());
             Assert.Contains("celk_trzba=\"180.00\"", wpis);
             Assert.Contains("zakl_dan1=\"74.38\"", wpis);
 
             od = new FileInfo(log).Length;
             Zlecenie("CZECHY_SUMA", "7", Paragon);
-            wpis = File.ReadAllText(log).Substring((int)od);
+            wpis = Encoding.UTF8.GetString(File.ReadAllBytes(log).Skip((int)od).ToArray());
             Assert.Contains("celk_trzba=\"180.00\"", wpis);
             Assert.DoesNotContain("zakl_dan1", wpis);
         }

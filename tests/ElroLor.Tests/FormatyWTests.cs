@@ -96,8 +96,8 @@ namespace ElroLor.Tests
             File.WriteAllText(licznik, "41");
             string[] wydrukowane = Pliki("wydrukowane");
             var nip = Srodowisko.Okno("NIP klienta", "5260250274", "Return");
-            Format("SACS", "zam.sacs", "100;Kawa;1;8.50;0\n200;Ciastko;2;4.25;1\n");
-            Assert.True(await nip);
+            string wyj = Format("SACS", "zam.sacs", "100;Kawa;1;8.50;0\n200;Ciastko;2;4.25;1\n");
+            Assert.True(await nip, wyj);
             var linie = d.Dziennik.Single().Linie;
             Assert.Contains("NIP nabywcy: 5260250274", linie);
             Assert.Contains("[kod PF/0000000042]", linie);
