@@ -793,7 +793,7 @@ namespace ElroLor
                     // This check must list every command handled above. A new command added
                     // without an entry here gets both its own answer and a "-3" unknown-command
                     // answer.
-                    if (Rozkaz != "paragon" && Rozkaz != "wplata" && Rozkaz != "wyplata" && Rozkaz != "raport_ej" && Rozkaz != "raport_dobowy" && Rozkaz != "raport_zmianowy" &&
+                    if (Zrodlo != null && Rozkaz != "paragon" && Rozkaz != "wplata" && Rozkaz != "wyplata" && Rozkaz != "raport_ej" && Rozkaz != "raport_dobowy" && Rozkaz != "raport_zmianowy" &&
                         Rozkaz != "szuflada" && Rozkaz != "karta" && Rozkaz != "karty" && Rozkaz != "inwentaryzacja" && Rozkaz != "wydruk" && Rozkaz != "ulgi" && Rozkaz != "test" && 
                         Rozkaz != "info" && Rozkaz != "wyswietlacz" && Rozkaz != "wysuw")
                     {
@@ -1032,8 +1032,7 @@ namespace ElroLor
                                             int NumInt = 0;
                                             // The loop asks until a positive number is entered.
                                             // Cancel leaves it and asks again whether the receipt
-                                            // printed. The number entered is not put into nfWyj,
-                                            // which still uses NrParagonu from the printer.
+                                            // printed. The number entered goes into nfWyj.
                                             while( NumInt <= 0 )
                                             {
                                                 if( InputBox( "Paragon został wydrukowany.", "Proszę podać numer paragonu:", ref Num ) == DialogResult.OK )
@@ -1060,7 +1059,7 @@ namespace ElroLor
                                             ZnowuDrukuj = false;
 
                                             File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
-                                            nfWyj = customer_code + "_" + DataDrukowania + "_" + W_Paragon.NrParagonu + "_" + stock + "_" + sufix + ".eh";
+                                            nfWyj = customer_code + "_" + DataDrukowania + "_" + NumInt + "_" + stock + "_" + sufix + ".eh";
                                             File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "kopia" + Path.DirectorySeparatorChar + nfWyj );
                                         }
                                         else
@@ -1295,7 +1294,7 @@ namespace ElroLor
 
                                         File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "wydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
                                         File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
-                                        nfWyj = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "-" + W_Paragon.NrParagonu + "-" + fb_stock + "-" + sufix + ".xml";
+                                        nfWyj = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "-" + NumInt + "-" + fb_stock + "-" + sufix + ".xml";
                                         File.Move( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "kopia" + Path.DirectorySeparatorChar + nfWyj );
                                     }
                                     else
@@ -1521,8 +1520,8 @@ namespace ElroLor
                                             Temat = "Błąd wydruku pliku " + Path.GetFileName( Param.PlikWej ) + " na drukarce rezerwowej!";
 
                                             ZnowuDrukuj = false;
-                                            File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
-                                            File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "not-printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
+                                            File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ), true );
+                                            File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "not-printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ), true );
                                             string nfStatus = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "_" + akt_serial + "_" + DateTime.Now.ToString( "yyyyMMddHHmmss" ) + ".status_1_1";
                                             File.WriteAllText( folderPath + Path.DirectorySeparatorChar + "status" + Path.DirectorySeparatorChar + nfStatus, Status + "\n" + File.ReadAllText( Param.PlikWej ) );
                                             File.Copy( folderPath + Path.DirectorySeparatorChar + "status" + Path.DirectorySeparatorChar + nfStatus, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + nfStatus );
@@ -1553,8 +1552,8 @@ namespace ElroLor
                         string Blad = "Błąd: " + e.Message + "\n\n" + File.ReadAllText( Param.PlikWej );
                         string Temat = "Błąd wydruku pliku " + Path.GetFileName( Param.PlikWej ) + " na drukarce rezerwowej!";
 
-                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
-                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "not-printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ) );
+                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "niewydrukowane" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ), true );
+                        File.Copy( Param.PlikWej, folderPath + Path.DirectorySeparatorChar + "not-printed" + Path.DirectorySeparatorChar + Path.GetFileName( Param.PlikWej ), true );
                         string nfStatus = Path.GetFileNameWithoutExtension( Param.PlikWej ) + "_" + akt_serial + "_" + DateTime.Now.ToString( "yyyyMMddHHmmss" ) + ".status_1_1";
                         File.WriteAllText( folderPath + Path.DirectorySeparatorChar + "status" + Path.DirectorySeparatorChar + nfStatus, e.Message + "\n" + File.ReadAllText( Param.PlikWej ) );
                         File.Delete( Param.PlikWej );
@@ -2429,6 +2428,13 @@ namespace ElroLor
         /// Writes the "EJ" object with a trailing comma, so it must always be followed by other
         /// members. An empty EJ_Status writes nothing.
         /// </summary>
+        /// <summary>Escapes a text for a JSON string (quotes, backslashes, line breaks).</summary>
+        static string JSONTekst(string Tekst)
+        {
+            string J = Newtonsoft.Json.JsonConvert.ToString(Tekst);
+            return J.Substring(1, J.Length - 2);
+        }
+
         public static void JSONZapiszEJNaKonsole(string Wciecie, string EJ_Status, string EJ_Serial, string EJ_HTML, string EJ_INI )
         {
                 // Zapisanie informacji o EJ w formacie JSON w odpowiedzi
@@ -2440,7 +2446,7 @@ namespace ElroLor
                 if (p > 0)
                 {
                     StatusKod = EJ_Status.Substring(0, p);
-                    StatusTxt = EJ_Status.Substring(p + 1, EJ_Status.Length - p - 1);
+                    StatusTxt = JSONTekst(EJ_Status.Substring(p + 1, EJ_Status.Length - p - 1));
                 }
 
                 Console.WriteLine(Wciecie + "\"EJ\":");
@@ -2469,7 +2475,7 @@ namespace ElroLor
                 if (p > 0)
                 {
                     StatusKod = EJ_Status.Substring(0, p);
-                    StatusTxt = EJ_Status.Substring(p + 1, EJ_Status.Length - p - 1);
+                    StatusTxt = JSONTekst(EJ_Status.Substring(p + 1, EJ_Status.Length - p - 1));
                 }
 
                 Console.WriteLine(Wciecie + "\"EJ\":");
@@ -2506,7 +2512,7 @@ namespace ElroLor
             if( p > 0 )
             {
                 StatusKod = Status.Substring( 0, p );
-                StatusTxt = Status.Substring( p + 1, Status.Length - p - 1 );
+                StatusTxt = JSONTekst(Status.Substring( p + 1, Status.Length - p - 1 ));
             }
 
             if ( StatusKod == "0" )
@@ -2524,9 +2530,9 @@ namespace ElroLor
                     {
                         i++;
                         if ( i < KluczeIWartosci.Count )
-                            Console.WriteLine( "        \"" + k + "\": \"" + KluczeIWartosci[k] + "\"," );
+                            Console.WriteLine( "        \"" + k + "\": \"" + JSONTekst(KluczeIWartosci[k]) + "\"," );
                         else
-                            Console.WriteLine( "        \"" + k + "\": \"" + KluczeIWartosci[k] + "\"" );
+                            Console.WriteLine( "        \"" + k + "\": \"" + JSONTekst(KluczeIWartosci[k]) + "\"" );
                     }
                     Console.WriteLine( "    }," );
                 }
@@ -2559,7 +2565,7 @@ namespace ElroLor
             if (p > 0)
             {
                 StatusKod = Status.Substring(0, p);
-                StatusTxt = Status.Substring(p + 1, Status.Length - p - 1);
+                StatusTxt = JSONTekst(Status.Substring(p + 1, Status.Length - p - 1));
             }
 
             if ( StatusKod == "0" )
@@ -2600,7 +2606,7 @@ namespace ElroLor
             if (p > 0)
             {
                 StatusKod = Status.Substring(0, p);
-                StatusTxt = Status.Substring(p + 1, Status.Length - p - 1);
+                StatusTxt = JSONTekst(Status.Substring(p + 1, Status.Length - p - 1));
             }
 
             Console.WriteLine( "{" );
@@ -2623,7 +2629,7 @@ namespace ElroLor
             if (p > 0)
             {
                 StatusKod = Status.Substring(0, p);
-                StatusTxt = Status.Substring(p + 1, Status.Length - p - 1);
+                StatusTxt = JSONTekst(Status.Substring(p + 1, Status.Length - p - 1));
             }
 
             Console.WriteLine("{");
@@ -2646,7 +2652,7 @@ namespace ElroLor
             if (p > 0)
             {
                 StatusKod = Status.Substring(0, p);
-                StatusTxt = Status.Substring(p + 1, Status.Length - p - 1);
+                StatusTxt = JSONTekst(Status.Substring(p + 1, Status.Length - p - 1));
             }
 
             Console.WriteLine("{");
@@ -2662,9 +2668,9 @@ namespace ElroLor
                 {
                     i++;
                     if (i < KluczeIWartosci.Count)
-                        Console.WriteLine("        \"" + k + "\": \"" + KluczeIWartosci[k] + "\",");
+                        Console.WriteLine("        \"" + k + "\": \"" + JSONTekst(KluczeIWartosci[k]) + "\",");
                     else
-                        Console.WriteLine("        \"" + k + "\": \"" + KluczeIWartosci[k] + "\"");
+                        Console.WriteLine("        \"" + k + "\": \"" + JSONTekst(KluczeIWartosci[k]) + "\"");
                 }
                 Console.WriteLine("    },");
             }

@@ -106,13 +106,21 @@ namespace ElroLor
                 }
             }
 
-            if (Param.Drukarka == "POSNET")
+            // A Posnet Thermal (THERMAL, INNOVA) speaks the same POSNET protocol.
+            if (Param.Drukarka == "POSNET" || Param.Drukarka == "THERMAL" || Param.Drukarka == "INNOVA")
             {
                 Drukarka = new Drukarki.Posnet(Param.Port);
                 if (Param.EJ == "1")
                 {
                     EJ = new Drukarki.EJPosnet();
                 }
+            }
+
+            if (Drukarka == null)
+            {
+                ZapiszLog(Param.PlikLog, "Nieznany rodzaj drukarki: " + Param.Drukarka);
+                semafor.ReleaseMutex();
+                return;
             }
 
             // A value of "1" turns on SzybkieBledy. "2" leaves SzybkieBledy false and sets
@@ -168,9 +176,8 @@ namespace ElroLor
                     JSONZapiszStatusNaKonsole("-2 " + ex.ToString());
                 }
 
-                // If the input file cannot be read, Polecenie stays "". Then no command branch
-                // runs and the unknown-command check below writes a second status object after the
-                // -2 one.
+                // If the input file cannot be read, Polecenie stays "" and ZrodloJSON null. Then
+                // no command branch runs and the -2 status is the only answer.
                 try
                 {
                     ZrodloJSON = new ZrodlaDanych.ZrodloJSON(Param.PlikWej);
@@ -797,7 +804,8 @@ namespace ElroLor
                     // This list must name every command handled above. A new command needs a
                     // branch and an entry here, or it is reported as unknown after it has already
                     // run.
-                    if (Polecenie != "paragon" &&
+                    if (ZrodloJSON != null &&
+                        Polecenie != "paragon" &&
                         Polecenie != "wplata" &&
                         Polecenie != "wyplata" &&
                         Polecenie != "raport_ej" &&
@@ -863,6 +871,13 @@ namespace ElroLor
             }
         }
 
+        /// <summary>Escapes a text for a JSON string (quotes, backslashes, line breaks).</summary>
+        static string JSONTekst(string Tekst)
+        {
+            string J = Newtonsoft.Json.JsonConvert.ToString(Tekst);
+            return J.Substring(1, J.Length - 2);
+        }
+
         public static void JSONZapiszEJNaKonsole(string Wciecie, string EJ_Status, string EJ_Serial, string EJ_HTML, string EJ_INI)
         {
             if (EJ_Status != "")
@@ -876,7 +891,7 @@ namespace ElroLor
                 if (P > 0)
                 {
                     StatusKod = EJ_Status.Substring(0, P);
-                    StatusKomunikat = EJ_Status.Substring(P + 1, EJ_Status.Length - P - 1);
+                    StatusKomunikat = JSONTekst(EJ_Status.Substring(P + 1, EJ_Status.Length - P - 1));
                 }
                 else
                 {
@@ -911,7 +926,7 @@ namespace ElroLor
                 if (P > 0)
                 {
                     StatusKod = EJ_Status.Substring(0, P);
-                    StatusKomunikat = EJ_Status.Substring(P + 1, EJ_Status.Length - P - 1);
+                    StatusKomunikat = JSONTekst(EJ_Status.Substring(P + 1, EJ_Status.Length - P - 1));
                 }
                 else
                 {
@@ -951,7 +966,7 @@ namespace ElroLor
             if (P > 0)
             {
                 StatusKod = Status.Substring(0, P);
-                StatusKomunikat = Status.Substring(P + 1, Status.Length - P - 1);
+                StatusKomunikat = JSONTekst(Status.Substring(P + 1, Status.Length - P - 1));
             }
             else
             {
@@ -978,11 +993,11 @@ namespace ElroLor
                         // trailing comma.
                         if (i < KluczeIWartosci.Count)
                         {
-                            Console.WriteLine("        \"" + k + "\": \"" + KluczeIWartosci[k] + "\",");
+                            Console.WriteLine("        \"" + k + "\": \"" + JSONTekst(KluczeIWartosci[k]) + "\",");
                         }
                         else
                         {
-                            Console.WriteLine("        \"" + k + "\": \"" + KluczeIWartosci[k] + "\"");
+                            Console.WriteLine("        \"" + k + "\": \"" + JSONTekst(KluczeIWartosci[k]) + "\"");
                         }
                     }
                     Console.WriteLine("    },");
@@ -1010,7 +1025,7 @@ namespace ElroLor
             if (P > 0)
             {
                 StatusKod = Status.Substring(0, P);
-                StatusKomunikat = Status.Substring(P + 1, Status.Length - P - 1);
+                StatusKomunikat = JSONTekst(Status.Substring(P + 1, Status.Length - P - 1));
             }
             else
             {
@@ -1049,7 +1064,7 @@ namespace ElroLor
             if (P > 0)
             {
                 StatusKod = Status.Substring(0, P);
-                StatusKomunikat = Status.Substring(P + 1, Status.Length - P - 1);
+                StatusKomunikat = JSONTekst(Status.Substring(P + 1, Status.Length - P - 1));
             }
             else
             {
@@ -1072,7 +1087,7 @@ namespace ElroLor
             if (P > 0)
             {
                 StatusKod = Status.Substring(0, P);
-                StatusKomunikat = Status.Substring(P + 1, Status.Length - P - 1);
+                StatusKomunikat = JSONTekst(Status.Substring(P + 1, Status.Length - P - 1));
             }
             else
             {
@@ -1095,7 +1110,7 @@ namespace ElroLor
             if (P > 0)
             {
                 StatusKod = Status.Substring(0, P);
-                StatusKomunikat = Status.Substring(P + 1, Status.Length - P - 1);
+                StatusKomunikat = JSONTekst(Status.Substring(P + 1, Status.Length - P - 1));
             }
             else
             {
@@ -1114,11 +1129,11 @@ namespace ElroLor
                     i = i + 1;
                     if (i < KluczeIWartosci.Count)
                     {
-                        Console.WriteLine("        \"" + k + "\": \"" + KluczeIWartosci[k] + "\",");
+                        Console.WriteLine("        \"" + k + "\": \"" + JSONTekst(KluczeIWartosci[k]) + "\",");
                     }
                     else
                     {
-                        Console.WriteLine("        \"" + k + "\": \"" + KluczeIWartosci[k] + "\"");
+                        Console.WriteLine("        \"" + k + "\": \"" + JSONTekst(KluczeIWartosci[k]) + "\"");
                     }
                 }
                 Console.WriteLine("    },");

@@ -73,8 +73,8 @@ namespace ZrodlaDanych
             Dictionary<string, object> dokument = (Dictionary<string, object>)payload["Order"];
             p.CzescParagonu = CzesciParagonu.CalyParagon;
 
-            // Any missing or malformed price data silently zeroes the total and the document
-            // discount, so printing can carry on.
+            // A missing or malformed discount counts as none; a missing or malformed total
+            // zeroes the total and the document discount, so printing can carry on.
             try
             {
                 Dictionary<string, object> catalog = (Dictionary<string, object>)(dokument["Price"]);
@@ -82,7 +82,8 @@ namespace ZrodlaDanych
                 p.RabatDokNazwa = "";
                 // Swapping '.' for ',' assumes Convert.ToDecimal parses with a comma as the
                 // decimal separator under the current culture, so "12.50" becomes "12,50".
-                p.RabatDokWartosc = Convert.ToDecimal(catalog["Discount"].ToString().Replace('.', ','));
+                try { p.RabatDokWartosc = Convert.ToDecimal(catalog["Discount"].ToString().Replace('.', ',')); }
+                catch { p.RabatDokWartosc = 0; }
 
                 p.Suma = Convert.ToDecimal(catalog["TotalPrice"].ToString().Replace('.', ','));
             }

@@ -72,9 +72,9 @@ namespace ZrodlaDanych
                 p.Rekordy[i].Ilosc = Convert.ToDecimal(TekstyPozycji[2].Replace('.', ','));
                 p.Rekordy[i].Cena = Math.Round(Convert.ToDecimal(TekstyPozycji[3].Replace('.', ',')), 2);
                 p.Rekordy[i].CenaPrzedRabatem = p.Rekordy[i].Cena;
-                // Value uses the rounded price unrounded by quantity, e.g. 1.5 x 3.33 = 4.995.
-                p.Rekordy[i].Wartosc = p.Rekordy[i].Ilosc * p.Rekordy[i].Cena;
-                p.Rekordy[i].WartoscPrzedRabatem = p.Rekordy[i].Ilosc * p.Rekordy[i].CenaPrzedRabatem;
+                // Value is rounded to the grosz, half up, e.g. 1.5 x 3.33 = 5.00.
+                p.Rekordy[i].Wartosc = Math.Round(p.Rekordy[i].Ilosc * p.Rekordy[i].Cena, 2, MidpointRounding.AwayFromZero);
+                p.Rekordy[i].WartoscPrzedRabatem = Math.Round(p.Rekordy[i].Ilosc * p.Rekordy[i].CenaPrzedRabatem, 2, MidpointRounding.AwayFromZero);
                 p.Rekordy[i].Stawka = 23;
                 p.Rekordy[i].StawkaLitera = "";
                 p.Rekordy[i].CzyKaucja = false;

@@ -86,9 +86,9 @@ namespace Drukarki
                     wejscie2[6] = 0x1d;
                     wejscie2[7] = 0x6b;
                     wejscie2[8] = 0x49;
-                    // The length is stored in one byte, so a code longer than 255 characters wraps
-                    // the count.
-                    wejscie2[9] = (byte)KodKreskowy.Length;
+                    // The length counts the two code-set bytes ({A) too and is stored in one byte,
+                    // so a code longer than 253 characters wraps the count.
+                    wejscie2[9] = (byte)(KodKreskowy.Length + 2);
 
                     wejscie2[10] = 0x7b;
                     wejscie2[11] = 0x41;

@@ -191,7 +191,8 @@ namespace Drukarki
             }
 
             Ramka((byte)(FSP_Command.CC_Bye), "", 0);
-            s = d.EJ_Przekaz(dlg_in, bufor_in, ref dlg_out, ref bufor_out);
+            string sBye = d.EJ_Przekaz(dlg_in, bufor_in, ref dlg_out, ref bufor_out);
+            if (s == "0 OK") s = sBye;
             d.EJ_Stop();
             if (PlikWyj != "")
                 File.WriteAllText(PlikWyj, "Odczyt kopii elektronicznej drukarki... 100%");
@@ -441,7 +442,7 @@ namespace Drukarki
                             } while (i < dlg_out && !EndDir && !KoniecPetli);
                             DlugoscPoczatkowa += (uint)dlg_out;
                         }
-                    } while (EndDir);
+                    } while (EndDir && s == "0 OK");
 
                     if (l.Count > 0)
                     {
@@ -486,7 +487,7 @@ namespace Drukarki
                                     } while (i < dlg_out && !EndDir && !KoniecPetli);
                                     DlugoscPoczatkowa += (uint)dlg_out;
                                 }
-                            } while (EndDir);
+                            } while (EndDir && s == "0 OK");
                         }
 
                         if (DanePlikow.Count > 0)
@@ -764,7 +765,8 @@ namespace Drukarki
             }
 
             Ramka((byte)(FSP_Command.CC_Bye), "", 0);
-            s = d.EJ_Przekaz(dlg_in, bufor_in, ref dlg_out, ref bufor_out);
+            string sBye = d.EJ_Przekaz(dlg_in, bufor_in, ref dlg_out, ref bufor_out);
+            if (s == "0 OK") s = sBye;
             d.EJ_Stop();
             if (PlikWyj != "")
                 File.WriteAllText(PlikWyj, "KONIEC");

@@ -118,8 +118,9 @@ namespace Drukarki
           bytes2[6] = 0x1d; // print barcode - CODE 128
           bytes2[7] = 0x6b;
           bytes2[8] = 0x49;
-          // The length is cast to byte, so a code longer than 255 characters wraps this count.
-          bytes2[9] = (byte)KodKreskowy.Length;
+          // The length counts the two code-set bytes ({A) and is cast to byte, so a code longer
+          // than 253 characters wraps this count.
+          bytes2[9] = (byte)(KodKreskowy.Length + 2);
           bytes2[10] = 0x7b;
           bytes2[11] = 0x41;
 

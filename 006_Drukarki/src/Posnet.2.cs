@@ -595,7 +595,7 @@ namespace Drukarki
                     catch (Exception e)
                     {
                         p.Status = "-4 " + e.Message;
-                        PosnetStop();
+                        PosnetStopBilet();
                         return;
                     }
 
@@ -697,7 +697,7 @@ namespace Drukarki
                 catch (Exception e)
                 {
                     p.Status = "-4 " + e.Message;
-                    PosnetStop();
+                    PosnetStopBilet();
                     return;
                 }
 

@@ -141,9 +141,8 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
 
-            // On a failed "vatget" the method returns with no PosnetStop, no Status update and the
-            // request still alive. The same happens for "stot" below.
-            if (POS_GetRequestStatus(hRequest) != 0) return;
+            // On a failed "vatget" (or "stot" below) the method ends with the device status.
+            if (POS_GetRequestStatus(hRequest) != 0) { r.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             c = "va";
             pc = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(c);
@@ -238,7 +237,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
 
-            if (POS_GetRequestStatus(hRequest) != 0) return;
+            if (POS_GetRequestStatus(hRequest) != 0) { r.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             c = "pa";
             pc = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(c);

@@ -95,9 +95,14 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
 
-            // A failed vatget ends the method with Status unchanged and no report printed.
+            // A failed vatget ends the method with the device status and no report printed.
             if (POS_GetRequestStatus(hRequest) != 0)
+            {
+                o.Status = PobierzStatus();
+                POS_DestroyRequest(hRequest);
+                PosnetStop();
                 return;
+            }
 
             cmd = "va";
             cmdPtr = Marshal.StringToHGlobalAnsi(cmd);
@@ -241,9 +246,14 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
 
-            // A failed stot ends the method with Status unchanged and no report printed.
+            // A failed stot ends the method with the device status and no report printed.
             if (POS_GetRequestStatus(hRequest) != 0)
+            {
+                o.Status = PobierzStatus();
+                POS_DestroyRequest(hRequest);
+                PosnetStop();
                 return;
+            }
 
             cmd = "pa";
             cmdPtr = Marshal.StringToHGlobalAnsi(cmd);
@@ -506,9 +516,14 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
 
-            // A failed vatget ends the method with z.Status unchanged.
+            // A failed vatget ends the method with the device status in z.Status.
             if (POS_GetRequestStatus(hRequest) != 0)
+            {
+                z.Status = PobierzStatus();
+                POS_DestroyRequest(hRequest);
+                PosnetStop();
                 return;
+            }
 
             cmd = "va";
             cmdPtr = Marshal.StringToHGlobalAnsi(cmd);
@@ -644,9 +659,14 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
 
-            // A failed stot ends the method with z.Status unchanged.
+            // A failed stot ends the method with the device status in z.Status.
             if (POS_GetRequestStatus(hRequest) != 0)
+            {
+                z.Status = PobierzStatus();
+                POS_DestroyRequest(hRequest);
+                PosnetStop();
                 return;
+            }
 
             cmd = "pa";
             cmdPtr = Marshal.StringToHGlobalAnsi(cmd);

@@ -47,8 +47,8 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
             // A failed factory number query is not fatal; the field is left empty. The serial
-            // number, sid, vatget and stot queries, on the other hand, return early and leave i
-            // without values.
+            // number, sid, vatget and stot queries, on the other hand, return early with the
+            // device status and leave i without values.
             if (POS_GetRequestStatus(hRequest) == 0)
             {
                 a = "fc"; a1 = Marshal.StringToHGlobalAnsi(a);
@@ -65,9 +65,8 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, a1);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            // An early return here skips PosnetStop, so the connection opened by PosnetStart stays
-            // open.
-            if (POS_GetRequestStatus(hRequest) != 0) return;
+            // A failed query ends the method with the device status, as do sid, vatget and stot.
+            if (POS_GetRequestStatus(hRequest) != 0) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
             a = "nu"; a1 = Marshal.StringToHGlobalAnsi(a);
             POS_GetResponseValue(hRequest, a1, nrSeryjny1, 20);
             nrSeryjny = Marshal.PtrToStringAnsi(nrSeryjny1);
@@ -82,7 +81,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, a1);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0) return;
+            if (POS_GetRequestStatus(hRequest) != 0) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
             a = "nm"; a1 = Marshal.StringToHGlobalAnsi(a);
             POS_GetResponseValue(hRequest, a1, typ1, 30);
             typ = Marshal.PtrToStringAnsi(typ1);
@@ -139,7 +138,7 @@ namespace Drukarki
             POS_WaitForRequestCompleted(hRequest, 5000);
             // The seven rates A to G come from one vatget response, read field by field before the
             // request is destroyed.
-            if (POS_GetRequestStatus(hRequest) != 0) return;
+            if (POS_GetRequestStatus(hRequest) != 0) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
             a = "va"; a1 = Marshal.StringToHGlobalAnsi(a);
             POS_GetResponseValue(hRequest, a1, stawkaA1, 10);
             stawkaA = Marshal.PtrToStringAnsi(stawkaA1);
@@ -203,7 +202,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, a1);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0) return;
+            if (POS_GetRequestStatus(hRequest) != 0) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
             a = "pa"; a1 = Marshal.StringToHGlobalAnsi(a);
             POS_GetResponseValue(hRequest, a1, totalParagA1, 20);
             totalParagA = Marshal.PtrToStringAnsi(totalParagA1);
@@ -385,11 +384,11 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, a1);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            // This early return leaves the connection open, just as in WypelnijInfo.
-            if (POS_GetRequestStatus(hRequest) != 0) return "";
+            if (POS_GetRequestStatus(hRequest) != 0) { POS_DestroyRequest(hRequest); PosnetStop(); return ""; }
             a = "nu"; a1 = Marshal.StringToHGlobalAnsi(a);
             POS_GetResponseValue(hRequest, a1, r1, 20);
             r = Marshal.PtrToStringAnsi(r1);
+            POS_DestroyRequest(hRequest);
             PosnetStop();
             return r.Replace(" ", "");
         }
@@ -596,8 +595,7 @@ namespace Drukarki
                     {
                         if (status.Trim() == "1")
                             throw new Exception("Proszę wyjść z menu na drukarce!");
-                        if (status.Trim() == "3")
-                            throw new Exception("Proszę potwierdzić komunikat na drukarce!");
+                        throw new Exception("Proszę potwierdzić komunikat na drukarce!");
                     }
                 }
             }

@@ -242,7 +242,7 @@ namespace Drukarki
 
 			// A zero local handle means the device did not open; callers then return without
 			// setting any status on the receipt.
-			if(hLocalDevice == 0) return false;
+			if(hLocalDevice == 0) { POS_DestroyDeviceHandle(hDevice); return false; }
 			return true;
 		}
 
@@ -338,6 +338,7 @@ namespace Drukarki
         /// </remarks>
         private int PosnetPostRequestWithStatus()
 		{
+			OstatniStatus = "";
 			POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
 
 			try
@@ -365,8 +366,8 @@ namespace Drukarki
         /// <returns>OstatniStatus</returns>
 		public override string PobierzStatus()
 		{
-			// Once OstatniStatus holds text it is returned on every later call, so an exception
-			// from one wait masks the device status of all later requests on this instance.
+			// OstatniStatus holds the exception text of the last wait, until the next request is
+			// posted.
 			if(OstatniStatus != "") return OstatniStatus;
 			
 			string Tmp = "PL";

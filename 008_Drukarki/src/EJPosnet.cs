@@ -632,7 +632,7 @@ namespace Drukarki
                             pos += (uint)dlg_out;
                         }
                     }
-                    while (EXIT2);
+                    while (EXIT2 && ret == "0 OK");
 
                     // Mamy już listę katalogów raportu - sprawdź czy czegoś nie pobrać?
 
@@ -693,7 +693,7 @@ namespace Drukarki
                                     pos += (uint)dlg_out;
                                 }
                             }
-                            while (EXIT2);
+                            while (EXIT2 && ret == "0 OK");
                         }
 
                         // Sprawdź pliki - pobierz to co jest do pobrania

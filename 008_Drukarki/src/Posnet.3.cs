@@ -173,6 +173,7 @@ namespace Drukarki
 		{
 			IntPtr CMD = Marshal.StringToHGlobalAnsi(Tmp);
 			hRequest = POS_CreateRequest(hLocalDevice, CMD);
+			Marshal.FreeHGlobal(CMD);
 		}
 
 		/// <summary>
@@ -186,10 +187,13 @@ namespace Drukarki
 
 			if (Tmp2 == "")
 			{
+				Marshal.FreeHGlobal(Tmp2ptr);
 				Tmp2ptr = Marshal.StringToHGlobalAnsi(" ");
 			}
 
 			POS_PushRequestParam(hRequest, Tmpptr, Tmp2ptr);
+			Marshal.FreeHGlobal(Tmpptr);
+			Marshal.FreeHGlobal(Tmp2ptr);
 		}
 
 		/// <summary>

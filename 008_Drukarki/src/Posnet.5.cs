@@ -848,9 +848,8 @@ namespace Drukarki
         requestName = Marshal.StringToHGlobalAnsi("wa");
         requestName2 = (Convert.ToDecimal(p.Platnosci[i].Wartosc) * 100).ToString("0");
         requestName2_ptr = Marshal.StringToHGlobalAnsi(requestName2);
-        // Convert.ToInt32 rounds half to even, while ToString("0") rounds half away from zero. A
-        // value such as 0.125 therefore sends "wa" of "13" but adds 12 to TotalSprzed.
-        TotalSprzed += Convert.ToInt32(Convert.ToDecimal(p.Platnosci[i].Wartosc) * 100);
+        // The total adds the same text that is sent as "wa", e.g. 0.125 sends and adds 13.
+        TotalSprzed += Convert.ToInt32(requestName2);
         POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
         POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
         try

@@ -146,9 +146,12 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, lNazwa);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            // A failed rate read returns without PosnetStop and without setting r.Status.
+            // A failed rate read ends the method with the device status.
             if (POS_GetRequestStatus(hRequest) != 0)
             {
+                r.Status = PobierzStatus();
+                POS_DestroyRequest(hRequest);
+                PosnetStop();
                 return;
             }
             lwart = Marshal.StringToHGlobalAnsi("va");
@@ -297,9 +300,12 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, lNazwa);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            // A failed totals read also returns without PosnetStop and without a status.
+            // A failed totals read also ends the method with the device status.
             if (POS_GetRequestStatus(hRequest) != 0)
             {
+                r.Status = PobierzStatus();
+                POS_DestroyRequest(hRequest);
+                PosnetStop();
                 return;
             }
 

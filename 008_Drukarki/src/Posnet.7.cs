@@ -51,9 +51,8 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, xmlTag);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            // A failed rate read returns without setting o.Status and without calling PosnetStop,
-            // so the device opened by PosnetStart is not closed on this path.
-            if (POS_GetRequestStatus(hRequest) != 0u) return;
+            // A failed rate read ends the method with the device status in o.Status.
+            if (POS_GetRequestStatus(hRequest) != 0u) { o.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             xmlTag = Marshal.StringToHGlobalAnsi("va");
             POS_GetResponseValue(hRequest, xmlTag, stawka1Ptr, 10);
@@ -135,9 +134,8 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, xmlTag);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            // A failed totals read leaves the same way as a failed rate read: Status is untouched
-            // and PosnetStop is not called.
-            if (POS_GetRequestStatus(hRequest) != 0u) return;
+            // A failed totals read leaves the same way as a failed rate read.
+            if (POS_GetRequestStatus(hRequest) != 0u) { o.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
             xmlTag = Marshal.StringToHGlobalAnsi("pa");
             POS_GetResponseValue(hRequest, xmlTag, totalstawkaaPtr, 20);
             totalstawkaa = Marshal.PtrToStringAnsi(totalstawkaaPtr);
@@ -322,9 +320,8 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, xmlTag);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            // As in the periodic report, a failed read here returns without setting z.Status or
-            // calling PosnetStop.
-            if (POS_GetRequestStatus(hRequest) != 0u) return;
+            // As in the periodic report, a failed read here ends with the device status.
+            if (POS_GetRequestStatus(hRequest) != 0u) { z.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             xmlTag = Marshal.StringToHGlobalAnsi("va");
             POS_GetResponseValue(hRequest, xmlTag, stawka1Ptr, 10);
@@ -402,7 +399,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, xmlTag);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0u) return;
+            if (POS_GetRequestStatus(hRequest) != 0u) { z.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
             xmlTag = Marshal.StringToHGlobalAnsi("pa");
             POS_GetResponseValue(hRequest, xmlTag, totalstawkaaPtr, 20);
             totalstawkaa = Marshal.PtrToStringAnsi(totalstawkaaPtr);

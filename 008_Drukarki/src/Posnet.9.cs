@@ -387,7 +387,7 @@ namespace Drukarki
         /// <summary>
         /// Collects serial, model, version, fiscalisation data, VAT rates A–G and receipt totals
         /// into i.KluczeIWartosci. Results are stored only at the end, so a failed request returns
-        /// with nothing filled and no Status set.
+        /// with nothing filled and the device status.
         /// </summary>
         public override void WypelnijInfo(Info i)
         {
@@ -404,7 +404,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
             if (POS_GetRequestStatus(hRequest) != 0)
-                return;
+            { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             namep = Marshal.StringToHGlobalAnsi("nu");
             POS_GetResponseValue(hRequest, namep, SerialNv, 20);
@@ -424,7 +424,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
             if (POS_GetRequestStatus(hRequest) != 0)
-                return;
+            { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             namep = Marshal.StringToHGlobalAnsi("nm");
             POS_GetResponseValue(hRequest, namep, TypDrukarkiV, 30);
@@ -497,7 +497,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
             if (POS_GetRequestStatus(hRequest) != 0)
-                return;
+            { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             namep = Marshal.StringToHGlobalAnsi("va");
             POS_GetResponseValue(hRequest, namep, StawkaAV, 10);
@@ -596,7 +596,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
             if (POS_GetRequestStatus(hRequest) != 0)
-                return;
+            { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             namep = Marshal.StringToHGlobalAnsi("pa");
             POS_GetResponseValue(hRequest, namep, totalParagAV, 20);
@@ -756,7 +756,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
             if (POS_GetRequestStatus(hRequest) != 0)
-                return "";
+            { POS_DestroyRequest(hRequest); PosnetStop(); return ""; }
 
             namep = Marshal.StringToHGlobalAnsi("nu");
             POS_GetResponseValue(hRequest, namep, SerialNv, 20);
@@ -878,9 +878,7 @@ namespace Drukarki
                     else
                     {
                         if (Stan.Trim() == "1") throw new System.Exception("Proszę wyjść z menu na drukarce!");
-                        // In quick-error mode states other than 1 and 3 do not throw, so the loop
-                        // keeps polling without delay until the state becomes "0".
-                        if (Stan.Trim() == "3") throw new System.Exception("Proszę potwierdzić komunikat na drukarce!");
+                        throw new System.Exception("Proszę potwierdzić komunikat na drukarce!");
                     }
                 }
             }

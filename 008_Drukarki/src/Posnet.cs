@@ -192,6 +192,7 @@ namespace Drukarki
 						networkStream.ReadTimeout = 3000;
 					}else {
                         lastError = "Timeout";
+                        remote.Close();
                         return 0;
 					}
 					
@@ -225,6 +226,7 @@ namespace Drukarki
 					serialPort.DataBits = 8;
 					serialPort.StopBits = StopBits.One;
 					serialPort.Handshake = Handshake.XOnXOff;
+					serialPort.ReadTimeout = 3000;
 					serialPort.Open();
 				}
 				catch (Exception ex)

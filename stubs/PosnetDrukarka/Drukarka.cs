@@ -56,6 +56,7 @@ namespace PosnetDrukarka
         public List<byte> Aktualny = new List<byte>();     // EJ1: journal since the last daily report
         public List<string[]> PlikiDnia = new List<string[]>();  // EJ0: { month folder, file name }
         public Dictionary<string, byte[]> Pliki = new Dictionary<string, byte[]>();
+        public Dictionary<string, int> Awarie = new Dictionary<string, int>();  // command -> error code it answers (error-path tests)
         int NrWydruku, Klucz = 1;
         Queue<string> kawalki = new Queue<string>();
 
@@ -141,7 +142,7 @@ namespace PosnetDrukarka
                 lock (lok)
                 {
                     Polecenia.Add(polecenie + string.Concat(pola.Select(p => " " + p.Key + "=" + p.Value)));
-                    try { blad = Wykonaj(polecenie, pola, wynik); }
+                    try { if (!Awarie.TryGetValue(polecenie, out blad)) blad = Wykonaj(polecenie, pola, wynik); }
                     catch (FormatException) { blad = 3; }
                 }
             }

@@ -41,7 +41,7 @@ namespace ElroLor.Tests
             return CP1250.GetString(File.ReadAllBytes(Path.Combine(kat, "com7.bin")).Skip((int)od).ToArray());
         }
 
-        const string Paragon = @"{""paragon"": {""numer_dokumentu_pos"": ""17"", ""pozycje"": [
+        const string Paragon = @"{""paragon"": {""numer_dokumentu_pos"": ""17"", ""numer_dokumentu"": ""FV/17"", ""pozycje"": [
             {""nazwa"": ""Pivo"", ""ilosc"": 2, ""cena"": 45, ""stawka"": 21, ""wartosc"": 90},
             {""nazwa"": ""Knedlík"", ""ilosc"": 1, ""cena"": 60, ""stawka"": 15, ""wartosc"": 60},
             {""nazwa"": ""Noviny"", ""ilosc"": 1, ""cena"": 30, ""stawka"": 10, ""wartosc"": 30}],
@@ -55,11 +55,12 @@ namespace ElroLor.Tests
             File.WriteAllText(Path.Combine(kat, "order.json"), @"{""paragon"": {""pozycje"": [{""nazwa"": ""Kawa"", ""ilosc"": 1, ""cena"": 8, ""stawka"": 23, ""wartosc"": 8}],
                 ""platnosci"": [{""forma"": ""cs"", ""wartosc"": 8}], ""suma"": 8}}");
             Assert.Contains("\"numer_paragonu\": \"1\"", Srodowisko.Uruchom(true, kat, "-drukarka", drukarka, "-port", port, "-plik_wej", "order.json"));
+            Assert.Contains("\"numer_paragonu\": \"2\"", Srodowisko.Uruchom(false, kat, "-drukarka", drukarka, "-port", port, "-plik_wej", "order.json"));
             File.WriteAllText(Path.Combine(kat, "order.json"), @"{""karta"": {""wynik"": ""0"", ""kwota"": ""8.00"", ""waluta"": ""PLN""}}");
             Srodowisko.Uruchom(true, kat, "-drukarka", drukarka, "-port", port, "-plik_wej", "order.json");
             File.WriteAllText(Path.Combine(kat, "order.json"), @"{""raport_dobowy"": {}}");
-            Assert.Contains("\"licznikParag\": \"1\"", Srodowisko.Uruchom(true, kat, "-drukarka", drukarka, "-port", port, "-plik_wej", "order.json"));
-            Assert.Equal(new[] { 1, 0, 3 }, d.Dziennik.Select(x => x.Typ));
+            Assert.Contains("\"licznikParag\": \"2\"", Srodowisko.Uruchom(true, kat, "-drukarka", drukarka, "-port", port, "-plik_wej", "order.json"));
+            Assert.Equal(new[] { 1, 1, 0, 3 }, d.Dziennik.Select(x => x.Typ));
             d.Stop();
         }
 
@@ -81,6 +82,7 @@ namespace ElroLor.Tests
             Assert.Matches(@"BKP\s+([0-9A-F]{8}-){4}[0-9A-F]{8}", wydruk);
             Assert.Matches(@"PKP\s+[A-Za-z0-9+/]{300,}={0,2}", wydruk);
             Assert.Contains("Karta                                      80,00", wydruk);
+            Assert.Contains("\x1dkI\x07{AFV/17", wydruk);
             string wpis = Encoding.UTF8.GetString(File.ReadAllBytes(log).Skip((int)od).ToArray());
             Assert.Contains("celk_trzba=\"180.00\"", wpis);
             Assert.Contains("zakl_dan1=\"74.38\"", wpis);
@@ -103,9 +105,10 @@ namespace ElroLor.Tests
         [Fact]
         public void EscposNaPorcieSzeregowymINaKolejce()
         {
-            string paragon = Zlecenie("ESCPOS", "7", @"{""paragon"": {""pozycje"": [{""nazwa"": ""Kawa"", ""ilosc"": 1, ""cena"": 8, ""stawka"": 23, ""wartosc"": 8}],
+            string paragon = Zlecenie("ESCPOS", "7", @"{""paragon"": {""numer_dokumentu"": ""FV/17"", ""pozycje"": [{""nazwa"": ""Kawa"", ""ilosc"": 1, ""cena"": 8, ""stawka"": 23, ""wartosc"": 8}],
                 ""platnosci"": [{""forma"": ""cs"", ""wartosc"": 8}], ""suma"": 8}}");
             Assert.Contains("Kawa", paragon);
+            Assert.Contains("\x1dkI\x07{AFV/17", paragon);
             Assert.EndsWith("\x1bm", paragon.TrimEnd('\0'));
             Assert.Contains("40.50", Zlecenie("ESCPOS", "7", @"{""wyplata"": {""kwota"": ""40.50""}}"));
             Assert.NotEmpty(Zlecenie("ESCPOS", "7", @"{""szuflada"": {}}"));

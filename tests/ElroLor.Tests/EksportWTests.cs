@@ -34,7 +34,7 @@ namespace ElroLor.Tests
             <item name=""Bagaż"" type=""extra"" quantity=""1"" price=""19.99"" vat=""23"" carrier=""FlixBus""/></order></printjob>"; }
 
         [Fact]
-        public void FlixbusDrukujeIWysylaNaFtpICentrali()
+        public async Task FlixbusDrukujeIWysylaNaFtpICentrali()
         {
             Serwis centrala = new Serwis(ImportFtp); centrala.Start(0);
             Environment.SetEnvironmentVariable("ELROLOR_WEBSERVICE_URL", "http://127.0.0.1:" + centrala.Port);
@@ -49,6 +49,13 @@ namespace ElroLor.Tests
             Assert.Equal(new[] { "KLIENT1/" + wyslany }, centrala.Przyjete);
             Assert.DoesNotContain(Pliki(W("kopia")), f => f.StartsWith(id));
             Assert.True(File.Exists(Path.Combine(kat, "ElroLor.inx")));
+
+            string id2 = "FB" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var blad = Srodowisko.Okno("wydruku", null, "Return");
+            var numer = Srodowisko.Okno("wydrukowany", "77", "Return");
+            Format("FLIXBUS", id2 + ".xml", Zamowienie(id2).Replace(@"value=""59.98""", @"value=""50.00"""));
+            Assert.True(await blad && await numer);
+            Assert.Contains(Pliki(ImportFtp), f => f.StartsWith(id2 + "-77-MAG1-"));
             centrala.Stop();
         }
 
@@ -92,6 +99,12 @@ namespace ElroLor.Tests
                 ""items"": [{""name"": ""Kraków - Wrocław"", ""type"": ""ticket"", ""quantity"": ""1"", ""price"": ""39.99"", ""vat"": ""8""}]}");
             Assert.True(await pytanie && await ponownie);
             Assert.Contains(n + "_fisc_4.json", Pliki(W("niewydrukowane")));
+            pytanie = Srodowisko.Okno("rezerwowa", null, "Tab", "space");
+            ponownie = Srodowisko.Okno("nie zosta", null, "Tab", "space");
+            Format("FLIXBUS_ANDROID", n + "_fisc_4.json", @"{""id"": ""C" + n + @""", ""value"": ""30.00"",
+                ""items"": [{""name"": ""Kraków - Wrocław"", ""type"": ""ticket"", ""quantity"": ""1"", ""price"": ""39.99"", ""vat"": ""8""}]}");
+            Assert.True(await pytanie && await ponownie);
+            Assert.False(File.Exists(Path.Combine(kat, n + "_fisc_4.json")));
             Assert.Contains("Could not resolve host", File.ReadAllText(Path.Combine(kat, "ElroLor.log")));
         }
 

@@ -51,6 +51,8 @@ namespace ElroLor.Tests
 
             Assert.Contains("Błąd kwoty total", Format("DODO", "suma.json", Dodo.Replace(@"""TotalPrice"": 47.00", @"""TotalPrice"": 40.00")));
             Assert.Equal((0x00430000 + 2008) & 0xFF, Srodowisko.KodWyjscia);
+
+            Assert.Equal("2", Format("DODO", "bez_rabatu.json", Dodo.Replace(@", ""Discount"": 0},", "},")).Trim('\uFEFF', ' '));
         }
 
         [Fact]
@@ -96,12 +98,13 @@ namespace ElroLor.Tests
             File.WriteAllText(licznik, "41");
             string[] wydrukowane = Pliki("wydrukowane");
             var nip = Srodowisko.Okno("NIP klienta", "5260250274", "Return");
-            string wyj = Format("SACS", "zam.sacs", "100;Kawa;1;8.50;0\n200;Ciastko;2;4.25;1\n");
+            string wyj = Format("SACS", "zam.sacs", "100;Kawa;1;8.50;0\n200;Ciastko;2;4.25;1\n300;Sok;1.5;3.33;0\n400;Woda;1.5;3.33;0\n");
             Assert.True(await nip, wyj);
             var linie = d.Dziennik.Single().Linie;
             Assert.Contains("NIP nabywcy: 5260250274", linie);
             Assert.Contains("[kod PF/0000000042]", linie);
             Assert.Contains("Karta 8,50", linie);
+            Assert.Contains("SUMA PLN 27,00", linie);
             Assert.DoesNotContain(linie, l => l.Contains("Nr seryjny"));
             Assert.Equal("42", File.ReadAllText(licznik));
             Assert.Contains("opendrwr", d.Polecenia);

@@ -93,6 +93,15 @@ namespace ElroLor.Tests
         }
 
         [Theory, InlineData(false), InlineData(true)]
+        public void MilczacaDrukarkaNaPorcieSzeregowym(bool w)
+        {
+            socat = Process.Start(new ProcessStartInfo("socat") { UseShellExecute = false, ArgumentList = { "pty,raw,echo=0,link=" + kat + "/COM6", "SYSTEM:sleep 200" } });
+            for (int i = 0; i < 50 && !File.Exists(Path.Combine(kat, "COM6")); i++) Thread.Sleep(100);
+            File.WriteAllText(Path.Combine(kat, "order.json"), @"{""info"": {}}");
+            Assert.DoesNotContain("\"kodBledu\": 0", Srodowisko.Uruchom(w, kat, "-drukarka", "POSNET", "-port", "6", "-plik_wej", "order.json"));
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
         public void SzukaniePortuDrukarki(bool w)
         {
             Port("/dev/ttyUSB9");

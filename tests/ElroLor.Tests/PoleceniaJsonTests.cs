@@ -218,6 +218,22 @@ namespace ElroLor.Tests
             Assert.Equal(-3, (int)o["kodBledu"]);
             Assert.Equal("Nieznane polecenie: kawa", (string)o["komunikatBledu"]);
             Assert.Empty(d.Polecenia);
+            o = JObject.Parse(Srodowisko.Uruchom(w, kat, "-drukarka", "POSNET", "-port", "127.0.0.1:" + d.Port, "-plik_wej", "brak.json").Trim('\uFEFF', ' ', '\r', '\n'));
+            Assert.Equal(-2, (int)o["kodBledu"]);
+            Assert.Contains("brak.json", (string)o["komunikatBledu"]);
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void NieudanyOdczytStawekISumDajeBladDrukarki(bool w)
+        {
+            d.Awarie["vatget"] = 30;
+            Assert.Equal(Kod(w, 30), (int)Zlecenie(w, @"{""raport_dobowy"": {}}")["kodBledu"]);
+            Assert.Equal(Kod(w, 30), (int)Zlecenie(w, @"{""raport_zmianowy"": {""nazwa"": ""Zmiana 1""}}")["kodBledu"]);
+            Assert.Equal(Kod(w, 30), (int)Zlecenie(w, @"{""info"": {}}")["kodBledu"]);
+            d.Awarie.Clear(); d.Awarie["stot"] = 30;
+            Assert.Equal(Kod(w, 30), (int)Zlecenie(w, @"{""raport_zmianowy"": {""nazwa"": ""Zmiana 1""}}")["kodBledu"]);
+            Assert.Equal(Kod(w, 30), (int)Zlecenie(w, @"{""info"": {}}")["kodBledu"]);
+            Assert.Equal(0, d.NrRaportu);
         }
 
         [Theory, InlineData(false), InlineData(true)]
@@ -241,6 +257,8 @@ namespace ElroLor.Tests
             JObject o = Zlecenie(w, Paragon);
             Assert.Equal(-4, (int)o["kodBledu"]);
             Assert.Contains("Podniesiona dźwignia!", (string)o["komunikatBledu"]);
+            d.Pr = "0"; d.Ds = "2";
+            Assert.Contains("Proszę potwierdzić komunikat", (string)Zlecenie(w, Paragon)["komunikatBledu"]);
             d.Stop();
             o = Zlecenie(w, @"{""test"": {}}");
             Assert.Equal(-1, (int)o["kodBledu"]);
