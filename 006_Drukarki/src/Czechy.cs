@@ -36,7 +36,8 @@ namespace Drukarki
         public bool OtworzPort()
         {
             // A new SerialPort is built on every call, so the IsOpen check below is always false
-            // for this object; a port left open by an earlier call is not closed here.
+            // for this object; a port left open by an earlier failed call is closed first.
+            if (MyPort != null) MyPort.Close();
             MyPort = new System.IO.Ports.SerialPort("COM" + Port);
             MyPort.ReadTimeout = 2000;
             MyPort.WriteTimeout = 500;

@@ -49,6 +49,7 @@ namespace Drukarki
       // null.
       if (czyUSB == true) return true;
 
+      if (MyPort != null) MyPort.Close(); // a port left open by an earlier failed call
       MyPort = new SerialPort("COM" + Port);
       MyPort.ReadTimeout = 2000;
       MyPort.WriteTimeout = 500;

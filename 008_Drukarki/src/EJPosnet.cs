@@ -113,8 +113,9 @@ namespace Drukarki
         }
         /// <summary>
         /// Returns "0 OK" or an error text from the printer layer. After the download it always
-        /// sends CC_Bye and stops the session. The result returned is then the CC_Bye result,
-        /// unless HTML/INI conversion failed, in which case it is "-3 " plus the exception message.
+        /// sends CC_Bye and stops the session. The result returned is then a failed transfer's
+        /// or else the CC_Bye result, unless HTML/INI conversion failed, in which case it is "-3 "
+        /// plus the exception message.
         /// NazwaPlikuHtml and NazwaPlikuIni are set even when the conversion failed. When PlikWyj
         /// is not empty, progress text is written to it and it ends with "KONIEC".
         /// </summary>
@@ -281,7 +282,8 @@ namespace Drukarki
             // EJ stop
 
             Ramka((Byte)FSP_Command.CC_Bye, "", 0);
-            ret = d.EJ_Przekaz(dlg_in, bufor_in, ref dlg_out, ref bufor_out);
+            string retBye = d.EJ_Przekaz(dlg_in, bufor_in, ref dlg_out, ref bufor_out);
+            if (ret == "0 OK") ret = retBye;
             d.EJ_Stop();
 
             if (PlikWyj != "")
@@ -965,7 +967,8 @@ namespace Drukarki
             // EJ stop
 
             Ramka((Byte)FSP_Command.CC_Bye, "", 0);
-            ret = d.EJ_Przekaz(dlg_in, bufor_in, ref dlg_out, ref bufor_out);
+            string retBye = d.EJ_Przekaz(dlg_in, bufor_in, ref dlg_out, ref bufor_out);
+            if (ret == "0 OK") ret = retBye;
             d.EJ_Stop();
             if (PlikWyj != "")
                 File.WriteAllText(PlikWyj, "KONIEC");

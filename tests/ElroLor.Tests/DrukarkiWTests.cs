@@ -82,7 +82,7 @@ namespace ElroLor.Tests
             Assert.Matches(@"BKP\s+([0-9A-F]{8}-){4}[0-9A-F]{8}", wydruk);
             Assert.Matches(@"PKP\s+[A-Za-z0-9+/]{300,}={0,2}", wydruk);
             Assert.Contains("Karta                                      80,00", wydruk);
-            Assert.Contains("\x1dkI\x07{AFV/17", wydruk);
+            Assert.Contains("\x1dkI\x07{AFV/17", wydruk, StringComparison.Ordinal);
             string wpis = Encoding.UTF8.GetString(File.ReadAllBytes(log).Skip((int)od).ToArray());
             Assert.Contains("celk_trzba=\"180.00\"", wpis);
             Assert.Contains("zakl_dan1=\"74.38\"", wpis);
@@ -108,7 +108,7 @@ namespace ElroLor.Tests
             string paragon = Zlecenie("ESCPOS", "7", @"{""paragon"": {""numer_dokumentu"": ""FV/17"", ""pozycje"": [{""nazwa"": ""Kawa"", ""ilosc"": 1, ""cena"": 8, ""stawka"": 23, ""wartosc"": 8}],
                 ""platnosci"": [{""forma"": ""cs"", ""wartosc"": 8}], ""suma"": 8}}");
             Assert.Contains("Kawa", paragon);
-            Assert.Contains("\x1dkI\x07{AFV/17", paragon);
+            Assert.Contains("\x1dkI\x07{AFV/17", paragon, StringComparison.Ordinal);
             Assert.EndsWith("\x1bm", paragon.TrimEnd('\0'));
             Assert.Contains("40.50", Zlecenie("ESCPOS", "7", @"{""wyplata"": {""kwota"": ""40.50""}}"));
             Assert.NotEmpty(Zlecenie("ESCPOS", "7", @"{""szuflada"": {}}"));
