@@ -349,7 +349,7 @@ namespace Drukarki
 			catch(System.Exception e)
 			{
 				// The "-4" prefix keeps the same "code text" shape as the other status strings,
-				// and PobierzStatus returns this text in place of the device error once it is set.
+				// and PobierzStatus returns this text in place of the device error until the next post.
 				OstatniStatus = "-4 " + e.Message;
 				return -4;
 			}
