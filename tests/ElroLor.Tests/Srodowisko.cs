@@ -13,8 +13,8 @@ namespace ElroLor.Tests
     {
         public static readonly string Repo = Korzen();
         static readonly string Konf = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
-        public static readonly string ProgramL = Path.Combine(Repo, "003_ElroLor", "bin", Konf, "net10.0", "ElroLor.dll");
-        public static readonly string ProgramW = Path.Combine(Repo, "002_ElroLor", "bin", Konf, "net48", "ElroLor.exe");
+        public static readonly string ProgramL = Path.Combine(Repo, "L", "bin", Konf, "net10.0", "ElroLor.dll");
+        public static readonly string ProgramW = Path.Combine(Repo, "W", "bin", Konf, "net48", "ElroLor.exe");
 
         static string Korzen()
         {
