@@ -29,11 +29,11 @@ namespace ElroLor
                 // Inicjalizacja zmiennych
             Drukarki.DrukarkaFiskalna Drukarka = null;
             Drukarki.EJ EJ = null;
-            string AktTransakcja = "";
-            string AktOkresowy = "";
-            string AktScalony = "";
-            List<string> ListaAktTransakcja = new List<string>();
-            List<string> ListaAktScalony = new List<string>();
+            string EJ_INI = "";
+            string EJ_HTML = "";
+            string EJ_Serial = "";
+            List<string> EJ_HTML_L = new List<string>();
+            List<string> EJ_INI_L = new List<string>();
 
             Parametry Param = new Parametry(args);
 
@@ -85,10 +85,10 @@ namespace ElroLor
                         int Licznik = Process.GetProcessesByName( "ElroLor" ).Length - 1;
                         if( Licznik > 0 )
                         {
-                            string Cmm = "Jest już uruchomiony proces drukowania!\r\n\r\nCzy przerwać proces?";
-                            if( Licznik > 1 ) Cmm = "Są już uruchomione procesy drukowania! (ilość=" + Licznik.ToString() + ")\r\n\r\nCzy przerwać procesy?";
+                            string Pytanie = "Jest już uruchomiony proces drukowania!\r\n\r\nCzy przerwać proces?";
+                            if( Licznik > 1 ) Pytanie = "Są już uruchomione procesy drukowania! (ilość=" + Licznik.ToString() + ")\r\n\r\nCzy przerwać procesy?";
 
-                            if( MessageBox.Show( Cmm, "Brak dostępu do drukarki!", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1 ) == DialogResult.Yes )
+                            if( MessageBox.Show( Pytanie, "Brak dostępu do drukarki!", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1 ) == DialogResult.Yes )
                             {
                                 // The current process is skipped by Id, so it survives and goes on
                                 // to wait for the mutex the killed processes held.
@@ -288,9 +288,9 @@ namespace ElroLor
                             // The EJ copy is pulled after the status has been saved to the input
                             // file. Its status is logged even when PlikLog is empty, because
                             // ZapiszLog swallows errors.
-                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref AktScalony, ref AktOkresowy, ref AktTransakcja, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusIParagonNaKonsole(W_Paragon.Status, W_Paragon.NrParagonu, EJ_Status, AktScalony, AktOkresowy, AktTransakcja);
+                            JSONZapiszStatusIParagonNaKonsole(W_Paragon.Status, W_Paragon.NrParagonu, EJ_Status, EJ_Serial, EJ_HTML, EJ_INI);
                         }
                         else
                         {
@@ -325,9 +325,9 @@ namespace ElroLor
 
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref AktScalony, ref AktOkresowy, ref AktTransakcja, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusNaKonsole(W_Wplata.Status, EJ_Status, AktScalony, AktOkresowy, AktTransakcja);
+                            JSONZapiszStatusNaKonsole(W_Wplata.Status, EJ_Status, EJ_Serial, EJ_HTML, EJ_INI);
                         }
                         else
                         {
@@ -362,9 +362,9 @@ namespace ElroLor
 
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref AktScalony, ref AktOkresowy, ref AktTransakcja, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusNaKonsole(W_Wyplata.Status, EJ_Status, AktScalony, AktOkresowy, AktTransakcja);
+                            JSONZapiszStatusNaKonsole(W_Wyplata.Status, EJ_Status, EJ_Serial, EJ_HTML, EJ_INI);
                         }
                         else
                         {
@@ -391,9 +391,9 @@ namespace ElroLor
                             {
                                 Dni = 0;
                             }
-                            string EJ_Status = EJ.PobierzRap(Drukarka, Dni, ref AktScalony, ref ListaAktTransakcja, ref ListaAktScalony, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzRap(Drukarka, Dni, ref EJ_Serial, ref EJ_HTML_L, ref EJ_INI_L, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusIRezultatNaKonsoleLIST(W_Raport.Status, W_Raport.KluczeIWartosci, EJ_Status, AktScalony, ListaAktTransakcja, ListaAktScalony);
+                            JSONZapiszStatusIRezultatNaKonsoleLIST(W_Raport.Status, W_Raport.KluczeIWartosci, EJ_Status, EJ_Serial, EJ_HTML_L, EJ_INI_L);
                         }
                         else
                         {
@@ -438,9 +438,9 @@ namespace ElroLor
                             {
                                 Dni = 0;
                             }
-                            string EJ_Status = EJ.PobierzRap(Drukarka, Dni, ref AktScalony, ref ListaAktTransakcja, ref ListaAktScalony, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzRap(Drukarka, Dni, ref EJ_Serial, ref EJ_HTML_L, ref EJ_INI_L, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusIRezultatNaKonsoleLIST(W_Raport.Status, W_Raport.KluczeIWartosci, EJ_Status, AktScalony, ListaAktTransakcja, ListaAktScalony);
+                            JSONZapiszStatusIRezultatNaKonsoleLIST(W_Raport.Status, W_Raport.KluczeIWartosci, EJ_Status, EJ_Serial, EJ_HTML_L, EJ_INI_L);
                         }
                         else
                         {
@@ -476,9 +476,9 @@ namespace ElroLor
 
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref AktScalony, ref AktOkresowy, ref AktTransakcja, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusIRezultatNaKonsole(W_Raport.Status, W_Raport.KluczeIWartosci, EJ_Status, AktScalony, AktOkresowy, AktTransakcja);
+                            JSONZapiszStatusIRezultatNaKonsole(W_Raport.Status, W_Raport.KluczeIWartosci, EJ_Status, EJ_Serial, EJ_HTML, EJ_INI);
                         }
                         else
                         {
@@ -625,9 +625,9 @@ namespace ElroLor
 
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref AktScalony, ref AktOkresowy, ref AktTransakcja, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusNaKonsole(W_Karta.Status, EJ_Status, AktScalony, AktOkresowy, AktTransakcja);
+                            JSONZapiszStatusNaKonsole(W_Karta.Status, EJ_Status, EJ_Serial, EJ_HTML, EJ_INI);
                         }
                         else
                         {
@@ -662,9 +662,9 @@ namespace ElroLor
 
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref AktScalony, ref AktOkresowy, ref AktTransakcja, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusNaKonsole(W_Karty.Status, EJ_Status, AktScalony, AktOkresowy, AktTransakcja);
+                            JSONZapiszStatusNaKonsole(W_Karty.Status, EJ_Status, EJ_Serial, EJ_HTML, EJ_INI);
                         }
                         else
                         {
@@ -699,9 +699,9 @@ namespace ElroLor
 
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref AktScalony, ref AktOkresowy, ref AktTransakcja, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusNaKonsole(W_Inw.Status, EJ_Status, AktScalony, AktOkresowy, AktTransakcja);
+                            JSONZapiszStatusNaKonsole(W_Inw.Status, EJ_Status, EJ_Serial, EJ_HTML, EJ_INI);
                         }
                         else
                         {
@@ -740,9 +740,9 @@ namespace ElroLor
 
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref AktScalony, ref AktOkresowy, ref AktTransakcja, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusNaKonsole(W_Spf.Status, EJ_Status, AktScalony, AktOkresowy, AktTransakcja);
+                            JSONZapiszStatusNaKonsole(W_Spf.Status, EJ_Status, EJ_Serial, EJ_HTML, EJ_INI);
                         }
                         else
                         {
@@ -754,10 +754,10 @@ namespace ElroLor
                     }
                     if (Rozkaz == "ulgi")
                     {
-                        WydrukiFiskalne.Ulgi W_U = new WydrukiFiskalne.Ulgi();
+                        WydrukiFiskalne.Ulgi W_Ulgi = new WydrukiFiskalne.Ulgi();
                         try
                         {
-                            Zrodlo.WypelnijUlgi(W_U);
+                            Zrodlo.WypelnijUlgi(W_Ulgi);
                         }
                         catch (Exception e)
                         {
@@ -767,23 +767,23 @@ namespace ElroLor
                             JSONZapiszStatusNaKonsole("-2 " + e.Message);
                             return 0;
                         }
-                        Drukarka.WypelnijUlgi(W_U);
+                        Drukarka.WypelnijUlgi(W_Ulgi);
 
-                        Zrodlo.ZapiszStatus(W_U.Status);
+                        Zrodlo.ZapiszStatus(W_Ulgi.Status);
                         Zrodlo.ZapiszPlik(Param.PlikWej);
 
                         if (Param.PlikLog != "")
-                            ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " Status: " + W_U.Status + "\r\n");
+                            ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " Status: " + W_Ulgi.Status + "\r\n");
 
                         if (Param.EJ == "1" && EJ != null)
                         {
-                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref AktScalony, ref AktOkresowy, ref AktTransakcja, Param.PlikWyj);
+                            string EJ_Status = EJ.PobierzAkt(Drukarka, ref EJ_Serial, ref EJ_HTML, ref EJ_INI, Param.PlikWyj);
                             ZapiszLog(Param.PlikLog, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " EJ Status: " + EJ_Status);
-                            JSONZapiszStatusNaKonsole(W_U.Status, EJ_Status, AktScalony, AktOkresowy, AktTransakcja);
+                            JSONZapiszStatusNaKonsole(W_Ulgi.Status, EJ_Status, EJ_Serial, EJ_HTML, EJ_INI);
                         }
                         else
                         {
-                            JSONZapiszStatusNaKonsole(W_U.Status);
+                            JSONZapiszStatusNaKonsole(W_Ulgi.Status);
                         }
 
                         if (Drukarka.BledyDoPliku && Drukarka.PlikWyj != "")
@@ -1376,10 +1376,10 @@ namespace ElroLor
                 }
                 if( File.Exists( pathMailNew ) )
                 {
-                    string nm = File.ReadAllText( pathMailNew ).Trim();
-                    if( nm != adresMail && nm != "" )
+                    string NowyAdres = File.ReadAllText( pathMailNew ).Trim();
+                    if( NowyAdres != adresMail && NowyAdres != "" )
                     {
-                        adresMail = nm;
+                        adresMail = NowyAdres;
                         File.Delete( pathMail );
                         File.Move( pathMailNew, pathMail );
                     }
@@ -1438,7 +1438,6 @@ namespace ElroLor
                             // With no answer from the printer, Status stays "-1", nothing is
                             // printed and the failure path below is taken.
                             string Status = "-1 Brak połączenia";
-                            akt_serial = "";
                             // The serial is read again on each attempt. The first serial seen is
                             // stored per port, so status files can still be named after the
                             // printer when it stops answering.
@@ -2210,8 +2209,7 @@ namespace ElroLor
             if (stock == "")
                 return;
 
-            string [] pliki = null;
-            pliki = Directory.GetFiles( folderPath, "*.eh" );
+            string [] pliki = Directory.GetFiles( folderPath, "*.eh" );
             if( pliki.Length == 0 )
                 return ;
 
@@ -2318,8 +2316,7 @@ namespace ElroLor
             if (stock == "")
                 return;
 
-            string [] pliki = null;
-            pliki = Directory.GetFiles( folderPath, "*.xml" );
+            string [] pliki = Directory.GetFiles( folderPath, "*.xml" );
             if( pliki.Length == 0 )
                 return ;
 
@@ -2328,9 +2325,6 @@ namespace ElroLor
             {
                 string localPath = plik;
                     
-                string plik1 = Path.GetFileName( localPath );
-                string[] pp = plik1.Split( '-' );
-
                 if( !Lokalnie )
                 {
                     if (PlikLog != "")
@@ -2424,10 +2418,6 @@ namespace ElroLor
             }
         }
 
-        /// <summary>
-        /// Writes the "EJ" object with a trailing comma, so it must always be followed by other
-        /// members. An empty EJ_Status writes nothing.
-        /// </summary>
         /// <summary>Escapes a text for a JSON string (quotes, backslashes, line breaks).</summary>
         static string JSONTekst(string Tekst)
         {
@@ -2435,6 +2425,10 @@ namespace ElroLor
             return J.Substring(1, J.Length - 2);
         }
 
+        /// <summary>
+        /// Writes the "EJ" object with a trailing comma, so it must always be followed by other
+        /// members. An empty EJ_Status writes nothing.
+        /// </summary>
         public static void JSONZapiszEJNaKonsole(string Wciecie, string EJ_Status, string EJ_Serial, string EJ_HTML, string EJ_INI )
         {
                 // Zapisanie informacji o EJ w formacie JSON w odpowiedzi
