@@ -1161,26 +1161,24 @@ namespace ElroLor
                     ZapiszLog(PlikLog, "Szukam portu COM...");
                 }
             }
-            string pp = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
-            string bb = "file:";
-            string ww = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath);
-            string p = "";
+            string folderPath = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+            string Port = "";
             string serial = "";
-            // An explicit port wins over the saved file. When the file is missing, p stays "" and
-            // only the full scan runs.
+            // An explicit port wins over the saved file. When the file is missing, Port stays ""
+            // and only the full scan runs.
             if (PortZadany != "")
             {
-                p = PortZadany;
+                Port = PortZadany;
             }
             else
             {
                 try
                 {
-                    p = System.IO.File.ReadAllText(ww + System.IO.Path.DirectorySeparatorChar.ToString() + "ElroLor.port");
+                    Port = System.IO.File.ReadAllText(folderPath + System.IO.Path.DirectorySeparatorChar.ToString() + "ElroLor.port");
                 }
                 catch
                 {
-                    p = PortZadany;
+                    Port = PortZadany;
                 }
             }
             // Port names come from the operating system. With none found, both loops are skipped
@@ -1199,14 +1197,14 @@ namespace ElroLor
                 }
             }
             bool Znaleziony = false;
-            if (p != "")
+            if (Port != "")
             {
                 for (int n = 0; n < ports.Length; n++)
                 {
                     // The saved port holds only the number, for example "3", and is matched
                     // against "COM3". A name without the "COM" prefix never matches, so the search
                     // falls through to the full scan.
-                    if (ports[n] == "COM" + p)
+                    if (ports[n] == "COM" + Port)
                     {
                         if (PlikLog != "")
                         {
@@ -1214,7 +1212,7 @@ namespace ElroLor
                         }
                         // Setting d.Port before CzytajSerial makes the printer object talk to the
                         // port being tested. After a failed search it keeps the last port tried.
-                        d.Port = p;
+                        d.Port = Port;
                         serial = d.CzytajSerial();
                         ZapiszLog(PlikLog, "Odczytany nr seryjny: " + serial);
                         // An empty serial is treated as no printer answering on this port.
@@ -1249,10 +1247,10 @@ namespace ElroLor
                             // only to be logged.
                             if (PlikLog != "")
                             {
-                                string stat1 = d.PobierzStatus();
-                                if (stat1 != "")
+                                string status = d.PobierzStatus();
+                                if (status != "")
                                 {
-                                    ZapiszLog(PlikLog, "Zwrócony błąd: " + stat1);
+                                    ZapiszLog(PlikLog, "Zwrócony błąd: " + status);
                                 }
                                 else
                                 {
@@ -1275,8 +1273,8 @@ namespace ElroLor
                     }
                     // "COM7" becomes "7", matching the number-only form kept in ElroLor.port and
                     // ElroLor.conf.
-                    p = ports[n].Replace("COM", "");
-                    d.Port = p;
+                    Port = ports[n].Replace("COM", "");
+                    d.Port = Port;
                     serial = d.CzytajSerial();
                     ZapiszLog(PlikLog, "Odczytany nr seryjny: " + serial);
                     if (serial != "")
@@ -1304,10 +1302,10 @@ namespace ElroLor
                     {
                         if (PlikLog != "")
                         {
-                            string stat1 = d.PobierzStatus();
-                            if (stat1 != "")
+                            string status = d.PobierzStatus();
+                            if (status != "")
                             {
-                                ZapiszLog(PlikLog, "Zwrócony błąd: " + stat1);
+                                ZapiszLog(PlikLog, "Zwrócony błąd: " + status);
                             }
                             else
                             {
@@ -1319,30 +1317,30 @@ namespace ElroLor
             }
             if (Znaleziony)
             {
-                if (System.IO.File.Exists(ww + System.IO.Path.DirectorySeparatorChar.ToString() + "ElroLor.conf"))
+                if (System.IO.File.Exists(folderPath + System.IO.Path.DirectorySeparatorChar.ToString() + "ElroLor.conf"))
                 {
-                    string[] conf = System.IO.File.ReadAllLines(ww + System.IO.Path.DirectorySeparatorChar.ToString() + "ElroLor.conf");
+                    string[] conf = System.IO.File.ReadAllLines(folderPath + System.IO.Path.DirectorySeparatorChar.ToString() + "ElroLor.conf");
                     for (int i = 0; i < conf.Length; i++)
                     {
                         // Each line is split at the first '=' only, so a value that contains '='
                         // stays whole. Lines without '=' are written back unchanged.
-                        string[] zz = conf[i].Split(new char[] { '=' }, 2);
-                        if (zz.Length == 2)
+                        string[] w = conf[i].Split(new char[] { '=' }, 2);
+                        if (w.Length == 2)
                         {
                             // The key is matched trimmed and case-insensitively, for example " COM
                             // =5" matches. The untrimmed key text is kept when the line is
                             // rewritten, so " COM =5" becomes " COM =7".
-                            if (zz[0].Trim().ToLower() == "com")
+                            if (w[0].Trim().ToLower() == "com")
                             {
-                                conf[i] = zz[0] + "=" + p;
+                                conf[i] = w[0] + "=" + Port;
                             }
                         }
                     }
                     // The whole file is rewritten only when it already exists. ElroLor.port is
                     // always written on success.
-                    System.IO.File.WriteAllLines(ww + System.IO.Path.DirectorySeparatorChar.ToString() + "ElroLor.conf", conf);
+                    System.IO.File.WriteAllLines(folderPath + System.IO.Path.DirectorySeparatorChar.ToString() + "ElroLor.conf", conf);
                 }
-                System.IO.File.WriteAllText(ww + System.IO.Path.DirectorySeparatorChar.ToString() + "ElroLor.port", p);
+                System.IO.File.WriteAllText(folderPath + System.IO.Path.DirectorySeparatorChar.ToString() + "ElroLor.port", Port);
                 // On success this returns the serial number that was read, not the port. The port
                 // is left in d.Port and saved to ElroLor.port.
                 return serial;
