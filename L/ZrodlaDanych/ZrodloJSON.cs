@@ -1,5 +1,4 @@
 using System;
-using System.Runtime;
 using System.Collections.Generic;
 using System.Collections;
 using System.IO;
@@ -21,7 +20,7 @@ namespace ZrodlaDanych
         {
             // reading from a JSON file
             string json = File.ReadAllText(Plik);
-            Slownik = JsonConvert.DeserializeObject<Dictionary<string, Object>>(json, new MyConverter());
+            Slownik = JsonConvert.DeserializeObject<Dictionary<string, Object>>(json, new KonwerterSlownikow());
             AktRozkaz = "";
         }
 
@@ -198,10 +197,10 @@ namespace ZrodlaDanych
 
             try
             {
-                string Temp = Rozkaz["zerowanie"].ToString();
+                string Zer = Rozkaz["zerowanie"].ToString();
                 // "t", "T" and "1" turn zeroing on. Any other value, or a missing key, leaves
                 // Zerowanie unchanged, because it is never set to false here.
-                if ((Temp == "t") || (Temp == "T") || (Temp == "1"))
+                if ((Zer == "t") || (Zer == "T") || (Zer == "1"))
                 {
                     w.Zerowanie = true;
                 }
@@ -488,28 +487,28 @@ namespace ZrodlaDanych
                         Dictionary<string, Object> Dane = (Dictionary<string, Object>)Rozkaz[key];
                         foreach (var element in Dane.Keys)
                         {
-                            int innymi = 0;
+                            int PodsumaNr = 0;
                             try
                             {
-                                innymi = Convert.ToInt32(element);
+                                PodsumaNr = Convert.ToInt32(element);
                             }
                             catch
                             {
-                                innymi = 0;
+                                PodsumaNr = 0;
                             }
 
                             // Subtotals go by their numeric key in the same way, so "2" fills
                             // Podsumy[2]. An entry that fails here drops the rest of that subtotal
                             // block only.
-                            if (innymi > 0)
+                            if (PodsumaNr > 0)
                             {
-                                k.Podsumy[innymi] = new Podsuma();
-                                Dictionary<string, Object> Inne = (Dictionary<string, Object>)Dane[element];
-                                try { k.Podsumy[innymi].Typ = Inne["typ"].ToString(); }
+                                k.Podsumy[PodsumaNr] = new Podsuma();
+                                Dictionary<string, Object> PodsumaElem = (Dictionary<string, Object>)Dane[element];
+                                try { k.Podsumy[PodsumaNr].Typ = PodsumaElem["typ"].ToString(); }
                                 catch { }
-                                try { k.Podsumy[innymi].Ilosc = Inne["ilosc"].ToString(); }
+                                try { k.Podsumy[PodsumaNr].Ilosc = PodsumaElem["ilosc"].ToString(); }
                                 catch { }
-                                try { k.Podsumy[innymi].Kwota = Inne["kwota"].ToString(); }
+                                try { k.Podsumy[PodsumaNr].Kwota = PodsumaElem["kwota"].ToString(); }
                                 catch { }
                             }
                         }
@@ -524,25 +523,25 @@ namespace ZrodlaDanych
                         Dictionary<string, Object> Dane = (Dictionary<string, Object>)Rozkaz[key];
                         foreach (string element in Dane.Keys)
                         {
-                            int innymi = 0;
+                            int PodsumaNr = 0;
                             try
                             {
-                                innymi = Convert.ToInt32(element);
+                                PodsumaNr = Convert.ToInt32(element);
                             }
                             catch
                             {
-                                innymi = 0;
+                                PodsumaNr = 0;
                             }
 
-                            if (innymi > 0)
+                            if (PodsumaNr > 0)
                             {
-                                k.PodsumyDCC[innymi] = new Podsuma();
-                                Dictionary<string, Object> Inne = (Dictionary<string, Object>)Dane[element];
-                                try { k.PodsumyDCC[innymi].Typ = Inne["typ"].ToString(); }
+                                k.PodsumyDCC[PodsumaNr] = new Podsuma();
+                                Dictionary<string, Object> PodsumaElem = (Dictionary<string, Object>)Dane[element];
+                                try { k.PodsumyDCC[PodsumaNr].Typ = PodsumaElem["typ"].ToString(); }
                                 catch { }
-                                try { k.PodsumyDCC[innymi].Ilosc = Inne["ilosc"].ToString(); }
+                                try { k.PodsumyDCC[PodsumaNr].Ilosc = PodsumaElem["ilosc"].ToString(); }
                                 catch { }
-                                try { k.PodsumyDCC[innymi].Kwota = Inne["kwota"].ToString(); }
+                                try { k.PodsumyDCC[PodsumaNr].Kwota = PodsumaElem["kwota"].ToString(); }
                                 catch { }
                             }
                         }
@@ -630,7 +629,7 @@ namespace ZrodlaDanych
                 // The items are parsed a second time from the text of the stored value, so what
                 // they hold does not depend on the type the first pass gave the array.
                 List<Dictionary<string, Object>> Lista =
-                    JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(JsonConvert.SerializeObject(Rozkaz["pozycje"]), new MyConverter());
+                    JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(JsonConvert.SerializeObject(Rozkaz["pozycje"]), new KonwerterSlownikow());
                 int Licznik = 0;
                 int Rozmiar = Lista.Count;
                 p.Rekordy = new Paragon.Rekord[Rozmiar];
@@ -914,7 +913,7 @@ namespace ZrodlaDanych
                 // Parsed again from the value's text, like the items. A missing "wartosc" in any
                 // payment throws and drops the whole payment list.
                 List<Dictionary<string, Object>> Lista =
-                    JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(JsonConvert.SerializeObject(Rozkaz["platnosci"]), new MyConverter());
+                    JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(JsonConvert.SerializeObject(Rozkaz["platnosci"]), new KonwerterSlownikow());
                 int Licznik = 0;
                 int Rozmiar = Lista.Count;
                 p.Platnosci = new Paragon.Platnosc[Rozmiar];
@@ -976,10 +975,10 @@ namespace ZrodlaDanych
             //ZmianyNaglowka
             try
             {
-                string Info = Rozkaz["zmien_naglowek"].ToString().ToLower();
+                string ZmienNaglowek = Rozkaz["zmien_naglowek"].ToString().ToLower();
                 // The value is lowercased first, so "1", "t", "true", "tak" and a JSON true (text
                 // "True") all switch header change on. Any other value leaves the field as it was.
-                if (Info == "1" || Info == "t" || Info == "true" || Info == "tak")
+                if (ZmienNaglowek == "1" || ZmienNaglowek == "t" || ZmienNaglowek == "true" || ZmienNaglowek == "tak")
                 {
                     p.ZmienNaglowek = true;
                 }
@@ -1057,7 +1056,7 @@ namespace ZrodlaDanych
         /// so the casts to Dictionary&lt;string, Object&gt; throughout this class work at any
         /// depth.
         /// </summary>
-        private class MyConverter : CustomCreationConverter<IDictionary<string, object>>
+        private class KonwerterSlownikow : CustomCreationConverter<IDictionary<string, object>>
         {
             public override IDictionary<string, object> Create(Type objectType)
             {
