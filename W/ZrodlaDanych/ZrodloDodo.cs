@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using WydrukiFiskalne;
 using System.IO;
 using System.Web.Script.Serialization;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace ZrodlaDanych
 {
@@ -16,12 +14,12 @@ namespace ZrodlaDanych
 
         public ZrodloDodo(string Plik)
         {
-            string J = File.ReadAllText(Plik);
-            JavaScriptSerializer j = new JavaScriptSerializer();
+            string OdczytanyPlik = File.ReadAllText(Plik);
+            JavaScriptSerializer Serializer = new JavaScriptSerializer();
             // The limit is raised so that large exports are not rejected by the serializer's
             // default maximum length.
-            j.MaxJsonLength = 1000000000;
-            Slownik = j.Deserialize<Dictionary<string, object>>(J);
+            Serializer.MaxJsonLength = 1000000000;
+            Slownik = Serializer.Deserialize<Dictionary<string, object>>(OdczytanyPlik);
             AktRozkaz = "paragon";
         }
 
@@ -34,8 +32,7 @@ namespace ZrodlaDanych
             {
                 if (klucz.ToLower() == "type")
                 {
-                    object wartosc;
-                    wartosc = (object)Slownik[klucz];
+                    object wartosc = Slownik[klucz];
 
                     string s = wartosc as string;
                     switch (s)
@@ -77,15 +74,15 @@ namespace ZrodlaDanych
             // zeroes the total and the document discount, so printing can carry on.
             try
             {
-                Dictionary<string, object> catalog = (Dictionary<string, object>)(dokument["Price"]);
+                Dictionary<string, object> cenaDokumentu = (Dictionary<string, object>)(dokument["Price"]);
 
                 p.RabatDokNazwa = "";
                 // Swapping '.' for ',' assumes Convert.ToDecimal parses with a comma as the
                 // decimal separator under the current culture, so "12.50" becomes "12,50".
-                try { p.RabatDokWartosc = Convert.ToDecimal(catalog["Discount"].ToString().Replace('.', ',')); }
+                try { p.RabatDokWartosc = Convert.ToDecimal(cenaDokumentu["Discount"].ToString().Replace('.', ',')); }
                 catch { p.RabatDokWartosc = 0; }
 
-                p.Suma = Convert.ToDecimal(catalog["TotalPrice"].ToString().Replace('.', ','));
+                p.Suma = Convert.ToDecimal(cenaDokumentu["TotalPrice"].ToString().Replace('.', ','));
             }
             catch
             {
@@ -151,7 +148,7 @@ namespace ZrodlaDanych
                     p.Rekordy[i].Kurs = "";
                     p.Rekordy[i].Trasa = "";
                     p.Rekordy[i].NrUlgi = 0;
-                    p.Rekordy[i].KwotaUlgi = (decimal)0.00;
+                    p.Rekordy[i].KwotaUlgi = 0.00m;
                     p.Rekordy[i].NrSeryjny = "";
                     ArrayList dodatki = (ArrayList)produkt["AddedIngredients"];
                     string opis = "";
@@ -184,8 +181,8 @@ namespace ZrodlaDanych
             // A single payment covers the whole total, which is why change is fixed at zero.
             p.Platnosci[0].Wartosc = Convert.ToDecimal(sprzedaz["TotalPrice"].ToString().Replace('.', ','));
 
-            Dictionary<string, object> cashier = (Dictionary<string, object>)payload["CashRegister"];
-            p.KasaNumer = cashier["Number"].ToString();
+            Dictionary<string, object> kasa = (Dictionary<string, object>)payload["CashRegister"];
+            p.KasaNumer = kasa["Number"].ToString();
 
             Dictionary<string, object> klient = (Dictionary<string, object>)payload["Customer"];
             Dictionary<string, object> identyfikatory = (Dictionary<string, object>)klient["Identifiers"];

@@ -263,7 +263,7 @@ namespace ZrodlaDanych
                     // quantity, price and vat attributes, or a NullReferenceException is thrown.
                     p.Rekordy = new WydrukiFiskalne.Paragon.Rekord[node.ChildNodes.Count];
                     int i = 0;
-                    decimal SumaRabatow = (decimal)0.0;
+                    decimal SumaRabatow = 0.0m;
                     foreach (XmlNode nodePozycja in node.ChildNodes)
                     {
                         p.Rekordy[i].NrPlu = "";
@@ -389,12 +389,12 @@ namespace ZrodlaDanych
         public void WypelnijBiletAndroid(WydrukiFiskalne.Paragon p)
         {
             XmlDocument doc = new XmlDocument();
-            string ttt = System.IO.File.ReadAllText(NazwaPliku);
+            string tekst = System.IO.File.ReadAllText(NazwaPliku);
             // Kiedy powstają takie dziwactwa
             try
             {
                 // DeserializeXmlNode needs JSON that yields a single root element.
-                doc = JsonConvert.DeserializeXmlNode(ttt);
+                doc = JsonConvert.DeserializeXmlNode(tekst);
 
             }
             catch
@@ -402,8 +402,8 @@ namespace ZrodlaDanych
                 // If that fails, for example when the file is a bare array or an object with
                 // several top-level properties, the content is wrapped under an "order" property
                 // and parsed again. A second failure propagates.
-                ttt = @"{""order"":" + ttt + "}";
-                doc = JsonConvert.DeserializeXmlNode(ttt);
+                tekst = @"{""order"":" + tekst + "}";
+                doc = JsonConvert.DeserializeXmlNode(tekst);
             }
 
             XmlNode toplevel = doc.FirstChild;
@@ -425,7 +425,7 @@ namespace ZrodlaDanych
 
             p.Rekordy = new WydrukiFiskalne.Paragon.Rekord[i];
             int j = 0;
-            decimal SumaRabatow = (decimal)0.0;
+            decimal SumaRabatow = 0.0m;
 
             foreach (XmlNode node in toplevel.ChildNodes)
             {
@@ -459,7 +459,7 @@ namespace ZrodlaDanych
                     p.Rekordy[j].NrUlgi = 0;
                     string carrier = "";
                     string vat = "";
-                    string priceu = "";
+                    string price = "";
                     string pconcession = "";
                     string pconcessiondiscount = "";
 
@@ -483,7 +483,7 @@ namespace ZrodlaDanych
 
                         if (nodePozycja.Name == "price")
                         {
-                            priceu = nodePozycja.InnerText;
+                            price = nodePozycja.InnerText;
                             p.Rekordy[j].CenaPrzedRabatem = decimal.Parse(nodePozycja.InnerText.Replace(',', '.'), CultureInfo.InvariantCulture);
                         }
 
@@ -521,7 +521,7 @@ namespace ZrodlaDanych
                     if (pconcession != "")
                     {
                         // Mam wszystkie wartości u góry wystarczy podstawić do formuły: 
-                        decimal cena = decimal.Parse(priceu.Replace(',', '.'), CultureInfo.InvariantCulture);
+                        decimal cena = decimal.Parse(price.Replace(',', '.'), CultureInfo.InvariantCulture);
                         decimal doplata = decimal.Parse(pconcessiondiscount.Replace(',', '.'), CultureInfo.InvariantCulture);
                         // This uses the same formula as the XML path. A price of 40.00 with a
                         // discount of 20.40 gives 51.00, and a zero price throws
@@ -573,34 +573,34 @@ namespace ZrodlaDanych
         public void WypelnijBiletNiefiskalnyAndroid(WydrukiFiskalne.Superformatka s)
         {
             XmlDocument doc = new XmlDocument();
-            string ttt = System.IO.File.ReadAllText(NazwaPliku);
+            string tekst = System.IO.File.ReadAllText(NazwaPliku);
             // Jeżeli jest to plik JSON to wykonaj JSON logikę
-            if (ttt.Substring(0, 1) == "{")
+            if (tekst.Substring(0, 1) == "{")
             {
                 try
                 {
-                    doc = JsonConvert.DeserializeXmlNode(ttt);
+                    doc = JsonConvert.DeserializeXmlNode(tekst);
                 }
                 catch
                 {
-                    ttt = @"{""order"":" + ttt + "}";
-                    doc = JsonConvert.DeserializeXmlNode(ttt);
+                    tekst = @"{""order"":" + tekst + "}";
+                    doc = JsonConvert.DeserializeXmlNode(tekst);
                 }
                 XmlNode toplevel = doc.FirstChild;
                 // na wypadek wielu pozycji trzeba raz przejść pętlą żeby sprwdzić ile ich jest
-                int i = 0;
-                int j = 0;
+                int trips = 0;
+                int tickets = 0;
                 foreach (XmlNode tempnode in toplevel.ChildNodes)
                 {
                     if (tempnode.Name == "trips")
-                        i++;
+                        trips++;
                     if (tempnode.Name == "tickets")
-                        j++;
+                        tickets++;
                 }
                 // To znaczy, że nie ma biletu do druku
-                if (j == 0)
+                if (tickets == 0)
                 { 
-                    Int32 zz = 0;
+                    Int32 printedTrips = 0;
                     foreach (XmlNode node in toplevel.ChildNodes)
                     {
                         if (node.Name == "id")
@@ -608,97 +608,98 @@ namespace ZrodlaDanych
                         if (node.Name == "trips")
                         {
                             // podprzelot
-                            string p1 = "";
-                            string p2 = "";
-                            string p3 = "";
-                            string p4 = "";
-                            string p5 = "";
-                            string p6 = "";
-                            string p7 = "";
-                            string p8 = "";
+                            string startStation = "";
+                            string endStation = "";
+                            string departure = "";
+                            string arrival = "";
+                            string passengers = "";
+                            string lineDirection = "";
+                            string operators = "";
+                            string transfers = "";
 
                             foreach (XmlNode tNode in node.ChildNodes)
                             {
                                 if (tNode.Name == "departure_station")
-                                    p1 = tNode["name"].InnerText + "\n";
+                                    startStation = tNode["name"].InnerText + "\n";
                                 if (tNode.Name == "arrival_station")
-                                    p2 = tNode["name"].InnerText + "\n";
+                                    endStation = tNode["name"].InnerText + "\n";
                                 if(tNode.Name == "departure")
                                 {
-                                    p3 = UnixTimeStampToDateTime(Convert.ToDouble(tNode["timestamp"].InnerText)).ToString("yyyy-MM-dd HH:mm") + " " + tNode["tz"].InnerText + " odjazd\n";
+                                    departure = UnixTimeStampToDateTime(Convert.ToDouble(tNode["timestamp"].InnerText)).ToString("yyyy-MM-dd HH:mm") + " " + tNode["tz"].InnerText + " odjazd\n";
                                 }
                                 if (tNode.Name == "arrival")
                                 {
-                                    p4 = UnixTimeStampToDateTime(Convert.ToDouble(tNode["timestamp"].InnerText)).ToString("yyyy-MM-dd HH:mm") + " " + tNode["tz"].InnerText + " przyjazd\n";
+                                    arrival = UnixTimeStampToDateTime(Convert.ToDouble(tNode["timestamp"].InnerText)).ToString("yyyy-MM-dd HH:mm") + " " + tNode["tz"].InnerText + " przyjazd\n";
                                 }
                                 if (tNode.Name == "passengers")
                                 {
                                     // Passengers is a repeated node per person, so names
                                     // accumulate one per line.
-                                    p5 = p5 + tNode["firstname"].InnerText + " " + tNode["lastname"].InnerText + "\n" ;
+                                    passengers = passengers + tNode["firstname"].InnerText + " " + tNode["lastname"].InnerText + "\n" ;
                                 }
                                 if (tNode.Name == "line_direction")
-                                    p6 = tNode.InnerText + "\n";
+                                    lineDirection = tNode.InnerText + "\n";
                                 if (tNode.Name == "operated_by")
                                 {
                                     // Operators accumulate in the same way, one label per line.
-                                    p7 = p7 + tNode["label"].InnerText + "\n";
+                                    operators = operators + tNode["label"].InnerText + "\n";
                                 }
                                 if (tNode.Name == "transfers")
                                 {
-                                    string p9 = "";
-                                    string p10 = "";
-                                    string p11 = "";
-                                    string p12 = "";
+                                    string transferStation = "";
+                                    string transferDeparture = "";
+                                    string transferArrival = "";
+                                    string transferLine = "";
 
                                     foreach (XmlNode oNode in tNode.ChildNodes)
                                     {
                                         if (oNode.Name == "station")
-                                            p9 = oNode["name"].InnerText + "\n";
+                                            transferStation = oNode["name"].InnerText + "\n";
                                         if (oNode.Name == "departure")
                                         {
-                                            p10 = UnixTimeStampToDateTime(Convert.ToDouble(oNode["timestamp"].InnerText)).ToString("yyyy-MM-dd HH:mm") + " " + oNode["tz"].InnerText + " odjazd\n";
+                                            transferDeparture = UnixTimeStampToDateTime(Convert.ToDouble(oNode["timestamp"].InnerText)).ToString("yyyy-MM-dd HH:mm") + " " + oNode["tz"].InnerText + " odjazd\n";
                                         }
                                         if (oNode.Name == "arrival")
                                         {
-                                            p11 = UnixTimeStampToDateTime(Convert.ToDouble(oNode["timestamp"].InnerText)).ToString("yyyy-MM-dd HH:mm") + " " + oNode["tz"].InnerText + " przyjazd\n";
+                                            transferArrival = UnixTimeStampToDateTime(Convert.ToDouble(oNode["timestamp"].InnerText)).ToString("yyyy-MM-dd HH:mm") + " " + oNode["tz"].InnerText + " przyjazd\n";
                                         }
                                         if (oNode.Name == "line_direction")
-                                            p12 = oNode.InnerText + "\n";
+                                            transferLine = oNode.InnerText + "\n";
                                     }
-                                    if (p9 != "")
+                                    if (transferStation != "")
                                     {
                                         // At a transfer station, arrival is printed before
                                         // departure to keep the time order.
-                                        p8 = p8 + "Stacja przesiadkowa:\n" + p9;
-                                        if (p11 != "") p8 += p11;
-                                        if (p10 != "") p8 += p10;
-                                        if (p12 != "") p8 = p8 + "Linia:\n" + p12;
-                                        p8 += "\n";
+                                        transfers = transfers + "Stacja przesiadkowa:\n" + transferStation;
+                                        if (transferArrival != "") transfers += transferArrival;
+                                        if (transferDeparture != "") transfers += transferDeparture;
+                                        if (transferLine != "") transfers = transfers + "Linia:\n" + transferLine;
+                                        transfers += "\n";
                                     }
                                 }
                             }
-                            if (p1 != "")
+                            if (startStation != "")
                             {
-                                s.Tresc = s.Tresc + "Stacja początkowa:\n" + p1;
-                                if (p3!="") s.Tresc += p3;
-                                if (p6 != "") s.Tresc = s.Tresc + "Linia:\n" + p6;
+                                s.Tresc = s.Tresc + "Stacja początkowa:\n" + startStation;
+                                if (departure!="") s.Tresc += departure;
+                                if (lineDirection != "") s.Tresc = s.Tresc + "Linia:\n" + lineDirection;
                                 s.Tresc += "\n";
                             }
 
-                            if (p8 != "") s.Tresc += p8;
-                            if (p2 != "")
+                            if (transfers != "") s.Tresc += transfers;
+                            if (endStation != "")
                             {
-                                s.Tresc = s.Tresc + "Stacja końcowa:\n" + p2;
-                                if (p4 != "") s.Tresc += p4;
+                                s.Tresc = s.Tresc + "Stacja końcowa:\n" + endStation;
+                                if (arrival != "") s.Tresc += arrival;
                                 s.Tresc += "\n";
                             }
-                            if (p5 != "") s.Tresc = s.Tresc + "Pasażerowie:\n" + p5 + "\n";
-                            if (p7 != "") s.Tresc = s.Tresc + "Operator:\n" + p7;
-                            zz++;
-                            // The separator goes only between trips, never after the last one. zz
-                            // counts trips printed, and i is the total from the first pass.
-                            if (zz<i)
+                            if (passengers != "") s.Tresc = s.Tresc + "Pasażerowie:\n" + passengers + "\n";
+                            if (operators != "") s.Tresc = s.Tresc + "Operator:\n" + operators;
+                            printedTrips++;
+                            // The separator goes only between trips, never after the last one.
+                            // printedTrips counts trips printed, and trips is the total from the
+                            // first pass.
+                            if (printedTrips<trips)
                                 s.Tresc += "======================================\n";
                         }
                     }
@@ -787,34 +788,34 @@ namespace ZrodlaDanych
                                 // Podatki
                                 if (tNode.Name == "taxes")
                                 {
-                                    string p1 = "";
-                                    string p2 = "";
-                                    string p3 = "";
-                                    string p4 = "";
-                                    string p5 = "";
+                                    string country = "";
+                                    string vat = "";
+                                    string vatId = "";
+                                    string netValue = "";
+                                    string vatValue = "";
                                     foreach (XmlNode lNode in tNode.ChildNodes)
                                     {
                                         if (lNode.Name == "country")
-                                            p1 = lNode.InnerText + "\n";
+                                            country = lNode.InnerText + "\n";
                                         if (lNode.Name == "vat")
-                                            p2 = lNode.InnerText + "\n";
+                                            vat = lNode.InnerText + "\n";
                                         if(lNode.Name == "vat_id")
-                                            p3 = lNode.InnerText + "\n";
+                                            vatId = lNode.InnerText + "\n";
                                         if (lNode.Name == "net_value")
-                                            p4 = lNode.InnerText + "\n";
+                                            netValue = lNode.InnerText + "\n";
                                         if (lNode.Name == "vat_value")
-                                            p5 = lNode.InnerText + "\n";
+                                            vatValue = lNode.InnerText + "\n";
                                     }
                                     // The tax block is printed only when a country is given. The
                                     // VAT and net lines are printed even if empty.
-                                    if (p1 != "")
+                                    if (country != "")
                                     {
-                                        taxes = taxes + "Kraj: " + p1;
-                                        taxes = taxes + "VAT: " + p2;
-                                        if (p3 != "")
-                                            taxes = taxes + "VAT ID: " + p3;
-                                        taxes = taxes + "Netto: " + p4;
-                                        taxes = taxes + "VAT: " + p5;
+                                        taxes = taxes + "Kraj: " + country;
+                                        taxes = taxes + "VAT: " + vat;
+                                        if (vatId != "")
+                                            taxes = taxes + "VAT ID: " + vatId;
+                                        taxes = taxes + "Netto: " + netValue;
+                                        taxes = taxes + "VAT: " + vatValue;
                                         taxes += "\n";
                                     }
                                 }

@@ -1,11 +1,9 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using System.Web.Script;
 using System.Web.Script.Serialization;
 
 using WydrukiFiskalne;
-using System.Security.Cryptography;
 
 namespace ZrodlaDanych
 {
@@ -58,10 +56,10 @@ namespace ZrodlaDanych
         public string PodajRozkaz()
         {
             AktRozkaz = "";
-            foreach (string Clave in Slownik.Keys)
+            foreach (string Klucz in Slownik.Keys)
             {
-                AktRozkaz = Clave;
-                return Clave;
+                AktRozkaz = Klucz;
+                return Klucz;
             }
             return "";
         }
@@ -517,9 +515,9 @@ namespace ZrodlaDanych
                 i.Komisja = new string[n];
                 // The foreach cast to string throws on a non-string element. The array then stays
                 // partly filled and the remaining slots are null.
-                foreach (string var in KomisjaDane)
+                foreach (string Element in KomisjaDane)
                 {
-                    i.Komisja[j] = var;
+                    i.Komisja[j] = Element;
                     j = j + 1; 
                 }           
             }
@@ -530,9 +528,9 @@ namespace ZrodlaDanych
                 int j = 0;
                 int n = OpisDane.Count;
                 i.Opis = new string[n];
-                foreach (string var in OpisDane)
+                foreach (string Element in OpisDane)
                 {
-                    i.Opis[j] = var;
+                    i.Opis[j] = Element;
                     j = j + 1;
                 }
             }

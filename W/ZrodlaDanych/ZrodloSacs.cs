@@ -1,9 +1,6 @@
 using System;
 using System.IO;
-using System.Windows.Forms;
 using WydrukiFiskalne;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace ZrodlaDanych
 {
