@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using System.IO.Ports;
-using WydrukiFiskalne;
 
 namespace Drukarki
 {

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.IO;
-using System.Security.Cryptography;
-using System.Web;
 using System.Windows.Forms;
 using System.Globalization;
 

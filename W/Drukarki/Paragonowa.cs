@@ -3,7 +3,6 @@ using System.Text;
 using System.IO.Ports;
 using System.IO;
 using WydrukiFiskalne;
-using System.Windows.Forms;
 using System.Collections.Generic;
 
 namespace Drukarki

@@ -1,17 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Windows;
-using System.Security.Cryptography;
 using System.Globalization;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Xml.Serialization;
-using System.Windows.Forms;
-using System.Media;
-using System.Web.Script.Serialization;
-using WydrukiFiskalne;
 using ZrodlaDanych;
-using openeet_lite;
 
 namespace Drukarki
 {
@@ -55,28 +46,28 @@ namespace Drukarki
             else
             {
                 //Pozyskiwanie danych o stawkach VAT
-                string _vatvalue = "          ";
+                string _vatvalueA = "          ";
                 // Each buffer is a 10-space ANSI string, so it has room for the 10 characters that
                 // POS_GetResponseValue is allowed to write back.
-                IntPtr _vatvaluePtr = Marshal.StringToHGlobalAnsi(_vatvalue);
+                IntPtr _vatvalueAPtr = Marshal.StringToHGlobalAnsi(_vatvalueA);
 
-                string _vatvaluea = "          ";
-                IntPtr _vatvalueaPtr = Marshal.StringToHGlobalAnsi(_vatvaluea);
+                string _vatvalueB = "          ";
+                IntPtr _vatvalueBPtr = Marshal.StringToHGlobalAnsi(_vatvalueB);
 
-                string _vatvalueb = "          ";
-                IntPtr _vatvaluebPtr = Marshal.StringToHGlobalAnsi(_vatvalueb);
+                string _vatvalueC = "          ";
+                IntPtr _vatvalueCPtr = Marshal.StringToHGlobalAnsi(_vatvalueC);
 
-                string _vatvaluec = "          ";
-                IntPtr _vatvaluecPtr = Marshal.StringToHGlobalAnsi(_vatvaluec);
+                string _vatvalueD = "          ";
+                IntPtr _vatvalueDPtr = Marshal.StringToHGlobalAnsi(_vatvalueD);
 
-                string _vatvalued = "          ";
-                IntPtr _vatvaluedPtr = Marshal.StringToHGlobalAnsi(_vatvalued);
+                string _vatvalueE = "          ";
+                IntPtr _vatvalueEPtr = Marshal.StringToHGlobalAnsi(_vatvalueE);
 
-                string _vatvaluee = "          ";
-                IntPtr _vatvalueePtr = Marshal.StringToHGlobalAnsi(_vatvaluee);
+                string _vatvalueF = "          ";
+                IntPtr _vatvalueFPtr = Marshal.StringToHGlobalAnsi(_vatvalueF);
 
-                string _vatvaluef = "          ";
-                IntPtr _vatvaluefPtr = Marshal.StringToHGlobalAnsi(_vatvaluef);
+                string _vatvalueG = "          ";
+                IntPtr _vatvalueGPtr = Marshal.StringToHGlobalAnsi(_vatvalueG);
 
                 string _vatget = "vatget";
                 IntPtr _vatgetPtr = Marshal.StringToHGlobalAnsi(_vatget);
@@ -106,60 +97,60 @@ namespace Drukarki
                 // the same order.
                 _vatget = "va";
                 _vatgetPtr = Marshal.StringToHGlobalAnsi(_vatget);
-                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvaluePtr, 10);
-                _vatvalue = Marshal.PtrToStringAnsi(_vatvaluePtr).Trim().Replace(',', '.');
+                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvalueAPtr, 10);
+                _vatvalueA = Marshal.PtrToStringAnsi(_vatvalueAPtr).Trim().Replace(',', '.');
                 // A rate that reads back as 100 is marked "-1", so no record rate can match that
                 // slot. The value is first trimmed and has ',' replaced by '.', so
                 // Convert.ToDecimal with the invariant culture can parse it.
-                if (Convert.ToDecimal(_vatvalue, CultureInfo.InvariantCulture) == 100) _vatvalue = "-1";
+                if (Convert.ToDecimal(_vatvalueA, CultureInfo.InvariantCulture) == 100) _vatvalueA = "-1";
                 _vatget = "vb";
                 _vatgetPtr = Marshal.StringToHGlobalAnsi(_vatget);
-                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvalueaPtr, 10);
-                _vatvaluea = Marshal.PtrToStringAnsi(_vatvalueaPtr).Trim().Replace(',', '.');
-                if (Convert.ToDecimal(_vatvaluea, CultureInfo.InvariantCulture) == 100) _vatvaluea = "-1";
+                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvalueBPtr, 10);
+                _vatvalueB = Marshal.PtrToStringAnsi(_vatvalueBPtr).Trim().Replace(',', '.');
+                if (Convert.ToDecimal(_vatvalueB, CultureInfo.InvariantCulture) == 100) _vatvalueB = "-1";
                 _vatget = "vc";
                 _vatgetPtr = Marshal.StringToHGlobalAnsi(_vatget);
-                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvaluebPtr, 10);
-                _vatvalueb = Marshal.PtrToStringAnsi(_vatvaluebPtr).Trim().Replace(',', '.');
-                if (Convert.ToDecimal(_vatvalueb, CultureInfo.InvariantCulture) == 100) _vatvalueb = "-1";
+                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvalueCPtr, 10);
+                _vatvalueC = Marshal.PtrToStringAnsi(_vatvalueCPtr).Trim().Replace(',', '.');
+                if (Convert.ToDecimal(_vatvalueC, CultureInfo.InvariantCulture) == 100) _vatvalueC = "-1";
                 _vatget = "vd";
                 _vatgetPtr = Marshal.StringToHGlobalAnsi(_vatget);
-                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvaluecPtr, 10);
-                _vatvaluec = Marshal.PtrToStringAnsi(_vatvaluecPtr).Trim().Replace(',', '.');
-                if (Convert.ToDecimal(_vatvaluec, CultureInfo.InvariantCulture) == 100) _vatvaluec = "-1";
+                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvalueDPtr, 10);
+                _vatvalueD = Marshal.PtrToStringAnsi(_vatvalueDPtr).Trim().Replace(',', '.');
+                if (Convert.ToDecimal(_vatvalueD, CultureInfo.InvariantCulture) == 100) _vatvalueD = "-1";
                 _vatget = "ve";
                 _vatgetPtr = Marshal.StringToHGlobalAnsi(_vatget);
-                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvaluedPtr, 10);
-                _vatvalued = Marshal.PtrToStringAnsi(_vatvaluedPtr).Trim().Replace(',', '.');
-                if (Convert.ToDecimal(_vatvalued, CultureInfo.InvariantCulture) == 100) _vatvalued = "-1";
+                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvalueEPtr, 10);
+                _vatvalueE = Marshal.PtrToStringAnsi(_vatvalueEPtr).Trim().Replace(',', '.');
+                if (Convert.ToDecimal(_vatvalueE, CultureInfo.InvariantCulture) == 100) _vatvalueE = "-1";
                 _vatget = "vf";
                 _vatgetPtr = Marshal.StringToHGlobalAnsi(_vatget);
-                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvalueePtr, 10);
-                _vatvaluee = Marshal.PtrToStringAnsi(_vatvalueePtr).Trim().Replace(',', '.');
-                if (Convert.ToDecimal(_vatvaluee, CultureInfo.InvariantCulture) == 100) _vatvaluee = "-1";
+                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvalueFPtr, 10);
+                _vatvalueF = Marshal.PtrToStringAnsi(_vatvalueFPtr).Trim().Replace(',', '.');
+                if (Convert.ToDecimal(_vatvalueF, CultureInfo.InvariantCulture) == 100) _vatvalueF = "-1";
                 _vatget = "vg";
                 _vatgetPtr = Marshal.StringToHGlobalAnsi(_vatget);
-                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvaluefPtr, 10);
-                _vatvaluef = Marshal.PtrToStringAnsi(_vatvaluefPtr).Trim().Replace(',', '.');
-                if (Convert.ToDecimal(_vatvaluef, CultureInfo.InvariantCulture) == 100) _vatvaluef = "-1";
+                POS_GetResponseValue(hRequest, _vatgetPtr, _vatvalueGPtr, 10);
+                _vatvalueG = Marshal.PtrToStringAnsi(_vatvalueGPtr).Trim().Replace(',', '.');
+                if (Convert.ToDecimal(_vatvalueG, CultureInfo.InvariantCulture) == 100) _vatvalueG = "-1";
 
                 // When several slots read 0.00, only the lowest one keeps it and the higher ones
                 // become "-2". A 0% record therefore maps to one slot only. For example, if vb and
                 // ve both read 0.00, ve becomes "-2" and vb stays as the 0% slot. The checks run
                 // from the highest slot down, and each compares against the original values of the
                 // lower slots.
-                if (_vatvaluee == "0.00" && (_vatvalued == "0.00" || _vatvaluec == "0.00" || _vatvalueb == "0.00" || _vatvaluea == "0.00" || _vatvalue == "0.00")) _vatvaluee = "-2";
-                if (_vatvalued == "0.00" && (_vatvaluec == "0.00" || _vatvalueb == "0.00" || _vatvaluea == "0.00" || _vatvalue == "0.00")) _vatvalued = "-2";
-                if (_vatvaluec == "0.00" && (_vatvalueb == "0.00" || _vatvaluea == "0.00" || _vatvalue == "0.00")) _vatvaluec = "-2";
-                if (_vatvalueb == "0.00" && (_vatvaluea == "0.00" || _vatvalue == "0.00")) _vatvalueb = "-2";
-                if (_vatvaluea == "0.00" && _vatvalue == "0.00") _vatvaluea = "-2";
+                if (_vatvalueF == "0.00" && (_vatvalueE == "0.00" || _vatvalueD == "0.00" || _vatvalueC == "0.00" || _vatvalueB == "0.00" || _vatvalueA == "0.00")) _vatvalueF = "-2";
+                if (_vatvalueE == "0.00" && (_vatvalueD == "0.00" || _vatvalueC == "0.00" || _vatvalueB == "0.00" || _vatvalueA == "0.00")) _vatvalueE = "-2";
+                if (_vatvalueD == "0.00" && (_vatvalueC == "0.00" || _vatvalueB == "0.00" || _vatvalueA == "0.00")) _vatvalueD = "-2";
+                if (_vatvalueC == "0.00" && (_vatvalueB == "0.00" || _vatvalueA == "0.00")) _vatvalueC = "-2";
+                if (_vatvalueB == "0.00" && _vatvalueA == "0.00") _vatvalueB = "-2";
                 // These comma variants never match, because the commas were already replaced by
                 // dots above.
-                if (_vatvaluee == "0,00" && (_vatvalued == "0,00" || _vatvaluec == "0,00" || _vatvalueb == "0,00" || _vatvaluea == "0,00" || _vatvalue == "0,00")) _vatvaluee = "-2";
-                if (_vatvalued == "0,00" && (_vatvaluec == "0,00" || _vatvalueb == "0,00" || _vatvaluea == "0,00" || _vatvalue == "0,00")) _vatvalued = "-2";
-                if (_vatvaluec == "0,00" && (_vatvalueb == "0,00" || _vatvaluea == "0,00" || _vatvalue == "0,00")) _vatvaluec = "-2";
-                if (_vatvalueb == "0,00" && (_vatvaluea == "0,00" || _vatvalue == "0,00")) _vatvalueb = "-2";
-                if (_vatvaluea == "0,00" && _vatvalue == "0,00") _vatvaluea = "-2";
+                if (_vatvalueF == "0,00" && (_vatvalueE == "0,00" || _vatvalueD == "0,00" || _vatvalueC == "0,00" || _vatvalueB == "0,00" || _vatvalueA == "0,00")) _vatvalueF = "-2";
+                if (_vatvalueE == "0,00" && (_vatvalueD == "0,00" || _vatvalueC == "0,00" || _vatvalueB == "0,00" || _vatvalueA == "0,00")) _vatvalueE = "-2";
+                if (_vatvalueD == "0,00" && (_vatvalueC == "0,00" || _vatvalueB == "0,00" || _vatvalueA == "0,00")) _vatvalueD = "-2";
+                if (_vatvalueC == "0,00" && (_vatvalueB == "0,00" || _vatvalueA == "0,00")) _vatvalueC = "-2";
+                if (_vatvalueB == "0,00" && _vatvalueA == "0,00") _vatvalueB = "-2";
                 POS_DestroyRequest(hRequest);
 
                 //Generowanie wydruku
@@ -441,7 +432,7 @@ namespace Drukarki
                         strPtr = Marshal.StringToHGlobalAnsi(str);
                         // Amounts are sent as whole grosze: 12.50 becomes "1250". ToString("0")
                         // rounds away any fraction below a grosz.
-                        str = (Convert.ToDecimal(p.Rekordy[i].CenaPrzedRabatem) * 100).ToString("0");
+                        str = (p.Rekordy[i].CenaPrzedRabatem * 100).ToString("0");
                         strPtr2 = Marshal.StringToHGlobalAnsi(str);
                         POS_PushRequestParam(hRequest, strPtr, strPtr2);
 
@@ -455,7 +446,7 @@ namespace Drukarki
                             {
                                 str = "rw";
                                 strPtr = Marshal.StringToHGlobalAnsi(str);
-                                str = (Convert.ToDecimal(p.Rekordy[i].WartoscPrzedRabatem - p.Rekordy[i].Wartosc) * 100).ToString("0");//'rabat'
+                                str = ((p.Rekordy[i].WartoscPrzedRabatem - p.Rekordy[i].Wartosc) * 100).ToString("0");//'rabat'
                                 strPtr2 = Marshal.StringToHGlobalAnsi(str);
                                 POS_PushRequestParam(hRequest, strPtr, strPtr2);
                             }
@@ -468,7 +459,7 @@ namespace Drukarki
                                 POS_PushRequestParam(hRequest, strPtr, strPtr2);
                                 str = "rw";
                                 strPtr = Marshal.StringToHGlobalAnsi(str);
-                                str = (Convert.ToDecimal(p.Rekordy[i].Wartosc - p.Rekordy[i].WartoscPrzedRabatem) * 100).ToString("0");
+                                str = ((p.Rekordy[i].Wartosc - p.Rekordy[i].WartoscPrzedRabatem) * 100).ToString("0");
                                 strPtr2 = Marshal.StringToHGlobalAnsi(str);
                                 POS_PushRequestParam(hRequest, strPtr, strPtr2);
                             }
@@ -503,16 +494,16 @@ namespace Drukarki
                                 case "G": str = "6"; break;
                                 case "23_2":
                                     {
-                                        if (Convert.ToDecimal(_vatvalued, CultureInfo.InvariantCulture) == 23) { str = "4"; break; }
-                                        if (Convert.ToDecimal(_vatvaluee, CultureInfo.InvariantCulture) == 23) { str = "5"; break; }
-                                        if (Convert.ToDecimal(_vatvaluef, CultureInfo.InvariantCulture) == 23) { str = "6"; break; }
+                                        if (Convert.ToDecimal(_vatvalueE, CultureInfo.InvariantCulture) == 23) { str = "4"; break; }
+                                        if (Convert.ToDecimal(_vatvalueF, CultureInfo.InvariantCulture) == 23) { str = "5"; break; }
+                                        if (Convert.ToDecimal(_vatvalueG, CultureInfo.InvariantCulture) == 23) { str = "6"; break; }
                                         break;
                                     }
                                 case "8_2":
                                     {
-                                        if (Convert.ToDecimal(_vatvalued, CultureInfo.InvariantCulture) == 8) { str = "4"; break; }
-                                        if (Convert.ToDecimal(_vatvaluee, CultureInfo.InvariantCulture) == 8) { str = "5"; break; }
-                                        if (Convert.ToDecimal(_vatvaluef, CultureInfo.InvariantCulture) == 8) { str = "6"; break; }
+                                        if (Convert.ToDecimal(_vatvalueE, CultureInfo.InvariantCulture) == 8) { str = "4"; break; }
+                                        if (Convert.ToDecimal(_vatvalueF, CultureInfo.InvariantCulture) == 8) { str = "5"; break; }
+                                        if (Convert.ToDecimal(_vatvalueG, CultureInfo.InvariantCulture) == 8) { str = "6"; break; }
                                         break;
                                     }
                             }
@@ -522,19 +513,19 @@ namespace Drukarki
                             // With no letter, the first slot whose value equals the rate wins.
                             // Each check runs only while str is still empty, so the earlier slots
                             // take priority.
-                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvalue, CultureInfo.InvariantCulture) && str == "") str = "0";
-                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvaluea, CultureInfo.InvariantCulture) && str == "") str = "1";
-                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvalueb, CultureInfo.InvariantCulture) && str == "") str = "2";
-                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvaluec, CultureInfo.InvariantCulture) && str == "") str = "3";
-                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvalued, CultureInfo.InvariantCulture) && str == "") str = "4";
-                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvaluee, CultureInfo.InvariantCulture) && str == "") str = "5";
-                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvaluef, CultureInfo.InvariantCulture) && str == "") str = "6";
+                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvalueA, CultureInfo.InvariantCulture) && str == "") str = "0";
+                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvalueB, CultureInfo.InvariantCulture) && str == "") str = "1";
+                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvalueC, CultureInfo.InvariantCulture) && str == "") str = "2";
+                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvalueD, CultureInfo.InvariantCulture) && str == "") str = "3";
+                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvalueE, CultureInfo.InvariantCulture) && str == "") str = "4";
+                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvalueF, CultureInfo.InvariantCulture) && str == "") str = "5";
+                            if (p.Rekordy[i].Stawka == Convert.ToDecimal(_vatvalueG, CultureInfo.InvariantCulture) && str == "") str = "6";
                         }
                         // If no slot matches, the whole print is abandoned with a -2 status that
                         // lists the rate and all slot values. The ticket in progress is stopped.
                         if (str == "")
                         {
-                            p.Status = "-2 Nieznana stawka VAT! Stawka: " + p.Rekordy[i].Stawka.ToString() + "(" + p.Rekordy[i].StawkaLitera + "), w drukarce: " + _vatvalue + " " + _vatvaluea + " " + _vatvalueb + " " + _vatvaluec + " " + _vatvalued + " " + _vatvaluee + " " + _vatvaluef;
+                            p.Status = "-2 Nieznana stawka VAT! Stawka: " + p.Rekordy[i].Stawka.ToString() + "(" + p.Rekordy[i].StawkaLitera + "), w drukarce: " + _vatvalueA + " " + _vatvalueB + " " + _vatvalueC + " " + _vatvalueD + " " + _vatvalueE + " " + _vatvalueF + " " + _vatvalueG;
                             PosnetStopBilet();
                             return;
                         }
@@ -643,12 +634,12 @@ namespace Drukarki
 
                     str = "wa";
                     strPtr = Marshal.StringToHGlobalAnsi(str);
-                    str = (Convert.ToDecimal(p.Platnosci[i].Wartosc) * 100).ToString("0");
+                    str = (p.Platnosci[i].Wartosc * 100).ToString("0");
                     strPtr2 = Marshal.StringToHGlobalAnsi(str);
                     // zaplacono adds up the payments in grosze and is sent as fp when the
                     // transaction closes. Convert.ToInt32 rounds half to even and throws above
                     // Int32.MaxValue grosze.
-                    zaplacono += Convert.ToInt32(Convert.ToDecimal(p.Platnosci[i].Wartosc) * 100);
+                    zaplacono += Convert.ToInt32(p.Platnosci[i].Wartosc * 100);
                     POS_PushRequestParam(hRequest, strPtr, strPtr2);
 
                     POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
@@ -681,7 +672,7 @@ namespace Drukarki
                 _trticketendPtr = Marshal.StringToHGlobalAnsi(_trticketend);
                 // to is the receipt total in grosze, taken from p.Suma and not from the printed
                 // lines, so it has to agree with the lines as the printer summed them.
-                string _trticketenda = (Convert.ToDecimal(p.Suma) * 100).ToString("0");
+                string _trticketenda = (p.Suma * 100).ToString("0");
                 IntPtr _trticketendaPtr = Marshal.StringToHGlobalAnsi(_trticketenda);
                 POS_PushRequestParam(hRequest, _trticketendPtr, _trticketendaPtr);
                 _trticketend = "fp";

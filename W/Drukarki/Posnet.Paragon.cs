@@ -1,9 +1,5 @@
 using System;
-using System.IO.Ports;
-using WydrukiFiskalne;
 using ZrodlaDanych;
-using System.Web.Script.Serialization;
-using openeet_lite;
 
 namespace Drukarki
 {
@@ -617,7 +613,7 @@ namespace Drukarki
                     pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
                     // Prices and amounts are sent as whole hundredths. For example, 12.34 becomes
                     // "1234".
-                    string text3 = (Convert.ToDecimal(p.Rekordy[i].CenaPrzedRabatem) * 100.0M).ToString("0");
+                    string text3 = (p.Rekordy[i].CenaPrzedRabatem * 100.0M).ToString("0");
                     IntPtr ptext3 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text3);
                     POS_PushRequestParam(this.hRequest, pcmd, ptext3);
                     // A difference between the pre-discount and final value becomes a per-line
@@ -630,7 +626,7 @@ namespace Drukarki
                         {
                             cmd = "rw";
                             pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                            string textrw = (Convert.ToDecimal(p.Rekordy[i].WartoscPrzedRabatem - p.Rekordy[i].Wartosc) * 100.0M).ToString("0");
+                            string textrw = ((p.Rekordy[i].WartoscPrzedRabatem - p.Rekordy[i].Wartosc) * 100.0M).ToString("0");
                             IntPtr ptextrw = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(textrw);
                             POS_PushRequestParam(this.hRequest, pcmd, ptextrw);
                         }
@@ -644,7 +640,7 @@ namespace Drukarki
 
                             cmd = "rw";
                             pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                            string textrw2 = (Convert.ToDecimal(p.Rekordy[i].Wartosc - p.Rekordy[i].WartoscPrzedRabatem) * 100.0M).ToString("0");
+                            string textrw2 = ((p.Rekordy[i].Wartosc - p.Rekordy[i].WartoscPrzedRabatem) * 100.0M).ToString("0");
                             IntPtr ptextrw2 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(textrw2);
                             POS_PushRequestParam(this.hRequest, pcmd, ptextrw2);
                         }
@@ -818,7 +814,7 @@ namespace Drukarki
                     POS_PushRequestParam(this.hRequest, pcmd, ptext3);
                     cmd = "pr";
                     pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                    string text4 = (Convert.ToDecimal(p.Rekordy[i].Cena) * 100.0m).ToString("0");
+                    string text4 = (p.Rekordy[i].Cena * 100.0m).ToString("0");
                     IntPtr ptext4 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text4);
                     POS_PushRequestParam(this.hRequest, pcmd, ptext4);
 
@@ -865,7 +861,7 @@ namespace Drukarki
 
                 cmd = "rw";
                 pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                string text2 = (Convert.ToDecimal(p.RabatDokWartosc) * 100.0M).ToString("0");
+                string text2 = (p.RabatDokWartosc * 100.0M).ToString("0");
                 IntPtr ptext2 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text2);
                 POS_PushRequestParam(this.hRequest, pcmd, ptext2);
 
@@ -969,8 +965,8 @@ namespace Drukarki
                     POS_PushRequestParam(this.hRequest, pcmd, ptext11);
                     cmd = "wa";
                     pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                    string text1 = (Convert.ToDecimal(p.Platnosci[i].Wartosc) * 100.0M).ToString("0");
-                    sumaPaindu += Convert.ToInt32(Convert.ToDecimal(p.Platnosci[i].Wartosc) * 100.0M);
+                    string text1 = (p.Platnosci[i].Wartosc * 100.0M).ToString("0");
+                    sumaPaindu += Convert.ToInt32(p.Platnosci[i].Wartosc * 100.0M);
                     IntPtr ptext1 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text1);
                     POS_PushRequestParam(this.hRequest, pcmd, ptext1);
 
@@ -1289,7 +1285,7 @@ namespace Drukarki
                                 POS_PushRequestParam(this.hRequest, pcmd, ptext3);
                                 cmd = "pr";
                                 pcmd = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(cmd);
-                                string text4 = (Convert.ToDecimal(p.Rekordy[i].Cena) * 100.0m).ToString("0");
+                                string text4 = (p.Rekordy[i].Cena * 100.0m).ToString("0");
                                 IntPtr ptext4 = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(text4);
                                 POS_PushRequestParam(this.hRequest, pcmd, ptext4);
 

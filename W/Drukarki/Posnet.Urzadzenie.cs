@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Security;
-using System.IO;
-using System.Xml.Serialization;
 using System.Runtime.InteropServices;
 
 namespace Drukarki

@@ -159,7 +159,7 @@ namespace Drukarki
 		   (uint hGlobalDevice, IntPtr fileName);
 
         /// <remarks>
-        /// WaitForSomeTime
+        /// POS_WaitForRequestCompleted2
         /// </remarks>
         private uint POS_WaitForRequestCompleted2(uint hRequest, uint timeout)
 		{
@@ -187,13 +187,13 @@ namespace Drukarki
         #endregion
 
         /// <remarks>
-        /// Pos_Start
+        /// PosnetStart
         /// </remarks>
         private bool PosnetStart()
 		{
 			if(Port.Contains("."))
 			{
-				hDevice = (uint) POS_CreateDeviceHandle(POSNET_INTERFACE_ETH);
+				hDevice = POS_CreateDeviceHandle(POSNET_INTERFACE_ETH);
 				WSAData data;
 
 				if(Port.Contains(":"))
@@ -230,7 +230,7 @@ namespace Drukarki
 
 			else
 			{
-				hDevice = (uint) POS_CreateDeviceHandle(POSNET_INTERFACE_RS232);
+				hDevice = POS_CreateDeviceHandle(POSNET_INTERFACE_RS232);
 				// Port and Baud are placed into the serial settings, for example Port "3" and Baud
 				// "9600" give "COM3,9600,8,N,1,S".
 				string tmp = string.Format("COM{0},{1},8,N,1,S", Port, Baud);
@@ -238,7 +238,7 @@ namespace Drukarki
 				POS_SetDeviceParam(hDevice, POSNET_DEV_PARAM_COMSETTINGS, TmpAsIntPtr);
 			}
 
-			hLocalDevice = (uint) POS_OpenDevice(hDevice);
+			hLocalDevice = POS_OpenDevice(hDevice);
 
 			// A zero local handle means the device did not open; callers then return without
 			// setting any status on the receipt.
@@ -247,7 +247,7 @@ namespace Drukarki
 		}
 
         /// <remarks>
-        /// PosStop
+        /// PosnetStop
         /// </remarks>
         private void PosnetStop()
 		{
@@ -256,7 +256,7 @@ namespace Drukarki
 		}
 
         /// <remarks>
-        /// PosStopFormatka
+        /// PosnetStopFormatka
         /// </remarks>
         private void PosnetStopFormatka(string NrFormatki)
 		{
@@ -276,7 +276,7 @@ namespace Drukarki
 		}
 
         /// <remarks>
-        /// PosStopParagon
+        /// PosnetStopParagon
         /// </remarks>
         private void PosnetStopParagon()
 		{
@@ -284,7 +284,7 @@ namespace Drukarki
 			// released.
 			string Tmp = "trcancel";
 			IntPtr TmpAsIntPtr = Marshal.StringToHGlobalAnsi(Tmp);
-			hRequest = (uint) POS_CreateRequest(hLocalDevice, TmpAsIntPtr);
+			hRequest = POS_CreateRequest(hLocalDevice, TmpAsIntPtr);
 
 			POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
 			POS_WaitForRequestCompleted(hRequest, 5000);
@@ -295,13 +295,13 @@ namespace Drukarki
 		}
 
         /// <remarks>
-        /// Pos_Stop_Bilet
+        /// PosnetStopBilet
         /// </remarks>
         private void PosnetStopBilet()
 		{
 			string Tmp = "trcancel";
 			IntPtr TmpAsIntPtr = Marshal.StringToHGlobalAnsi(Tmp);
-			hRequest = (uint) POS_CreateRequest(hLocalDevice, TmpAsIntPtr);
+			hRequest = POS_CreateRequest(hLocalDevice, TmpAsIntPtr);
 
 			POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
 			POS_WaitForRequestCompleted(hRequest, 5000);
@@ -312,29 +312,29 @@ namespace Drukarki
 		}
 
         /// <remarks>
-        /// Pos_Create_Req
+        /// PosnetCreateRequest
         /// </remarks>
-        private void PosnetCreateRequest(String Tmp)
+        private void PosnetCreateRequest(string Rozkaz)
 		{
-			IntPtr TmpAsIntPtr = Marshal.StringToHGlobalAnsi(Tmp);
-			hRequest = (uint) POS_CreateRequest(hLocalDevice, TmpAsIntPtr);
+			IntPtr RozkazPtr = Marshal.StringToHGlobalAnsi(Rozkaz);
+			hRequest = POS_CreateRequest(hLocalDevice, RozkazPtr);
 		}
 
         /// <remarks>
-        /// Pos_RequestParam
+        /// PosnetRequestParam
         /// </remarks>
-        private void PosnetRequestParam(String Tmp, String Tmp2)
+        private void PosnetRequestParam(string Nazwa, string Wartosc)
 		{
-			IntPtr TmpAsIntPtr = Marshal.StringToHGlobalAnsi(Tmp);
-			IntPtr TmpAsIntPtr2 = Marshal.StringToHGlobalAnsi(Tmp2);
+			IntPtr NazwaPtr = Marshal.StringToHGlobalAnsi(Nazwa);
+			IntPtr WartoscPtr = Marshal.StringToHGlobalAnsi(Wartosc);
 			// An empty value is replaced by a single space, so a line or field is still sent with
 			// content rather than as an empty string.
-			if (Tmp2 == "") TmpAsIntPtr2 = Marshal.StringToHGlobalAnsi(" ");
-			POS_PushRequestParam(hRequest, TmpAsIntPtr, TmpAsIntPtr2);
+			if (Wartosc == "") WartoscPtr = Marshal.StringToHGlobalAnsi(" ");
+			POS_PushRequestParam(hRequest, NazwaPtr, WartoscPtr);
 		}
 
         /// <remarks>
-        /// PosPostRequestWithStatus
+        /// PosnetPostRequestWithStatus
         /// </remarks>
         private int PosnetPostRequestWithStatus()
 		{
@@ -384,9 +384,6 @@ namespace Drukarki
 		/// <summary>
 		/// DrukujParagonJakoSkupWaluty
 		/// </summary>
-        /// <remarks>
-        /// DrukujParagonJakoSkupWaluty
-        /// </remarks>
         public override void DrukujParagonJakoSkupWaluty(Paragon p)
 		{
 			// At least one record is required because only Rekordy[0] is printed below; further
@@ -624,9 +621,6 @@ namespace Drukarki
 		/// <summary>
 		/// DrukujParagonJakoWplateWyplate
 		/// </summary>
-        /// <remarks>
-        /// DrukujParagonJakoWplateWyplate
-        /// </remarks>
         public override void DrukujParagonJakoWplateWyplate(Paragon p, int CzyWplata)
 		{
 			if(p.Rekordy.Length < 1)
