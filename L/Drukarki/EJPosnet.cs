@@ -3,7 +3,6 @@ using System.Text;
 using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
-using Drukarki;
 
 // EJ Posnet Thermal
 

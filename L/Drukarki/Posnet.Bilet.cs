@@ -573,7 +573,7 @@ namespace Drukarki
                 POS_PushRequestParam(hRequest, cmd, buff2);
 
                 cmd = Marshal.StringToHGlobalAnsi("rw");
-                buff = (Convert.ToDecimal(p.RabatDokWartosc) * 100).ToString("0"); //koniecznie przed wyliczeniem sumy 
+                buff = (p.RabatDokWartosc * 100).ToString("0"); //koniecznie przed wyliczeniem sumy 
                 buff2 = Marshal.StringToHGlobalAnsi(buff);
                 POS_PushRequestParam(hRequest, cmd, buff2);
                 POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
@@ -624,12 +624,12 @@ namespace Drukarki
                 POS_PushRequestParam(hRequest, cmd, buff2);
 
                 cmd = Marshal.StringToHGlobalAnsi("wa");
-                buff = (Convert.ToDecimal(p.Platnosci[i].Wartosc) * 100).ToString("0");
+                buff = (p.Platnosci[i].Wartosc * 100).ToString("0");
                 buff2 = Marshal.StringToHGlobalAnsi(buff);
                 // suma adds up every payment in grosze and is sent as "fp". Convert.ToInt32 rounds
                 // to even, while the "wa" text uses the "0" format, so a half-grosz amount can
                 // differ by one between the two.
-                suma += Convert.ToInt32(Convert.ToDecimal(p.Platnosci[i].Wartosc) * 100);
+                suma += Convert.ToInt32(p.Platnosci[i].Wartosc * 100);
                 POS_PushRequestParam(hRequest, cmd, buff2);
 
                 POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
@@ -658,7 +658,7 @@ namespace Drukarki
             cmd = Marshal.StringToHGlobalAnsi("to");
             // "to" is p.Suma in grosze. It is sent as given and not checked here against the line
             // totals or suma.
-            buff = (Convert.ToDecimal(p.Suma) * 100).ToString("0");
+            buff = (p.Suma * 100).ToString("0");
             buff2 = Marshal.StringToHGlobalAnsi(buff);
             POS_PushRequestParam(hRequest, cmd, buff2);
             cmd = Marshal.StringToHGlobalAnsi("fp");

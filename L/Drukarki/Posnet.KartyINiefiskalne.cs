@@ -1,8 +1,4 @@
 using System;
-using System.Net.Sockets;
-using WydrukiFiskalne;
-using System.IO.Ports;
-using System.Security.Cryptography;
 
 namespace Drukarki
 {

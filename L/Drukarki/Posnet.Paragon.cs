@@ -504,7 +504,7 @@ namespace Drukarki
           requestName = Marshal.StringToHGlobalAnsi("pr");
           // Prices and amounts go to the printer as whole grosze, with the value times 100 rounded
           // by the "0" format. For example, 12.345 becomes "1235" and 4.99 becomes "499".
-          requestName2 = (Convert.ToDecimal(p.Rekordy[i].CenaPrzedRabatem) * 100).ToString("0");
+          requestName2 = (p.Rekordy[i].CenaPrzedRabatem * 100).ToString("0");
           requestName2_ptr = Marshal.StringToHGlobalAnsi(requestName2);
           POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
 
@@ -516,7 +516,7 @@ namespace Drukarki
             if (p.Rekordy[i].WartoscPrzedRabatem > p.Rekordy[i].Wartosc)
             {
               requestName = Marshal.StringToHGlobalAnsi("rw");
-              requestName2 = (Convert.ToDecimal(p.Rekordy[i].WartoscPrzedRabatem - p.Rekordy[i].Wartosc) * 100).ToString("0");
+              requestName2 = ((p.Rekordy[i].WartoscPrzedRabatem - p.Rekordy[i].Wartosc) * 100).ToString("0");
               requestName2_ptr = Marshal.StringToHGlobalAnsi(requestName2);
               POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
             }
@@ -528,7 +528,7 @@ namespace Drukarki
               POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
 
               requestName = Marshal.StringToHGlobalAnsi("rw");
-              requestName2 = (Convert.ToDecimal(p.Rekordy[i].Wartosc - p.Rekordy[i].WartoscPrzedRabatem) * 100).ToString("0");
+              requestName2 = ((p.Rekordy[i].Wartosc - p.Rekordy[i].WartoscPrzedRabatem) * 100).ToString("0");
               requestName2_ptr = Marshal.StringToHGlobalAnsi(requestName2);
               POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
             }
@@ -696,7 +696,7 @@ namespace Drukarki
           POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
 
           requestName = Marshal.StringToHGlobalAnsi("pr");
-          requestName2 = (Convert.ToDecimal(p.Rekordy[i].Cena) * 100).ToString("0");
+          requestName2 = (p.Rekordy[i].Cena * 100).ToString("0");
           requestName2_ptr = Marshal.StringToHGlobalAnsi(requestName2);
           POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
 
@@ -741,7 +741,7 @@ namespace Drukarki
         requestName2_ptr = Marshal.StringToHGlobalAnsi(p.RabatDokNazwa);
         POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
         requestName = Marshal.StringToHGlobalAnsi("rw");
-        requestName2_ptr = Marshal.StringToHGlobalAnsi((Convert.ToDecimal(p.RabatDokWartosc) * 100).ToString("0"));
+        requestName2_ptr = Marshal.StringToHGlobalAnsi((p.RabatDokWartosc * 100).ToString("0"));
         POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
         if (PosnetPostRequestWithStatus() != 0)
         {
@@ -846,7 +846,7 @@ namespace Drukarki
         POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
 
         requestName = Marshal.StringToHGlobalAnsi("wa");
-        requestName2 = (Convert.ToDecimal(p.Platnosci[i].Wartosc) * 100).ToString("0");
+        requestName2 = (p.Platnosci[i].Wartosc * 100).ToString("0");
         requestName2_ptr = Marshal.StringToHGlobalAnsi(requestName2);
         // The total adds the same text that is sent as "wa", e.g. 0.125 sends and adds 13.
         TotalSprzed += Convert.ToInt32(requestName2);
@@ -1121,7 +1121,7 @@ namespace Drukarki
               POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
 
               requestName = Marshal.StringToHGlobalAnsi("pr");
-              requestName2 = (Convert.ToDecimal(p.Rekordy[i].Cena) * 100).ToString("0");
+              requestName2 = (p.Rekordy[i].Cena * 100).ToString("0");
               requestName2_ptr = Marshal.StringToHGlobalAnsi(requestName2);
               POS_PushRequestParam(hRequest, requestName, requestName2_ptr);
               POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);

@@ -1,7 +1,6 @@
 namespace Drukarki
 {
 	using System;
-	using System.Net.Sockets;
 	using System.Runtime.InteropServices;
 	using WydrukiFiskalne;
 
@@ -169,9 +168,9 @@ namespace Drukarki
 		/// <summary>
 		/// Replaces hRequest with a new request; the previous request is not destroyed here.
 		/// </summary>
-		private void PosnetCreateRequest(string Tmp)
+		private void PosnetCreateRequest(string Rozkaz)
 		{
-			IntPtr CMD = Marshal.StringToHGlobalAnsi(Tmp);
+			IntPtr CMD = Marshal.StringToHGlobalAnsi(Rozkaz);
 			hRequest = POS_CreateRequest(hLocalDevice, CMD);
 			Marshal.FreeHGlobal(CMD);
 		}
@@ -180,20 +179,20 @@ namespace Drukarki
 		/// An empty value is replaced by a single space before it is pushed, so callers may pass ""
 		/// for optional fields.
 		/// </summary>
-		private void PosnetRequestParam(string Tmp, string Tmp2)
+		private void PosnetRequestParam(string Nazwa, string Wartosc)
 		{
-			IntPtr Tmpptr = Marshal.StringToHGlobalAnsi(Tmp);
-			IntPtr Tmp2ptr = Marshal.StringToHGlobalAnsi(Tmp2);
+			IntPtr NazwaPtr = Marshal.StringToHGlobalAnsi(Nazwa);
+			IntPtr WartoscPtr = Marshal.StringToHGlobalAnsi(Wartosc);
 
-			if (Tmp2 == "")
+			if (Wartosc == "")
 			{
-				Marshal.FreeHGlobal(Tmp2ptr);
-				Tmp2ptr = Marshal.StringToHGlobalAnsi(" ");
+				Marshal.FreeHGlobal(WartoscPtr);
+				WartoscPtr = Marshal.StringToHGlobalAnsi(" ");
 			}
 
-			POS_PushRequestParam(hRequest, Tmpptr, Tmp2ptr);
-			Marshal.FreeHGlobal(Tmpptr);
-			Marshal.FreeHGlobal(Tmp2ptr);
+			POS_PushRequestParam(hRequest, NazwaPtr, WartoscPtr);
+			Marshal.FreeHGlobal(NazwaPtr);
+			Marshal.FreeHGlobal(WartoscPtr);
 		}
 
 		/// <summary>

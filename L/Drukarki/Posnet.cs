@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.IO.Ports;
 using System.Text;
-using Drukarki;
 
 using System.Runtime.InteropServices;
 
