@@ -99,22 +99,22 @@ namespace Drukarki
 
                 if (Odcinacz)
                 {
-                    byte[] netcdw = new byte[12];
-                    netcdw[0] = 10;
-                    netcdw[1] = 10;
-                    netcdw[2] = 10;
-                    netcdw[3] = 10;
-                    netcdw[4] = 10;
-                    netcdw[5] = 10;
-                    netcdw[6] = 10;
-                    netcdw[7] = 10;
-                    netcdw[8] = 10;
-                    netcdw[9] = 10;
-                    netcdw[10] = 0x1b;
-                    netcdw[11] = 0x6d;
+                    byte[] wysuwIOdciecie = new byte[12];
+                    wysuwIOdciecie[0] = 10;
+                    wysuwIOdciecie[1] = 10;
+                    wysuwIOdciecie[2] = 10;
+                    wysuwIOdciecie[3] = 10;
+                    wysuwIOdciecie[4] = 10;
+                    wysuwIOdciecie[5] = 10;
+                    wysuwIOdciecie[6] = 10;
+                    wysuwIOdciecie[7] = 10;
+                    wysuwIOdciecie[8] = 10;
+                    wysuwIOdciecie[9] = 10;
+                    wysuwIOdciecie[10] = 0x1b;
+                    wysuwIOdciecie[11] = 0x6d;
                     // Starting at index 3 writes seven line feeds and the two-byte ESC m command;
                     // the first three bytes of the array are never sent.
-                    MyPort.Write(netcdw, 3, 9);
+                    MyPort.Write(wysuwIOdciecie, 3, 9);
                 }
 
 
@@ -143,20 +143,20 @@ namespace Drukarki
 
                 if (Odcinacz)
                 {
-                    byte[] netcdw = new byte[12];
-                    netcdw[0] = 10;
-                    netcdw[1] = 10;
-                    netcdw[2] = 10;
-                    netcdw[3] = 10;
-                    netcdw[4] = 10;
-                    netcdw[5] = 10;
-                    netcdw[6] = 10;
-                    netcdw[7] = 10;
-                    netcdw[8] = 10;
-                    netcdw[9] = 10;
-                    netcdw[10] = 0x1b;
-                    netcdw[11] = 0x6d;
-                    MyPort.Write(netcdw, 3, 9);
+                    byte[] wysuwIOdciecie = new byte[12];
+                    wysuwIOdciecie[0] = 10;
+                    wysuwIOdciecie[1] = 10;
+                    wysuwIOdciecie[2] = 10;
+                    wysuwIOdciecie[3] = 10;
+                    wysuwIOdciecie[4] = 10;
+                    wysuwIOdciecie[5] = 10;
+                    wysuwIOdciecie[6] = 10;
+                    wysuwIOdciecie[7] = 10;
+                    wysuwIOdciecie[8] = 10;
+                    wysuwIOdciecie[9] = 10;
+                    wysuwIOdciecie[10] = 0x1b;
+                    wysuwIOdciecie[11] = 0x6d;
+                    MyPort.Write(wysuwIOdciecie, 3, 9);
                 }
 
 
@@ -782,19 +782,19 @@ namespace Drukarki
         {
             if (!OtworzPort()) return;
             // ESC p 0 20 100
-            byte[] netcdw = new byte[10];
-            netcdw[0] = 27;
-            netcdw[1] = 112;
-            netcdw[2] = 48;
-            netcdw[3] = 20;
-            netcdw[4] = 100;
-            netcdw[5] = 27;
-            netcdw[6] = 112;
-            netcdw[7] = 49;
-            netcdw[8] = 20;
-            netcdw[9] = 100;
+            byte[] wysuwIOdciecie = new byte[10];
+            wysuwIOdciecie[0] = 27;
+            wysuwIOdciecie[1] = 112;
+            wysuwIOdciecie[2] = 48;
+            wysuwIOdciecie[3] = 20;
+            wysuwIOdciecie[4] = 100;
+            wysuwIOdciecie[5] = 27;
+            wysuwIOdciecie[6] = 112;
+            wysuwIOdciecie[7] = 49;
+            wysuwIOdciecie[8] = 20;
+            wysuwIOdciecie[9] = 100;
 
-            s.Status = ZapiszDoPortu(netcdw);
+            s.Status = ZapiszDoPortu(wysuwIOdciecie);
             ZamknijPort();
         }
 

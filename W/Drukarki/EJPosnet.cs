@@ -65,8 +65,8 @@ namespace Drukarki
             bufor_in[3] = Klucz[1];
             bufor_in[4] = 0;
             bufor_in[5] = 0;
-            bufor_in[6] = Convert.ToByte((int)(Dane.Length + 1) / 256);
-            bufor_in[7] = Convert.ToByte((int)(Dane.Length + 1) % 256);
+            bufor_in[6] = Convert.ToByte((Dane.Length + 1) / 256);
+            bufor_in[7] = Convert.ToByte((Dane.Length + 1) % 256);
             bufor_in[8] = (byte)((Pozycja >> 24) & 0xFF);
             bufor_in[9] = (byte)((Pozycja >> 16) & 0xFF);
             bufor_in[10] = (byte)((Pozycja >> 8) & 0xFF);
@@ -115,7 +115,7 @@ namespace Drukarki
                         File.Delete(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk"));
                     TrzebaPobrac = true;
                     StringBuilder sb = new StringBuilder();
-                    for (int i = 21; i < bufor_out.Length && bufor_out[i] != (int)0; i++)
+                    for (int i = 21; i < bufor_out.Length && bufor_out[i] != 0; i++)
                         sb.Append(Convert.ToChar(bufor_out[i]));
                     NazwaPliku = "EJ1/" + sb.ToString();
                     DlugoscPoczatkowa = 0;
@@ -134,7 +134,7 @@ namespace Drukarki
                         File.Delete(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk"));
                         TrzebaPobrac = true;
                         StringBuilder sb = new StringBuilder();
-                        for (int i = 21; i < bufor_out.Length && bufor_out[i] != (int)0; i++)
+                        for (int i = 21; i < bufor_out.Length && bufor_out[i] != 0; i++)
                             sb.Append(Convert.ToChar(bufor_out[i]));
                         NazwaPliku = "EJ1/" + sb.ToString();
                         DlugoscMax = (uint)(bufor_out[16] << 24) + (uint)(bufor_out[17] << 16) + (uint)(bufor_out[18] << 8) + bufor_out[19];
@@ -146,7 +146,7 @@ namespace Drukarki
                         {
                             TrzebaPobrac = true;
                             StringBuilder sb = new StringBuilder();
-                            for (int i = 21; i < bufor_out.Length && bufor_out[i] != (int)0; i++)
+                            for (int i = 21; i < bufor_out.Length && bufor_out[i] != 0; i++)
                                 sb.Append(Convert.ToChar(bufor_out[i]));
                             NazwaPliku = "EJ1/" + sb.ToString();
                             DlugoscPoczatkowa = (uint)FileWydruk.Length;
@@ -179,7 +179,7 @@ namespace Drukarki
                         }
                         if (dlg > 12)
                         {
-                            ZapiszDoPliku(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk"), bufor, 12, (int)(dlg - 12));
+                            ZapiszDoPliku(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.wydruk"), bufor, 12, dlg - 12);
                             NadpiszPlik(Path.Combine(AppPath, "EJ", Serial, "Akt", "Akt.dane"), bufor_out, 0, dlg_out);
                             PozycjaOdczytu += (UInt32)(dlg - 12);
                         }
@@ -234,7 +234,7 @@ namespace Drukarki
                         case 'i':
                         case 'l': // Nagłówek
                             fr.Read(Buffer, 1, 2);
-                            int tmpl_dlg = (int)(Buffer[2] + 256 * Buffer[1]);
+                            int tmpl_dlg = Buffer[2] + 256 * Buffer[1];
                             fr.Read(Buffer, 3, tmpl_dlg - 3);
                             break;
                         case 'A': // Addressing: dane do informacji o przyporządkowaniu dokumentu lub datach.
@@ -270,7 +270,7 @@ namespace Drukarki
                         case 'b': // HdoFbarrayLinesText: dwubajtowe pole DLUG określający długość pola, w którym zdefiniowane są parametry identyfikacji dokumentów.
                                   // b0023505B2F37345D40F6FFD422A797C322D83D039B27C6CD94C309BBD420F9BDE6
                             fr.Read(Buffer, 1, 2);
-                            int tmpb_dlg = (int)(Buffer[2] + 256 * Buffer[1]);
+                            int tmpb_dlg = Buffer[2] + 256 * Buffer[1];
                             fr.Read(Buffer, 3, tmpb_dlg - 3);
                             string tmpb_text = Encoding.GetEncoding(1250).GetString(Buffer, 3, tmpb_dlg - 3);
                             for (int i = 0; i < tmpb_text.Length; i++)
@@ -388,7 +388,7 @@ namespace Drukarki
                     Dlugosc = (uint)(bufor_out[i + 4] << 24) + (uint)(bufor_out[i + 5] << 16) + (uint)(bufor_out[i + 6] << 8) + bufor_out[i + 7];
                     RodzajWpisu = bufor_out[i + 8];
                     StringBuilder sb = new StringBuilder();
-                    for (i += 9; i < bufor_out.Length && bufor_out[i] != (int)0; i++)
+                    for (i += 9; i < bufor_out.Length && bufor_out[i] != 0; i++)
                         sb.Append(Convert.ToChar(bufor_out[i]));
                     ++i;
                     if ((i % 4) > 0) i += 4 - (i % 4);
@@ -423,7 +423,7 @@ namespace Drukarki
                                 Dlugosc = (uint)(bufor_out[i + 4] << 24) + (uint)(bufor_out[i + 5] << 16) + (uint)(bufor_out[i + 6] << 8) + bufor_out[i + 7];
                                 RodzajWpisu = bufor_out[i + 8];
                                 StringBuilder sb = new StringBuilder();
-                                for (i += 9; i < dlg_out && bufor_out[i] != (int)0; i++)
+                                for (i += 9; i < dlg_out && bufor_out[i] != 0; i++)
                                     sb.Append(Convert.ToChar(bufor_out[i]));
                                 ++i;
                                 if ((i % 4) > 0) i += 4 - (i % 4);
@@ -467,7 +467,7 @@ namespace Drukarki
                                         Dlugosc = (uint)(bufor_out[i + 4] << 24) + (uint)(bufor_out[i + 5] << 16) + (uint)(bufor_out[i + 6] << 8) + bufor_out[i + 7];
                                         RodzajWpisu = bufor_out[i + 8];
                                         StringBuilder sb = new StringBuilder();
-                                        for (i += 9; i < dlg_out && bufor_out[i] != (int)0; i++)
+                                        for (i += 9; i < dlg_out && bufor_out[i] != 0; i++)
                                             sb.Append(Convert.ToChar(bufor_out[i]));
                                         ++i;
                                         if ((i % 4) > 0) i += 4 - (i % 4);
@@ -551,7 +551,7 @@ namespace Drukarki
                                             }
                                             if (dlg > 12)
                                             {
-                                                ZapiszDoPliku(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa), bufor, 12, (int)(dlg - 12));
+                                                ZapiszDoPliku(Path.Combine(AppPath, "EJ", Serial, DanePlikow[j].Katalog, DanePlikow[j].Nazwa), bufor, 12, dlg - 12);
                                                 PozycjaOdczytu += (UInt32)(dlg - 12);
                                             }
                                         } while (PozycjaOdczytu < DlugoscMax && dlg > 12 && s == "0 OK");
@@ -608,7 +608,7 @@ namespace Drukarki
                                                 case 'i':
                                                 case 'l': // Nagłówek
                                                     fr.Read(Buffer, 1, 2);
-                                                    int tmpl_dlg = (int)(Buffer[2] + 256 * Buffer[1]);
+                                                    int tmpl_dlg = Buffer[2] + 256 * Buffer[1];
                                                     fr.Read(Buffer, 3, tmpl_dlg - 3);
                                                     break;
                                                 case 'A': // Addressing: dane do informacji o przyporządkowaniu dokumentu lub datach.
@@ -644,7 +644,7 @@ namespace Drukarki
                                                 case 'b': // HdoFbarrayLinesText: dwubajtowe pole DLUG określający długość pola, w którym zdefiniowane są parametry identyfikacji dokumentów.
                                                           // b0023505B2F37345D40F6FFD422A797C322D83D039B27C6CD94C309BBD420F9BDE6
                                                     fr.Read(Buffer, 1, 2);
-                                                    int tmpb_dlg = (int)(Buffer[2] + 256 * Buffer[1]);
+                                                    int tmpb_dlg = Buffer[2] + 256 * Buffer[1];
                                                     fr.Read(Buffer, 3, tmpb_dlg - 3);
                                                     string tmpb_text = Encoding.GetEncoding(1250).GetString(Buffer, 3, tmpb_dlg - 3);
                                                     for (int tmpb_i = 0; tmpb_i < tmpb_text.Length; tmpb_i++)
