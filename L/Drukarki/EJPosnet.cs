@@ -305,7 +305,7 @@ namespace Drukarki
                     // bytes belong to it. A wrong length for any tag desynchronises every record
                     // after it.
                     fs.Read(bufor, 0, 1);
-                    switch ((byte)bufor[0])
+                    switch (bufor[0])
                     {
                         case (byte)'D':
                             // A 'D' record opens a document with 9 bytes: the type byte, 4 bytes
@@ -321,7 +321,7 @@ namespace Drukarki
 
                             // Seconds are counted from 2000-01-01 00:00:00. Example: lp = 86400
                             // gives 2000-01-02 00:00:00.
-                            DateTime dt = (new DateTime(2000, 1, 1)).Add(TimeSpan.FromSeconds((double)lp));
+                            DateTime dt = (new DateTime(2000, 1, 1)).Add(TimeSpan.FromSeconds(lp));
                             // poz_html is the UTF-8 byte offset of the document's <pre> tag in the
                             // HTML file. It is taken before the tag is appended, so it points at
                             // the tag itself.
@@ -802,7 +802,7 @@ namespace Drukarki
                                         while (fs.Position < fs.Length)
                                         {
                                             fs.Read(bufor, 0, 1);
-                                            switch ((byte)bufor[0])
+                                            switch (bufor[0])
                                             {
                                                 case (byte)'D':
                                                     fs.Read(bufor, 1, 9);
@@ -814,7 +814,7 @@ namespace Drukarki
                                                     else
                                                         s1.Append("</pre>\n<br>\n");
 
-                                                    DateTime dt = (new DateTime(2000, 1, 1)).Add(TimeSpan.FromSeconds((double)lp));
+                                                    DateTime dt = (new DateTime(2000, 1, 1)).Add(TimeSpan.FromSeconds(lp));
                                                     if(dt < FirstDT)
                                                         FirstDT = dt;
 

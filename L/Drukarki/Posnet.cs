@@ -144,9 +144,9 @@ namespace Drukarki
 			for (int i = 1; i < this.byteLength; i++)
 			{
 				data = byteArray[i];
-				di = (byte)((byte)(crchi) ^ data);
-				crchi = (byte)((byte)(crclo) ^ T1[(int)(di)]);
-				crclo = T2[(int)(di)];
+				di = (byte)(crchi ^ data);
+				crchi = (byte)(crclo ^ T1[di]);
+				crclo = T2[di];
 			}
 			// High byte first, each as two hex digits; e.g. crchi=0x1A, crclo=0x05 gives "1A05".
 			s = crchi.ToString("X2") + crclo.ToString("X2");
@@ -403,22 +403,22 @@ namespace Drukarki
 				{
 					// A tab followed by '?' marks the status field; its digits run up to '#'. If
 					// several appear, the last one wins.
-					if (byteArray2[i] == 9 && byteArray2[i + 1] == 0x3f)// 63)
+					if (byteArray2[i] == 9 && byteArray2[i + 1] == 0x3f)
 					{
-						string wynikZwrcony = "";
+						string wynikZwrocony = "";
 						for (int k = i + 2; k < this.byteLength2 && byteArray2[k] != 35; k++)
 						{ // 35 to znak #
-							wynikZwrcony += ((char)byteArray2[k]).ToString();
+							wynikZwrocony += ((char)byteArray2[k]).ToString();
 						}
 						try
 						{
-							requestStatusDictionary[hRequest] = Convert.ToUInt32(wynikZwrcony);
+							requestStatusDictionary[hRequest] = Convert.ToUInt32(wynikZwrocony);
 						}
 						catch
 						{
 							// A status that is not a number is reported as 0xFFFFFFFF so callers
 							// can tell it apart from any status the printer sends.
-							requestStatusDictionary[hRequest] = 4294967295; // UINT_MAX
+							requestStatusDictionary[hRequest] = uint.MaxValue;
 						}
 
 					}
