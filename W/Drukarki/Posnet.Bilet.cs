@@ -86,7 +86,7 @@ namespace Drukarki
                     PosnetStop();
                     return;
                 }
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
 
                     p.Status = PobierzStatus();
@@ -294,7 +294,7 @@ namespace Drukarki
                     return;
                 }
 
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
                     p.Status = PobierzStatus();
                     PosnetStop();
@@ -319,7 +319,7 @@ namespace Drukarki
                     return;
                 }
 
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
                     p.Status = PobierzStatus();
                     PosnetStop();
@@ -391,7 +391,7 @@ namespace Drukarki
                         return;
                     }
 
-                    if (POS_GetRequestStatus(hRequest) != 0)
+                    if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                     {
                         p.Status = PobierzStatus();
                         // Once a ticket has been started, failures go through PosnetStopBilet
@@ -566,7 +566,7 @@ namespace Drukarki
                             return;
                         }
 
-                        if (POS_GetRequestStatus(hRequest) != 0)
+                        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                         {
                             p.Status = PobierzStatus();
                             PosnetStopBilet();
@@ -590,7 +590,7 @@ namespace Drukarki
                         return;
                     }
 
-                    if (POS_GetRequestStatus(hRequest) != 0)
+                    if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                     {
                         p.Status = PobierzStatus();
                         PosnetStopBilet();
@@ -654,7 +654,7 @@ namespace Drukarki
                         return;
                     }
 
-                    if (POS_GetRequestStatus(hRequest) != 0)
+                    if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                     {
                         p.Status = PobierzStatus();
                         PosnetStopParagon();
@@ -692,7 +692,7 @@ namespace Drukarki
                     return;
                 }
 
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
                     p.Status = PobierzStatus();
                     PosnetStopBilet();
@@ -723,7 +723,7 @@ namespace Drukarki
                     return;
                 }
 
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
                     p.Status = PobierzStatus();
                     PosnetStop();

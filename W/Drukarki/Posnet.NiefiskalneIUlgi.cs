@@ -40,7 +40,7 @@ namespace Drukarki
                 POS_WaitForRequestCompleted(hRequest, 5000);
 
                 // If the width query fails, the printer is treated as narrow and form 200 is used.
-                if (POS_GetRequestStatus(hRequest) != 0) Wydruk80mm = false;
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK) Wydruk80mm = false;
                 else
                 {
                     param = "wd";
@@ -143,7 +143,7 @@ namespace Drukarki
                         POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
                         POS_WaitForRequestCompleted(hRequest, 5000);
 
-                        if (POS_GetRequestStatus(hRequest) != 0)
+                        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                         {
                             w.Status = PobierzStatus();
                             PosnetStopFormatka("200");
@@ -164,7 +164,7 @@ namespace Drukarki
                         POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
                         POS_WaitForRequestCompleted(hRequest, 5000);
 
-                        if (POS_GetRequestStatus(hRequest) != 0)
+                        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                         {
                             w.Status = PobierzStatus();
                             PosnetStopFormatka("200");
@@ -294,7 +294,7 @@ namespace Drukarki
                         POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
                         POS_WaitForRequestCompleted(hRequest, 5000);
 
-                        if (POS_GetRequestStatus(hRequest) != 0)
+                        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                         {
                             w.Status = PobierzStatus();
                             PosnetStopFormatka("201");
@@ -313,7 +313,7 @@ namespace Drukarki
                         POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
                         POS_WaitForRequestCompleted(hRequest, 5000);
 
-                        if (POS_GetRequestStatus(hRequest) != 0)
+                        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                         {
                             w.Status = PobierzStatus();
                             PosnetStopFormatka("201");

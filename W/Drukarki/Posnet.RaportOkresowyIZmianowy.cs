@@ -95,7 +95,7 @@ namespace Drukarki
             POS_WaitForRequestCompleted(hRequest, 5000);
 
             // A failed vatget ends the method with the device status and no report printed.
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 o.Status = PobierzStatus();
                 POS_DestroyRequest(hRequest);
@@ -246,7 +246,7 @@ namespace Drukarki
             POS_WaitForRequestCompleted(hRequest, 5000);
 
             // A failed stot ends the method with the device status and no report printed.
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 o.Status = PobierzStatus();
                 POS_DestroyRequest(hRequest);
@@ -431,7 +431,7 @@ namespace Drukarki
 
             // A printer-side failure of the report returns the printer status. The VAT and total
             // values read earlier are then not copied into o.
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 o.Status = PobierzStatus();
                 PosnetStop();
@@ -516,7 +516,7 @@ namespace Drukarki
             POS_WaitForRequestCompleted(hRequest, 5000);
 
             // A failed vatget ends the method with the device status in z.Status.
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 z.Status = PobierzStatus();
                 POS_DestroyRequest(hRequest);
@@ -659,7 +659,7 @@ namespace Drukarki
             POS_WaitForRequestCompleted(hRequest, 5000);
 
             // A failed stot ends the method with the device status in z.Status.
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 z.Status = PobierzStatus();
                 POS_DestroyRequest(hRequest);
@@ -846,7 +846,7 @@ namespace Drukarki
             }
 
             // On printer failure, z gets the printer status and no keys are filled.
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 z.Status = PobierzStatus();
                 PosnetStop();
@@ -911,7 +911,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
 
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 s.Status = PobierzStatus();
                 PosnetStop();

@@ -42,7 +42,7 @@ namespace Drukarki
             // A failed factory number query is not fatal; the field is left empty. The serial
             // number, sid, vatget and stot queries, on the other hand, return early with the
             // device status and leave i without values.
-            if (POS_GetRequestStatus(hRequest) == 0)
+            if (POS_GetRequestStatus(hRequest) == POSNET_STATUS_OK)
             {
                 a = "fc"; a1 = Marshal.StringToHGlobalAnsi(a);
                 POS_GetResponseValue(hRequest, a1, nrFabryczny1, 20);
@@ -59,7 +59,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
             // A failed query ends the method with the device status, as do sid, vatget and stot.
-            if (POS_GetRequestStatus(hRequest) != 0) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
             a = "nu"; a1 = Marshal.StringToHGlobalAnsi(a);
             POS_GetResponseValue(hRequest, a1, nrSeryjny1, 20);
             nrSeryjny = Marshal.PtrToStringAnsi(nrSeryjny1);
@@ -74,7 +74,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, a1);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
             a = "nm"; a1 = Marshal.StringToHGlobalAnsi(a);
             POS_GetResponseValue(hRequest, a1, typ1, 30);
             typ = Marshal.PtrToStringAnsi(typ1);
@@ -94,7 +94,7 @@ namespace Drukarki
             POS_WaitForRequestCompleted(hRequest, 5000);
             // Fiscalisation data is optional: if the query fails, date and NIP are reported as
             // empty strings.
-            if (POS_GetRequestStatus(hRequest) == 0)
+            if (POS_GetRequestStatus(hRequest) == POSNET_STATUS_OK)
             {
                 a = "da"; a1 = Marshal.StringToHGlobalAnsi(a);
                 POS_GetResponseValue(hRequest, a1, fiskalizacjaData1, 30);
@@ -131,7 +131,7 @@ namespace Drukarki
             POS_WaitForRequestCompleted(hRequest, 5000);
             // The seven rates A to G come from one vatget response, read field by field before the
             // request is destroyed.
-            if (POS_GetRequestStatus(hRequest) != 0) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
             a = "va"; a1 = Marshal.StringToHGlobalAnsi(a);
             POS_GetResponseValue(hRequest, a1, stawkaA1, 10);
             stawkaA = Marshal.PtrToStringAnsi(stawkaA1);
@@ -195,7 +195,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, a1);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK) { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
             a = "pa"; a1 = Marshal.StringToHGlobalAnsi(a);
             POS_GetResponseValue(hRequest, a1, totalParagA1, 20);
             totalParagA = Marshal.PtrToStringAnsi(totalParagA1);
@@ -377,7 +377,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, a1);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0) { POS_DestroyRequest(hRequest); PosnetStop(); return ""; }
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK) { POS_DestroyRequest(hRequest); PosnetStop(); return ""; }
             a = "nu"; a1 = Marshal.StringToHGlobalAnsi(a);
             POS_GetResponseValue(hRequest, a1, r1, 20);
             r = Marshal.PtrToStringAnsi(r1);
@@ -640,7 +640,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
             // On a failed send dlg_out and buf_out are left unchanged.
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 return "-1 Brak połączenia z kopią elektroniczną!";
 
             //pobierz wyniki
@@ -689,7 +689,7 @@ namespace Drukarki
                     POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
                     POS_WaitForRequestCompleted(hRequest, 5000);
                     // This return skips POS_DestroyRequest for the newly created request.
-                    if (POS_GetRequestStatus(hRequest) != 0)
+                    if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                         return "-1 Brak połączenia z kopią elektroniczną!";
                 }
             }

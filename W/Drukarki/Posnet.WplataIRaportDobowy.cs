@@ -61,7 +61,7 @@ namespace Drukarki
             // is then read whether or not the wait finished.
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 w.Status = PobierzStatus();
                 PosnetStop();
@@ -141,7 +141,7 @@ namespace Drukarki
             POS_WaitForRequestCompleted(hRequest, 5000);
 
             // On a failed "vatget" (or "stot" below) the method ends with the device status.
-            if (POS_GetRequestStatus(hRequest) != 0) { r.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK) { r.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             c = "va";
             pc = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(c);
@@ -236,7 +236,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
 
-            if (POS_GetRequestStatus(hRequest) != 0) { r.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK) { r.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             c = "pa";
             pc = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(c);
@@ -390,7 +390,7 @@ namespace Drukarki
                     PosnetStop();
                     return;
                 } 
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
                     r.Status = PobierzStatus();
                     PosnetStop();
@@ -488,7 +488,7 @@ namespace Drukarki
                     PosnetStop();
                     return;
                 }
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
                     r.Status = PobierzStatus();
                     PosnetStop();
@@ -514,7 +514,7 @@ namespace Drukarki
                 PosnetStop();
                 return;
             }
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 r.Status = PobierzStatus();
                 PosnetStop();
@@ -538,7 +538,7 @@ namespace Drukarki
             // The totals read from "stot" are read again from "fmrecrd", made after the daily
             // report, and only if that request succeeds. On failure the "stot" values are kept,
             // and the report number and date stay as the 30-space buffers they were created with.
-            if (POS_GetRequestStatus(hRequest) == 0)
+            if (POS_GetRequestStatus(hRequest) == POSNET_STATUS_OK)
             {
 
                 c = "pa";
