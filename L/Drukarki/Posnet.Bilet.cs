@@ -65,7 +65,7 @@ namespace Drukarki
                 PosnetStop();
                 return;
             }
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 p.Status = PobierzStatus();
                 PosnetStop();
@@ -252,7 +252,7 @@ namespace Drukarki
                 PosnetStop();
                 return;
             }
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 p.Status = PobierzStatus();
                 PosnetStop();
@@ -275,7 +275,7 @@ namespace Drukarki
                 PosnetStop();
                 return;
             }
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 p.Status = PobierzStatus();
                 PosnetStop();
@@ -337,7 +337,7 @@ namespace Drukarki
                         PosnetStop();
                         return;
                     }
-                    if (POS_GetRequestStatus(hRequest) != 0)
+                    if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                     {
                         p.Status = PobierzStatus();
                         // Once the ticket transaction is open, failures call PosnetStopBilet, not
@@ -529,7 +529,7 @@ namespace Drukarki
                             PosnetStopBilet();
                             return;
                         }
-                        if (POS_GetRequestStatus(hRequest) != 0)
+                        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                         {
                             p.Status = PobierzStatus();
                             PosnetStopBilet();
@@ -551,7 +551,7 @@ namespace Drukarki
                         PosnetStop();
                         return;
                     }
-                    if (POS_GetRequestStatus(hRequest) != 0)
+                    if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                     {
                         p.Status = PobierzStatus();
                         PosnetStopBilet();
@@ -588,7 +588,7 @@ namespace Drukarki
                     PosnetStopParagon();
                     return;
                 }
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
                     p.Status = PobierzStatus();
                     PosnetStopParagon();
@@ -644,7 +644,7 @@ namespace Drukarki
                     PosnetStopParagon();
                     return;
                 }
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
                     p.Status = PobierzStatus();
                     PosnetStopParagon();
@@ -677,7 +677,7 @@ namespace Drukarki
                 PosnetStop();
                 return;
             }
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 p.Status = PobierzStatus();
                 PosnetStopBilet();
@@ -702,7 +702,7 @@ namespace Drukarki
                 PosnetStopParagon();
                 return;
             }
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 p.Status = PobierzStatus();
                 PosnetStop();

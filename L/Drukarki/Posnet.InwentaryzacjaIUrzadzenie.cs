@@ -403,7 +403,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, namep);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             namep = Marshal.StringToHGlobalAnsi("nu");
@@ -423,7 +423,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, namep);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             namep = Marshal.StringToHGlobalAnsi("nm");
@@ -451,7 +451,7 @@ namespace Drukarki
             POS_WaitForRequestCompleted(hRequest, 5000);
             // An unfiscalised printer may reject fmrecfisc, so a failure here gives empty
             // fiscalisation fields instead of aborting like the other requests.
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 FiskalizacjaData = "";
                 FiskalizacjaNIP = "";
@@ -496,7 +496,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, namep);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             namep = Marshal.StringToHGlobalAnsi("va");
@@ -595,7 +595,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, namep);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             { i.Status = PobierzStatus(); POS_DestroyRequest(hRequest); PosnetStop(); return; }
 
             namep = Marshal.StringToHGlobalAnsi("pa");
@@ -755,7 +755,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, namep);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             { POS_DestroyRequest(hRequest); PosnetStop(); return ""; }
 
             namep = Marshal.StringToHGlobalAnsi("nu");
@@ -792,7 +792,7 @@ namespace Drukarki
                 hRequest2 = POS_CreateRequest(hLocalDevice, namep);
                 POS_PostRequest(hRequest2, POSNET_REQMODE_SPOOL);
                 POS_WaitForRequestCompleted(hRequest2, 5000);
-                if (POS_GetRequestStatus(hRequest2) != 0)
+                if (POS_GetRequestStatus(hRequest2) != POSNET_STATUS_OK)
                     return false;
 
                 namep = Marshal.StringToHGlobalAnsi("pr");
@@ -845,7 +845,7 @@ namespace Drukarki
                 // so it can be answered while the spool is busy.
                 POS_PostRequest(hRequest2, POSNET_REQMODE_IMMEDIATE);
                 POS_WaitForRequestCompleted(hRequest2, 5000);
-                if (POS_GetRequestStatus(hRequest2) != 0)
+                if (POS_GetRequestStatus(hRequest2) != POSNET_STATUS_OK)
                     return false;
 
                 namep = Marshal.StringToHGlobalAnsi("ds");

@@ -71,7 +71,7 @@ namespace Drukarki
           return;
         }
 
-        if (POS_GetRequestStatus(hRequest) != 0)
+        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
         {
           p.Status = PobierzStatus();
           PosnetStop();
@@ -110,7 +110,7 @@ namespace Drukarki
           // other modes the header update is best effort and printing goes on.
           if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
           {
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
               p.Status = PobierzStatus();
               PosnetStop();
@@ -146,7 +146,7 @@ namespace Drukarki
 
             if (CzesciParagonu == WydrukiFiskalne.CzesciParagonu.TylkoNaglowek)
             {
-              if (POS_GetRequestStatus(hRequest) != 0)
+              if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
               {
                 p.Status = PobierzStatus();
                 PosnetStop();
@@ -230,7 +230,7 @@ namespace Drukarki
         return;
       }
 
-      if (POS_GetRequestStatus(hRequest) != 0)
+      if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
       {
         p.Status = PobierzStatus();
         PosnetStop();
@@ -423,7 +423,7 @@ namespace Drukarki
           return;
         }
 
-        if (POS_GetRequestStatus(hRequest) != 0)
+        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
         {
           p.Status = PobierzStatus();
           PosnetStop();
@@ -650,7 +650,7 @@ namespace Drukarki
             return;
           }
 
-          if (POS_GetRequestStatus(hRequest) != 0)
+          if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
           {
             p.Status = PobierzStatus();
             PosnetStopParagon();
@@ -712,7 +712,7 @@ namespace Drukarki
             return;
           }
 
-          if (POS_GetRequestStatus(hRequest) != 0)
+          if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
           {
             p.Status = PobierzStatus();
             PosnetStopParagon();
@@ -863,7 +863,7 @@ namespace Drukarki
           return;
         }
 
-        if (POS_GetRequestStatus(hRequest) != 0)
+        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
         {
           p.Status = PobierzStatus();
           PosnetStopParagon();
@@ -896,7 +896,7 @@ namespace Drukarki
           return;
         }
 
-        if (POS_GetRequestStatus(hRequest) != 0)
+        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
         {
           NipError = true;
         }
@@ -1016,7 +1016,7 @@ namespace Drukarki
         PosnetStopParagon();
         return;
       }
-      if (POS_GetRequestStatus(hRequest) != 0)
+      if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
       {
         p.Status = PobierzStatus();
         PosnetStopParagon();
@@ -1074,7 +1074,7 @@ namespace Drukarki
         PosnetStopParagon();
         return;
       }
-      if (POS_GetRequestStatus(hRequest) != 0)
+      if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
       {
         p.Status = PobierzStatus();
         PosnetStopParagon();
@@ -1136,7 +1136,7 @@ namespace Drukarki
                 return;
               }
 
-              if (POS_GetRequestStatus(hRequest) != 0)
+              if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
               {
                 p.Status = PobierzStatus();
                 PosnetStopParagon();
@@ -1174,7 +1174,7 @@ namespace Drukarki
             return;
           }
 
-          if (POS_GetRequestStatus(hRequest) != 0)
+          if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
           {
             p.Status = PobierzStatus();
             PosnetStopParagon();
@@ -1215,7 +1215,7 @@ namespace Drukarki
               return;
             }
 
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
               p.Status = PobierzStatus();
               PosnetStopParagon();
@@ -1256,7 +1256,7 @@ namespace Drukarki
               return;
             }
 
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
               p.Status = PobierzStatus();
               PosnetStopParagon();
@@ -1280,7 +1280,7 @@ namespace Drukarki
           return;
         }
 
-        if (POS_GetRequestStatus(hRequest) != 0)
+        if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
         {
           p.Status = PobierzStatus();
           PosnetStopParagon();
@@ -1313,7 +1313,7 @@ namespace Drukarki
 
       // The receipt is already closed at this point, so a failed counter read stops only the
       // session.
-      if (POS_GetRequestStatus(hRequest) != 0)
+      if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
       {
         p.Status = PobierzStatus();
         PosnetStop();

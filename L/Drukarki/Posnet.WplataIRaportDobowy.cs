@@ -62,7 +62,7 @@ namespace Drukarki
             // Waits up to 5000 ms; the return value is not checked, so a timeout shows up only
             // through the request status read next.
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 w.Status = PobierzStatus();
                 PosnetStop();
@@ -147,7 +147,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
             // A failed rate read ends the method with the device status.
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 r.Status = PobierzStatus();
                 POS_DestroyRequest(hRequest);
@@ -301,7 +301,7 @@ namespace Drukarki
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
             // A failed totals read also ends the method with the device status.
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 r.Status = PobierzStatus();
                 POS_DestroyRequest(hRequest);
@@ -448,7 +448,7 @@ namespace Drukarki
                     PosnetStop();
                     return;
                 }
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
                     r.Status = PobierzStatus();
                     PosnetStop();
@@ -540,7 +540,7 @@ namespace Drukarki
                     PosnetStop();
                     return;
                 }
-                if (POS_GetRequestStatus(hRequest) != 0)
+                if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
                 {
                     r.Status = PobierzStatus();
                     PosnetStop();
@@ -567,7 +567,7 @@ namespace Drukarki
                 PosnetStop();
                 return;
             }
-            if (POS_GetRequestStatus(hRequest) != 0)
+            if (POS_GetRequestStatus(hRequest) != POSNET_STATUS_OK)
             {
                 r.Status = PobierzStatus();
                 PosnetStop();
@@ -586,7 +586,7 @@ namespace Drukarki
             hRequest = POS_CreateRequest(hLocalDevice, lNazwa);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
             POS_WaitForRequestCompleted(hRequest, 5000);
-            if (POS_GetRequestStatus(hRequest) == 0)
+            if (POS_GetRequestStatus(hRequest) == POSNET_STATUS_OK)
             {
                 lwart = Marshal.StringToHGlobalAnsi("pa");
                 POS_GetResponseValue(hRequest, lwart, wynik31, 20);
