@@ -631,10 +631,10 @@ namespace Drukarki
             x1 = Marshal.StringToHGlobalAnsi(x);
             POS_PushRequestParam(hRequest, a1, x1);
             a = "da"; a1 = Marshal.StringToHGlobalAnsi(a);
-            StringBuilder z = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
             for (int i = 0; i < dlg_in; i++)
-                z.Append(bufor_in[i].ToString("X2"));
-            x = z.ToString();
+                sb.Append(bufor_in[i].ToString("X2"));
+            x = sb.ToString();
             x1 = Marshal.StringToHGlobalAnsi(x);
             POS_PushRequestParam(hRequest, a1, x1);
             POS_PostRequest(hRequest, POSNET_REQMODE_SPOOL);
@@ -644,35 +644,35 @@ namespace Drukarki
                 return "-1 Brak połączenia z kopią elektroniczną!";
 
             //pobierz wyniki
-            string r = "";
-            string rr = "";
+            string dane = "";
+            string status = "";
             do
             {
-                string r1 = new string(' ', 512);
-                IntPtr r2 = Marshal.StringToHGlobalAnsi(r1);
+                string odp = new string(' ', 512);
+                IntPtr odpPtr = Marshal.StringToHGlobalAnsi(odp);
                 a = "fl"; a1 = Marshal.StringToHGlobalAnsi(a);
                 // The 512-character buffer is allocated before each read because the native call
                 // writes into it; results longer than that buffer are cut off.
-                POS_GetResponseValue(hRequest, a1, r2, 512);
-                r1 = Marshal.PtrToStringAnsi(r2);
-                rr = r1.Trim();
-                r1 = new string(' ', 512);
-                r2 = Marshal.StringToHGlobalAnsi(r1);
+                POS_GetResponseValue(hRequest, a1, odpPtr, 512);
+                odp = Marshal.PtrToStringAnsi(odpPtr);
+                status = odp.Trim();
+                odp = new string(' ', 512);
+                odpPtr = Marshal.StringToHGlobalAnsi(odp);
                 a = "da"; a1 = Marshal.StringToHGlobalAnsi(a);
-                POS_GetResponseValue(hRequest, a1, r2, 512);
-                r1 = Marshal.PtrToStringAnsi(r2);
+                POS_GetResponseValue(hRequest, a1, odpPtr, 512);
+                odp = Marshal.PtrToStringAnsi(odpPtr);
 
-                r += r1.Trim();
+                dane += odp.Trim();
                 // If the device answers with fl "0" and an empty data field, the transfer stops
                 // with error -2 instead of looping.
-                if (rr == "0" && r1.Trim() == "")
+                if (status == "0" && odp.Trim() == "")
                 {
                     POS_DestroyRequest(hRequest);
                     return "-2 Kopia elektroniczna zwraca puste dane!";
                 }
 
                 //gdy nie skończono to nastepne zapytanie
-                if (rr != "2" && rr != "3")
+                if (status != "2" && status != "3")
                 {
                     POS_DestroyRequest(hRequest);
 
@@ -693,17 +693,17 @@ namespace Drukarki
                         return "-1 Brak połączenia z kopią elektroniczną!";
                 }
             }
-            while (rr != "2" && rr != "3");
+            while (status != "2" && status != "3");
             POS_DestroyRequest(hRequest);
 
             //wyslij wyniki
-            dlg_out = r.Length / 2;
+            dlg_out = dane.Length / 2;
             for (int i = 0; i < dlg_out; i++)
             {
                 // Each output byte comes from two hex digits of the accumulated text, the reverse
                 // of the encoding used for the input, so "0AFF" gives dlg_out 2 and bytes 0x0A,
                 // 0xFF. buf_out must already hold at least dlg_out bytes.
-                buf_out[i] = Convert.ToByte(r.Substring(i * 2, 2), 16);
+                buf_out[i] = Convert.ToByte(dane.Substring(i * 2, 2), 16);
             }
             return "0 OK";
         }
